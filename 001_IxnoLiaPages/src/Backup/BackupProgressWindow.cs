@@ -1,0 +1,11 @@
+using System.Windows;
+using IxnoLia.Pages.CatalogSync;
+using IxnoLia.Properties;
+using IxnoLia.UI.Controls.Progress;
+using IxnoLia.UI.Controls.Progress.ViewModel;
+using IxnoLia.UI.Source.Utils;
+
+namespace IxnoLia.Pages.Backup
+{
+    public delegate void BackupProgressWindowActive(bool active);
+}

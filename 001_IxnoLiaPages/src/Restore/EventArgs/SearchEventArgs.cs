@@ -1,0 +1,8 @@
+    namespace IxnoLia.Pages.Restore.EventArgs
+    {
+        public class SearchEventArgs
+        {
+            public string SearchText { get; set; }
+            public bool SearchIsProgess { get; set; }
+        }
+    }
