@@ -206,7 +206,7 @@ namespace ZipAgent
         {
             if (_agentServiceRunning)
             {
-                ExecCommand(GetLogs, "-l " + _destinationFolder + @"\");
+                ExecCommand(GetLogs, "-l " + _destinationFolder + Path.DirectorySeparatorChar);
             }
         }
 

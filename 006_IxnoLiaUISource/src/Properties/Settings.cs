@@ -1,0 +1,35 @@
+namespace IxnoLia.UI.Source.Properties {
+    
+    /// <summary>
+    /// Settings of the client library, read from the program's .config file
+    /// (applicationSettings section IxnoLia.UI.Source.Properties.Settings).
+    /// </summary>
+    public sealed class Settings : global::System.Configuration.ApplicationSettingsBase {
+        
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+        
+        public static Settings Default {
+            get {
+                return defaultInstance;
+            }
+        }
+        
+        /// <summary>Address of the agent service's SOAP endpoint.</summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8731/AgentService/")]
+        public string AgentServiceUrl {
+            get {
+                return ((string)(this["AgentServiceUrl"]));
+            }
+        }
+        
+        /// <summary>The agent's data folder; empty means the common application data folder's Autonomy\Connected Backup.</summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string ApplicationDataPath {
+            get {
+                return ((string)(this["ApplicationDataPath"]));
+            }
+        }
+    }
+}

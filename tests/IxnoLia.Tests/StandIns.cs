@@ -1,0 +1,130 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using IxnoLia.UI.Source;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IxnoLia.Tests
+{
+    /// <summary>Paths of the built programs and stand-ins, and temporary folders.</summary>
+    public static class Repo
+    {
+        public static readonly string Root = FindRoot();
+
+        private static string FindRoot()
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "IxnoLia.slnx")))
+            {
+                folder = Path.GetDirectoryName(folder);
+            }
+            return folder;
+        }
+
+        public static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ixnolia-tests", Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Runs a program and returns its exit code and its output.</summary>
+        public static (int ExitCode, string Output) Run(ProcessStartInfo info)
+        {
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.UseShellExecute = false;
+            using var process = Process.Start(info);
+            var error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output + error.Result);
+        }
+    }
+
+    /// <summary>
+    /// The agent service stand-in, started on a free port of this machine with a data folder of its
+    /// own; the client library in this process is pointed at it.
+    /// </summary>
+    public sealed class AgentStandIn : IDisposable
+    {
+        private readonly Process _process;
+
+        public string DataFolder { get; }
+        public string Url { get; }
+
+        public AgentStandIn()
+        {
+            DataFolder = Repo.TempFolder();
+            Url = "http://127.0.0.1:" + Repo.FreePort() + "/AgentService/";
+            _process = Process.Start(new ProcessStartInfo(Path.Combine(Repo.Root, "bin", "stubs", "AgentService", "AgentService"))
+            {
+                ArgumentList = { "--data", DataFolder, "--url", Url },
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            });
+            _process.StandardOutput.ReadLine();
+            UI.Source.Properties.Settings.Default["AgentServiceUrl"] = Url;
+            UI.Source.Properties.Settings.Default["ApplicationDataPath"] = DataFolder;
+            SoapAgentServiceApi.DestroyInstance();
+        }
+
+        public IAgentServiceApi Api => SoapAgentServiceApi.GetInstance();
+
+        /// <summary>Writes a data file of the agent's from its XML text.</summary>
+        public void WriteFile(string name, string xml) => File.WriteAllText(Path.Combine(DataFolder, name), xml);
+
+        /// <summary>
+        /// A copy of the agent's console programs (GetLogs.exe, ZipAgent.exe) whose config points at
+        /// this stand-in and its data folder.
+        /// </summary>
+        public string CopyAgentPrograms()
+        {
+            string folder = Repo.TempFolder();
+            foreach (string file in Directory.GetFiles(Path.Combine(Repo.Root, "bin", "Agent")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            string settings = "<applicationSettings><IxnoLia.UI.Source.Properties.Settings>"
+                + "<setting name=\"AgentServiceUrl\" serializeAs=\"String\"><value>" + Url + "</value></setting>"
+                + "<setting name=\"ApplicationDataPath\" serializeAs=\"String\"><value>" + DataFolder + "</value></setting>"
+                + "</IxnoLia.UI.Source.Properties.Settings></applicationSettings>";
+            string sections = "<configSections><sectionGroup name=\"applicationSettings\" type=\"System.Configuration.ApplicationSettingsGroup, System\">"
+                + "<section name=\"IxnoLia.UI.Source.Properties.Settings\" type=\"System.Configuration.ClientSettingsSection, System\" /></sectionGroup></configSections>";
+            string config = Path.Combine(folder, "GetLogs.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("<configuration>", "<configuration>" + sections + settings));
+            return folder;
+        }
+
+        /// <summary>Runs one of the console programs under Mono, as the README starts it.</summary>
+        public static ProcessStartInfo Mono(string folder, string program, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono") { WorkingDirectory = folder };
+            info.ArgumentList.Add(Path.Combine(folder, program));
+            foreach (string arg in args) info.ArgumentList.Add(arg);
+            info.Environment["MONO_IOMAP"] = "all";
+            info.Environment["PATH"] = folder + ":" + Path.Combine(Repo.Root, "stubs", "WindowsTools") + ":" + Environment.GetEnvironmentVariable("PATH");
+            return info;
+        }
+
+        public void Dispose()
+        {
+            SoapAgentServiceApi.DestroyInstance();
+            _process.Kill();
+            _process.WaitForExit();
+        }
+    }
+}
