@@ -10,6 +10,7 @@ namespace IxnoLia.UI.Source
     {
         private static readonly object InstanceLock = new object();
         private static IAgentServiceApi _instance;
+        private static bool _unitTestMode;
 
         private readonly AgentService _service;
 
@@ -46,14 +47,218 @@ namespace IxnoLia.UI.Source
             }
         }
 
+        /// <summary>
+        /// The programs' mock-UI mode: from now on no operation reaches the service, and each
+        /// answers its type's default value.
+        /// </summary>
+        public static void SetUnitTestMode()
+        {
+            _unitTestMode = true;
+        }
+
+        private T Invoke<T>(string operation, params object[] namesAndValues)
+        {
+            return _unitTestMode ? default(T) : _service.Invoke<T>(operation, namesAndValues);
+        }
+
         public void KeepAlive()
         {
-            _service.Invoke<object>("KeepAlive");
+            Invoke<object>("KeepAlive");
         }
 
         public string GetLogs()
         {
-            return _service.Invoke<string>("GetLogs");
+            return Invoke<string>("GetLogs");
+        }
+
+        public string GetLogEventDetails(ulong eventId)
+        {
+            return Invoke<string>("GetLogEventDetails", "eventId", eventId);
+        }
+
+        public bool IsRegistered()
+        {
+            return Invoke<bool>("IsRegistered");
+        }
+
+        public bool IsAccountExpired()
+        {
+            return Invoke<bool>("IsAccountExpired");
+        }
+
+        public void SetAccountExpired(bool expired)
+        {
+            Invoke<object>("SetAccountExpired", "expired", expired);
+        }
+
+        public CNSUserProfile GetUserProfile()
+        {
+            return Invoke<CNSUserProfile>("GetUserProfile");
+        }
+
+        public void SetTechIdAndPassword(string techId, string password)
+        {
+            Invoke<object>("SetTechIdAndPassword", "techId", techId, "password", password);
+        }
+
+        public void RecoverAccount(string accountNumber)
+        {
+            Invoke<object>("RecoverAccount", "accountNumber", accountNumber);
+        }
+
+        public bool WasMigrationAlreadyRequested
+        {
+            get { return Invoke<bool>("WasMigrationAlreadyRequested"); }
+        }
+
+        public bool HasMigrationFailed
+        {
+            get { return Invoke<bool>("HasMigrationFailed"); }
+        }
+
+        public bool isAnyProtocolActivityInProgress()
+        {
+            return Invoke<bool>("isAnyProtocolActivityInProgress");
+        }
+
+        public CNSTransferStatus GetTransferStatus()
+        {
+            return Invoke<CNSTransferStatus>("GetTransferStatus");
+        }
+
+        public void CancelTransfer()
+        {
+            Invoke<object>("CancelTransfer");
+        }
+
+        public void IncludeBackupFile(string path)
+        {
+            Invoke<object>("IncludeBackupFile", "path", path);
+        }
+
+        public void ExcludeBackupFile(string path)
+        {
+            Invoke<object>("ExcludeBackupFile", "path", path);
+        }
+
+        public void IncludeBackupFolder(string path)
+        {
+            Invoke<object>("IncludeBackupFolder", "path", path);
+        }
+
+        public void ExcludeBackupFolder(string path)
+        {
+            Invoke<object>("ExcludeBackupFolder", "path", path);
+        }
+
+        public CNSBackupRule[] GetBackupRules()
+        {
+            return Invoke<CNSBackupRule[]>("GetBackupRules");
+        }
+
+        public bool StartBackup()
+        {
+            return Invoke<bool>("StartBackup");
+        }
+
+        public CNSBackupDates GetBackupDates()
+        {
+            return Invoke<CNSBackupDates>("GetBackupDates");
+        }
+
+        public CNSDirEntry[] GetRetrieveDirectory(string path)
+        {
+            return Invoke<CNSDirEntry[]>("GetRetrieveDirectory", "path", path);
+        }
+
+        public void IncludeRestoreFile(string fileName, uint tDate)
+        {
+            Invoke<object>("IncludeRestoreFile", "fileName", fileName, "tDate", tDate);
+        }
+
+        public void ExcludeRestoreFile(string fileName, uint tDate)
+        {
+            Invoke<object>("ExcludeRestoreFile", "fileName", fileName, "tDate", tDate);
+        }
+
+        public void IncludeRestoreFolder(string folderName, uint tDate)
+        {
+            Invoke<object>("IncludeRestoreFolder", "folderName", folderName, "tDate", tDate);
+        }
+
+        public void ExcludeRestoreFolder(string folderName)
+        {
+            Invoke<object>("ExcludeRestoreFolder", "folderName", folderName);
+        }
+
+        public void ClearRestoreSelections()
+        {
+            Invoke<object>("ClearRestoreSelections");
+        }
+
+        public CNSSelectionStatus GetRestoreFileSelectionSummary()
+        {
+            return Invoke<CNSSelectionStatus>("GetRestoreFileSelectionSummary");
+        }
+
+        public void SetReplaceExisting(bool replaceExisting)
+        {
+            Invoke<object>("SetReplaceExisting", "replaceExisting", replaceExisting);
+        }
+
+        public void SetAlternateRestorePath(string path, bool preserveFolders)
+        {
+            Invoke<object>("SetAlternateRestorePath", "path", path, "preserveFolders", preserveFolders);
+        }
+
+        public void PrepareRetrieve()
+        {
+            Invoke<object>("PrepareRetrieve");
+        }
+
+        public bool IsRetrieveFileCacheValid()
+        {
+            return Invoke<bool>("IsRetrieveFileCacheValid");
+        }
+
+        public bool StartRetrieve()
+        {
+            return Invoke<bool>("StartRetrieve");
+        }
+
+        public CNSStrings GetCategories()
+        {
+            return Invoke<CNSStrings>("GetCategories");
+        }
+
+        public CNSFileSearchResults FindMatchingFiles(CNSFileSearchParams searchParams)
+        {
+            return Invoke<CNSFileSearchResults>("FindMatchingFiles", "searchParams", searchParams);
+        }
+
+        public CNSBackupSchedule GetBackupSchedule()
+        {
+            return Invoke<CNSBackupSchedule>("GetBackupSchedule");
+        }
+
+        public bool SetBackupSchedule(CNSBackupSchedule schedule)
+        {
+            return Invoke<bool>("SetBackupSchedule", "schedule", schedule);
+        }
+
+        public uint GetNextBackupTime()
+        {
+            return Invoke<uint>("GetNextBackupTime");
+        }
+
+        public CNSNotificationSettings GetNotificationSettings()
+        {
+            return Invoke<CNSNotificationSettings>("GetNotificationSettings");
+        }
+
+        public void SetNotificationSettings(CNSNotificationSettings settings)
+        {
+            Invoke<object>("SetNotificationSettings", "settings", settings);
         }
     }
 }

@@ -16,6 +16,7 @@ namespace AgentServiceStandIn
         public AgentServiceHost(string dataFolder)
         {
             _dataFolder = dataFolder;
+            StartScheduler();
         }
 
         private string UserLogsPath => Path.Combine(_dataFolder, "UserLogs.xml");

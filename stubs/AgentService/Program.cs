@@ -21,6 +21,7 @@ namespace AgentServiceStandIn
                 else if (args[i] == "--url") url = args[i + 1];
             }
             Directory.CreateDirectory(data);
+            IxnoLia.UI.Source.Properties.Settings.Default["ApplicationDataPath"] = data;
             SoapHost.Serve(new AgentServiceHost(data), url);
         }
     }

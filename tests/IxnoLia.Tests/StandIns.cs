@@ -120,6 +120,21 @@ namespace IxnoLia.Tests
             return info;
         }
 
+        /// <summary>Waits, at most 30 seconds, until the agent runs no transfer.</summary>
+        public void WaitForTransfer()
+        {
+            var watch = Stopwatch.StartNew();
+            while (Api.isAnyProtocolActivityInProgress())
+            {
+                if (watch.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("The agent's transfer did not end.");
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>The last event of that name in the agent's log, as the client reads it.</summary>
+        public UI.Source.UserLogs.LogEvent LastEvent(string eventName) =>
+            UI.Source.UserLogs.UserLogsFactory.DeserializeUserLogs(Api.GetLogs()).FindLast(e => e.EventName == eventName);
+
         public void Dispose()
         {
             SoapAgentServiceApi.DestroyInstance();

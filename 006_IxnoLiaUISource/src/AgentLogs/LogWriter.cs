@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using IxnoLia.UI.Source.UserLogs;
+using IxnoLia.UI.Source.UserLogs.Adv;
 
 namespace IxnoLia.UI.Source.AgentLogs
 {
@@ -32,6 +33,44 @@ namespace IxnoLia.UI.Source.AgentLogs
                 {
                     WriteEntry(writer, logEvent);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Writes the last entry of a log type (of any type for All) with its details: description,
+        /// summary lines, errors, warnings and files.
+        /// </summary>
+        public static void WriteLastLogEntry(IAgentServiceApi api, TextWriter writer, LogUtil.LogTypes type)
+        {
+            string eventName = LogUtil.EventName(type);
+            LogEvent last = UserLogsFactory.DeserializeUserLogs(api.GetLogs()).LastOrDefault(e => eventName == null || e.EventName == eventName);
+            if (last == null)
+            {
+                writer.WriteLine("No " + type + " log entry.");
+                return;
+            }
+            WriteEntry(writer, last);
+            LogEventDetails details = UserLogsFactory.DeserializeAdvLogs(api.GetLogEventDetails(ulong.Parse(last.TrueName)));
+            if (!string.IsNullOrEmpty(details.Description))
+            {
+                writer.WriteLine(details.Description);
+            }
+            foreach (SummaryLineItem item in details.Summary.Items)
+            {
+                writer.WriteLine("  " + item.Text);
+            }
+            foreach (LogEventErrorTag error in details.Errors?.Errors ?? new List<LogEventErrorTag>())
+            {
+                writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "Error    {0:yyyy-MM-dd HH:mm:ss}  {1}", error.ErrorDate, error.Description));
+            }
+            foreach (LogEventWarningTag warning in details.Warnings?.Warnings ?? new List<LogEventWarningTag>())
+            {
+                writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "Warning  {0:yyyy-MM-dd HH:mm:ss}  {1}", warning.WarningDate, warning.Description));
+            }
+            foreach (FileDetails file in details.AdditionalDetails?.Files ?? new List<FileDetails>())
+            {
+                writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "File     {0:yyyy-MM-dd HH:mm:ss}  {1}  {2} bytes",
+                    file.Time, Path.Combine(file.Path ?? "", file.Name ?? ""), file.Size));
             }
         }
 

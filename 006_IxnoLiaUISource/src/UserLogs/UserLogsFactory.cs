@@ -13,6 +13,8 @@ namespace IxnoLia.UI.Source.UserLogs
 
         public static readonly XmlSerializer UserLogsSerializer = new XmlSerializer(typeof(List<LogEvent>), new XmlRootAttribute(UserLogsRoot));
 
+        public static readonly XmlSerializer AdvLogsSerializer = new XmlSerializer(typeof(LogEventDetails));
+
         /// <summary>
         /// The events of a UserLogs document, oldest first.
         /// </summary>
@@ -21,6 +23,17 @@ namespace IxnoLia.UI.Source.UserLogs
             using (var reader = new StringReader(xml))
             {
                 return (List<LogEvent>)UserLogsSerializer.Deserialize(reader);
+            }
+        }
+
+        /// <summary>
+        /// The details of one event, from the LogEventDetails document GetLogEventDetails answers.
+        /// </summary>
+        public static LogEventDetails DeserializeAdvLogs(string xml)
+        {
+            using (var reader = new StringReader(xml))
+            {
+                return (LogEventDetails)AdvLogsSerializer.Deserialize(reader);
             }
         }
     }

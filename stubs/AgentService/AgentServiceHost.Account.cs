@@ -1,0 +1,165 @@
+// STAND-IN for AgentService.exe: the account (Account.xml; the account number in ConnectionInfo.xml),
+// migration (recover) mode, and the backup schedule (Schedule.xml, on which it starts backups by
+// itself) and notification settings (Notifications.xml).
+using System;
+using System.IO;
+using System.Threading;
+using System.Xml.Linq;
+using IxnoLia.UI.Source;
+using IxnoLia.UI.Source.SOAP.Protocol;
+using IxnoLia.UI.Source.Utils;
+
+namespace AgentServiceStandIn
+{
+    /// <summary>What the agent knows of its account. The password itself is not kept, only that one was given.</summary>
+    public class AccountState
+    {
+        public string TechId;
+        public bool HasPassword;
+        public bool Expired;
+        public bool MigrationRequested;
+        public bool MigrationFailed;
+    }
+
+    public partial class AgentServiceHost
+    {
+        private const string AccountFile = "Account.xml";
+        private const string ScheduleFile = "Schedule.xml";
+        private const string NotificationsFile = "Notifications.xml";
+
+        private Timer _scheduler;
+        private DateTime? _nextScheduledBackup;
+
+        public bool IsRegistered() => XmlSettingsUtil.GetAccountNumber() != XmlSettingsUtil.UnknownAccountNumber;
+
+        public bool IsAccountExpired() => Account().Expired;
+
+        public void SetAccountExpired(bool expired) => Update<AccountState>(AccountFile, account => account.Expired = expired);
+
+        public CNSUserProfile GetUserProfile() => new CNSUserProfile { email = Account().TechId };
+
+        public void SetTechIdAndPassword(string techId, string password)
+        {
+            Update<AccountState>(AccountFile, account =>
+            {
+                account.TechId = string.IsNullOrEmpty(techId) ? account.TechId : techId;
+                account.HasPassword = !string.IsNullOrEmpty(password);
+            });
+        }
+
+        /// <summary>
+        /// Migration mode: the agent takes over the account of that number, which it can only reach
+        /// with a password; the retrieve file cache then needs preparing again.
+        /// </summary>
+        public void RecoverAccount(string accountNumber)
+        {
+            lock (_lock)
+            {
+                AccountState account = Account();
+                account.MigrationRequested = true;
+                account.MigrationFailed = !account.HasPassword;
+                Save(AccountFile, account);
+                if (account.MigrationFailed)
+                {
+                    return;
+                }
+                string path = Path.Combine(_dataFolder, XmlSettingsUtil.ConnectionInfoFileName);
+                XDocument connectionInfo = File.Exists(path) ? XDocument.Load(path) : new XDocument(new XElement("ConnectionInfo"));
+                connectionInfo.Root.SetElementValue("AccountNumber", accountNumber);
+                connectionInfo.Save(path);
+                Update<RestoreState>(RestoreStateFile, state => state.CacheValid = false);
+            }
+        }
+
+        public bool WasMigrationAlreadyRequested() => Account().MigrationRequested;
+
+        public bool HasMigrationFailed() => Account().MigrationFailed;
+
+        public CNSBackupSchedule GetBackupSchedule()
+        {
+            lock (_lock)
+            {
+                return Load<CNSBackupSchedule>(ScheduleFile);
+            }
+        }
+
+        /// <summary>Saves a schedule with a valid time and, when enabled, at least one day.</summary>
+        public bool SetBackupSchedule(CNSBackupSchedule schedule)
+        {
+            if (schedule.hour > 23 || schedule.minute > 59 || (schedule.bEnabled && (schedule.daysOfWeek & 0x7F) == 0))
+            {
+                return false;
+            }
+            lock (_lock)
+            {
+                Save(ScheduleFile, schedule);
+                _nextScheduledBackup = NextBackup(schedule, DateTime.Now);
+            }
+            return true;
+        }
+
+        public uint GetNextBackupTime()
+        {
+            lock (_lock)
+            {
+                return _nextScheduledBackup == null ? 0 : (uint)TdateConverter.ToTdate(_nextScheduledBackup.Value);
+            }
+        }
+
+        public CNSNotificationSettings GetNotificationSettings()
+        {
+            lock (_lock)
+            {
+                return Load<CNSNotificationSettings>(NotificationsFile);
+            }
+        }
+
+        public void SetNotificationSettings(CNSNotificationSettings settings)
+        {
+            lock (_lock)
+            {
+                Save(NotificationsFile, settings);
+            }
+        }
+
+        private AccountState Account()
+        {
+            lock (_lock)
+            {
+                return Load<AccountState>(AccountFile);
+            }
+        }
+
+        /// <summary>Checks every ten seconds whether the scheduled time has come, and backs up then.</summary>
+        private void StartScheduler()
+        {
+            _nextScheduledBackup = NextBackup(Load<CNSBackupSchedule>(ScheduleFile), DateTime.Now);
+            _scheduler = new Timer(_ =>
+            {
+                lock (_lock)
+                {
+                    if (_nextScheduledBackup == null || DateTime.Now < _nextScheduledBackup)
+                    {
+                        return;
+                    }
+                    _nextScheduledBackup = NextBackup(Load<CNSBackupSchedule>(ScheduleFile), DateTime.Now);
+                }
+                StartBackup();
+            }, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+        }
+
+        /// <summary>The first scheduled time after a time; none when the schedule is off.</summary>
+        private static DateTime? NextBackup(CNSBackupSchedule schedule, DateTime after)
+        {
+            for (int day = 0; schedule.bEnabled && day <= 7; day++)
+            {
+                DateTime time = after.Date.AddDays(day).AddHours(schedule.hour).AddMinutes(schedule.minute);
+                if (time > after && (schedule.daysOfWeek & (1u << (int)time.DayOfWeek)) != 0)
+                {
+                    return time;
+                }
+            }
+            return null;
+        }
+    }
+}
