@@ -81,7 +81,7 @@ namespace Connected.RootAutoUpdate
                 if (!NetworkInterface.GetIsNetworkAvailable())
                 {
                     Log.Error("No network connection available.  Must be connected to start.");
-                    MessageUtil.ShowError(Current.MainWindow, Resources.Error, Resources.Error_NoNetworkConnection);
+                    MessageUtil.ShowError(Current.MainWindow, IxnoLia.UI.Resources.Resources.Error, IxnoLia.UI.Resources.Resources.Error_NoNetworkConnection);
                     Shutdown(2);
                     return;
                 }

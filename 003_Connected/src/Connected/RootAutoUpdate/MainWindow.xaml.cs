@@ -45,7 +45,7 @@ namespace Connected.RootAutoUpdate
         /// True until Next is clicked; WindowClosing reads it to log a declined upgrade.
         /// </summary>
         private bool _canceledUpgrade;
-        private Agent.UI.Controls.Dialogs.PleaseWaitPopupWindow _pleaseWaitPopupWindow;
+        private IxnoLia.UI.Controls.Dialogs.PleaseWaitPopupWindow _pleaseWaitPopupWindow;
 
         #endregion Private Class Fields
 
@@ -76,9 +76,9 @@ namespace Connected.RootAutoUpdate
             _pleaseWaitPopupWindow = new IxnoLia.UI.Controls.Dialogs.PleaseWaitPopupWindow
                                          {
                                              HideClose = true,
-                                             PleaseWaitHeadingText = Agent.UI.Resources.Resources.CheckingForUpdateTextTitle,
-                                             PleaseWaitTitle = Agent.UI.Resources.Resources.PleaseWaitText,
-                                             PleaseWaitDescription = Agent.UI.Resources.Resources.CheckingForUpdateText,
+                                             PleaseWaitHeadingText = IxnoLia.UI.Resources.Resources.CheckingForUpdateTextTitle,
+                                             PleaseWaitTitle = IxnoLia.UI.Resources.Resources.PleaseWaitText,
+                                             PleaseWaitDescription = IxnoLia.UI.Resources.Resources.CheckingForUpdateText,
                                              WindowStartupLocation = WindowStartupLocation.CenterOwner,
                                              ShowInTaskbar = false,
                                              Owner = this
@@ -132,7 +132,7 @@ namespace Connected.RootAutoUpdate
                 
                 if (result.error != null)
                 {
-                    Agent.UI.Controls.Dialogs.MessageUtil.ShowError(Application.Current.MainWindow, Agent.UI.Resources.Resources.Error, Agent.UI.Resources.Resources.Error_UpdateCheckErrorOccurred);
+                    IxnoLia.UI.Controls.Dialogs.MessageUtil.ShowError(Application.Current.MainWindow, IxnoLia.UI.Resources.Resources.Error, IxnoLia.UI.Resources.Resources.Error_UpdateCheckErrorOccurred);
                     Log.Error("An error occurred while checking for updated software.", result.error);
                     // Any failure of the check, whether a stored exception or a missing result,
                     // ends with this same exit code.
@@ -154,7 +154,7 @@ namespace Connected.RootAutoUpdate
             }
             else
             {
-                Agent.UI.Controls.Dialogs.MessageUtil.ShowError(Application.Current.MainWindow, Agent.UI.Resources.Resources.Error, Agent.UI.Resources.Resources.Error_UpdateCheckErrorOccurred);
+                IxnoLia.UI.Controls.Dialogs.MessageUtil.ShowError(Application.Current.MainWindow, IxnoLia.UI.Resources.Resources.Error, IxnoLia.UI.Resources.Resources.Error_UpdateCheckErrorOccurred);
                 Log.Error("An error occurred while checking for updated software.");
                 Application.Current.Shutdown((int)AgentApplicationExitCode.SoftwareUpgradeCheckCouldntReachServerBeforeInstall);
 
@@ -228,7 +228,7 @@ namespace Connected.RootAutoUpdate
             }
             catch (Exception ex)
             {
-                Agent.UI.Controls.Dialogs.MessageUtil.ShowError(Application.Current.MainWindow, Agent.UI.Resources.Resources.Error, Agent.UI.Resources.Resources.Error_UpdateErrorOccurred);
+                IxnoLia.UI.Controls.Dialogs.MessageUtil.ShowError(Application.Current.MainWindow, IxnoLia.UI.Resources.Resources.Error, IxnoLia.UI.Resources.Resources.Error_UpdateErrorOccurred);
                 Log.Error("End: User chooses to perform an upgrade: An error occured during upgrade detection and execution", ex);
                 exitCode = AgentApplicationExitCode.SystemException;
             }

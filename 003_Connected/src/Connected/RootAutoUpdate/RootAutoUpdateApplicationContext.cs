@@ -14,7 +14,7 @@ using log4net;
 
 namespace Connected.RootAutoUpdate
 {
-    internal class RootAutoUpdateApplicationContext : Agent.UI.Source.ApplicationContext 
+    internal class RootAutoUpdateApplicationContext : IxnoLia.UI.Source.ApplicationContext 
     {
         protected override void CreateStartupParametersObject(IEnumerable<string> commandLineArguments)
         {

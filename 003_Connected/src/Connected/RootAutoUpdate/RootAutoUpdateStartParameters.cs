@@ -13,7 +13,7 @@ using IxnoLia.UI.Source;
 
 namespace Connected.RootAutoUpdate
 {
-    class RootAutoUpdateStartParameters : Agent.UI.StartupParameters
+    class RootAutoUpdateStartParameters : IxnoLia.UI.StartupParameters
     {
         /// <summary>
         /// These strings are the keys looked up both in SettingsCollection and in the validator
@@ -99,7 +99,7 @@ namespace Connected.RootAutoUpdate
             Dictionary<string, CommandLineArgumentUtility> dictionary = base.GenerateCommandLineArgumentUtilityMap();
             dictionary.Add(LaunchArgumentKey, new CommandLineArgumentUtility(LaunchValidateSetting, LaunchArgumentKey));
             dictionary.Add(LaunchCommandArgsArgumentKey, new CommandLineArgumentUtility(LaunchCommandArgsValidateSetting, LaunchCommandArgsArgumentKey));
-            dictionary.Add(SoftwareVersionArgumentKey, new CommandLineArgumentUtility(SoftwareVersionValidateSetting, LaunchCommandArgsArgumentKey));
+            dictionary.Add(SoftwareVersionArgumentKey, new CommandLineArgumentUtility(SoftwareVersionValidateSetting, SoftwareVersionArgumentKey));
             return dictionary;
         }
 

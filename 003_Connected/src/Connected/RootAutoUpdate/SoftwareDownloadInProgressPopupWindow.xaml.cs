@@ -66,7 +66,7 @@ namespace Connected.RootAutoUpdate
         private void InstallFailedUpdateUI(string message)
         {
             Log.ErrorFormat("An error occurred while running the installer.");
-            MessageUtil.ShowError(Application.Current.MainWindow, Resources.Error, message);
+            MessageUtil.ShowError(Application.Current.MainWindow, IxnoLia.UI.Resources.Resources.Error, message);
             _downloadInstaller.Dispose();
             Success = false;
             Close();

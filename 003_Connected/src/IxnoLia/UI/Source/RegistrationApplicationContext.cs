@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Windows;
 using IxnoLia.UI;
 using IxnoLia.UI.Source.Service;
-using IxnoLia.UI.Source.Utilities;
 using log4net;
 
 namespace IxnoLia.UI.Source

@@ -1,0 +1,23 @@
+using System;
+
+namespace IxnoLia.UI.Source.Utils
+{
+    /// <summary>
+    /// File and version helpers.
+    /// </summary>
+    public static class FileUtil
+    {
+        /// <summary>
+        /// Less than 0 when first is older than second, 0 when they are the same, more than 0 when it
+        /// is newer; null counts as older than any version.
+        /// </summary>
+        public static int CompareVersions(Version first, Version second)
+        {
+            if (first == null)
+            {
+                return second == null ? 0 : -1;
+            }
+            return first.CompareTo(second);
+        }
+    }
+}
