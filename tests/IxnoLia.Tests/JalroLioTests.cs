@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+using IxnoLia.UI.Source.Service;
+using Xunit;
+
+namespace IxnoLia.Tests
+{
+    /// <summary>
+    /// The update server stand-in, started on a free port of this machine holding an installer of
+    /// the given version; the client library in this process is pointed at it.
+    /// </summary>
+    public sealed class UpdateStandIn : IDisposable
+    {
+        private readonly Process _process;
+
+        public string Installer { get; }
+        public string Url { get; }
+
+        public UpdateStandIn(string version)
+        {
+            Installer = Path.Combine(Repo.TempFolder(), "Setup.exe");
+            File.WriteAllBytes(Installer, new byte[] { 0x4D, 0x5A, 1, 2, 3 });
+            Url = "http://127.0.0.1:" + Repo.FreePort() + "/UpdateService/";
+            _process = Process.Start(new ProcessStartInfo(Path.Combine(Repo.Root, "bin", "stubs", "UpdateServer", "UpdateServer"))
+            {
+                ArgumentList = { "--installer", Installer, "--version", version, "--url", Url },
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            });
+            _process.StandardOutput.ReadLine();
+            UI.Source.Properties.Settings.Default["UpdateServiceUrl"] = Url;
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+        }
+    }
+
+    /// <summary>U2 and U3's download: the update check of the update helper (MainWindow.worker_CheckForUpdate).</summary>
+    public class JalroLioTests
+    {
+        [Fact]
+        public async Task NewerVersionOnTheServerIsAnUpdateWhoseInstallerDownloads()
+        {
+            using var server = new UpdateStandIn("10.2.0.7");
+
+            bool needed = UpdateSoftwareService.IsUpdateNeeded(new Version(10, 1, 5, 0), out string url, out string latest);
+
+            Assert.True(needed);
+            Assert.Equal("10.2.0.7", latest);
+            using var client = new HttpClient();
+            Assert.Equal(File.ReadAllBytes(server.Installer), await client.GetByteArrayAsync(url));
+        }
+
+        [Theory]
+        [InlineData("10.2.0.7")]
+        [InlineData("10.3.0.0")]
+        public void NoUpdateWhenTheInstalledVersionIsTheServersOrNewer(string installed)
+        {
+            using var server = new UpdateStandIn("10.2.0.7");
+
+            bool needed = UpdateSoftwareService.IsUpdateNeeded(new Version(installed), out string url, out string latest);
+
+            Assert.False(needed);
+            Assert.Equal("10.2.0.7", latest);
+        }
+
+        [Fact]
+        public void UnreachableServerFailsTheCheck()
+        {
+            UI.Source.Properties.Settings.Default["UpdateServiceUrl"] = "http://127.0.0.1:" + Repo.FreePort() + "/UpdateService/";
+
+            Assert.ThrowsAny<Exception>(() => UpdateSoftwareService.IsUpdateNeeded(new Version(10, 1, 5, 0), out _, out _));
+        }
+    }
+}
