@@ -65,7 +65,7 @@ namespace IxnoLia.UI
             {
                 if (string.IsNullOrEmpty(arg) || (arg[0] != '-' && arg[0] != '/'))
                 {
-                    Log.WarnFormat("Ignoring command line argument [{0}]: not an option", arg);
+                    Log.Warn("Ignoring a command line argument that is not an option");
                     continue;
                 }
                 int equals = arg.IndexOf('=');

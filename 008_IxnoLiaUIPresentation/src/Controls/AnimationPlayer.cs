@@ -23,7 +23,6 @@ namespace IxnoLia.UI.Presentation.Controls
                 Height = 24,
                 StrokeThickness = 3,
                 StrokeDashArray = new DoubleCollection { 5, 2.5 },
-                Stroke = Brushes.SteelBlue,
                 RenderTransformOrigin = new Point(0.5, 0.5),
                 RenderTransform = _rotation
             };

@@ -13,8 +13,9 @@ namespace IxnoLia.UI.Source
     /// program's own context class (which hides Instance with its own type, sets ProtectedInstance
     /// under LockObject, and overrides CreateStartupParametersObject to parse its own
     /// StartupParameters). Startup parses the command line; the base options are read here.
+    /// Partial: parts of the context that only some programs use go in files of their own.
     /// </summary>
-    public class ApplicationContext
+    public partial class ApplicationContext
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(ApplicationContext));
 
@@ -96,7 +97,6 @@ namespace IxnoLia.UI.Source
         public void Startup(StartupEventArgs e)
         {
             CreateStartupParametersObject(e.Args);
-            Log.InfoFormat("Started with [{0}]", string.Join(" ", e.Args));
         }
 
         protected virtual void CreateStartupParametersObject(IEnumerable<string> commandLineArguments)
