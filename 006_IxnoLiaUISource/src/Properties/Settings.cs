@@ -34,7 +34,7 @@ namespace IxnoLia.UI.Source.Properties {
         
         /// <summary>Address of the update server (the newest software and its installer).</summary>
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8732/UpdateService/")]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8733/UpdateService/")]
         public string UpdateServiceUrl {
             get {
                 return ((string)(this["UpdateServiceUrl"]));
