@@ -114,6 +114,33 @@ namespace BillingServiceStandIn
             return new ContactInfo { FirstName = account.FirstName, LastName = account.LastName };
         });
 
+        /// <summary>Mails the account a reset code: the mail is outbox/&lt;email&gt;.txt of the data folder.</summary>
+        public bool RequestPasswordReset(string email) => Use(s =>
+        {
+            Account account = s.Accounts.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+            if (account == null)
+            {
+                return false;
+            }
+            account.ResetCode = Random.Shared.Next(100000, 1000000).ToString();
+            string outbox = Directory.CreateDirectory(Path.Combine(_dataFolder, "outbox")).FullName;
+            File.WriteAllText(Path.Combine(outbox, account.Email + ".txt"),
+                "To: " + account.Email + "\nSubject: Your password reset code\n\nEnter this code to set a new password: " + account.ResetCode + "\n");
+            return true;
+        });
+
+        public bool ResetPassword(string email, string resetCode, string newPassword) => Use(s =>
+        {
+            Account account = s.Accounts.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+            if (account?.ResetCode == null || account.ResetCode != resetCode?.Trim() || string.IsNullOrEmpty(newPassword))
+            {
+                return false;
+            }
+            account.PasswordHash = IxnoLia.UI.Source.Model.Service.PreRegistrationHelper.GetPasswordHash(newPassword);
+            account.ResetCode = null;
+            return true;
+        });
+
         /// <summary>The cluster of the plan type (trial when not given) that holds the fewest accounts.</summary>
         public AgentConfiguration AssignToCluster(PreregistrationInfo info) => Use(s =>
         {

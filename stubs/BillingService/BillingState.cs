@@ -74,6 +74,8 @@ namespace BillingServiceStandIn
         public string FirstName;
         public string LastName;
         public bool Locked;
+        /// <summary>The code of the last password reset it asked for, until used.</summary>
+        public string ResetCode;
         /// <summary>The card on file, its number masked.</summary>
         public PaymentInfo Card;
     }

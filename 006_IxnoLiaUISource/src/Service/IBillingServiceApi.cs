@@ -33,6 +33,12 @@ namespace IxnoLia.UI.Source.Service
 
         ContactInfo GetContactInfo(string email, string password);
 
+        /// <summary>Emails the user a code that lets them set a new password; false for an unknown email.</summary>
+        bool RequestPasswordReset(string email);
+
+        /// <summary>Sets a new password with the code emailed by RequestPasswordReset; false when the code is wrong.</summary>
+        bool ResetPassword(string email, string resetCode, string newPassword);
+
         /// <summary>Picks the cluster for a new account: a trial cluster when info is null.</summary>
         AgentConfiguration AssignToCluster(PreregistrationInfo info);
 

@@ -93,6 +93,16 @@ namespace IxnoLia.UI.Source.Service
             return Invoke<ContactInfo>("GetContactInfo", "email", email, "password", password);
         }
 
+        public bool RequestPasswordReset(string email)
+        {
+            return Invoke<bool>("RequestPasswordReset", "email", email);
+        }
+
+        public bool ResetPassword(string email, string resetCode, string newPassword)
+        {
+            return Invoke<bool>("ResetPassword", "email", email, "resetCode", resetCode, "newPassword", newPassword);
+        }
+
         public AgentConfiguration AssignToCluster(PreregistrationInfo info)
         {
             return Invoke<AgentConfiguration>("AssignToCluster", "info", info);

@@ -9,7 +9,7 @@ namespace IxnoLia.UI.Source.Utils
     /// <summary>
     /// The agent's Windows service and the programs' running instances.
     /// </summary>
-    public static class ServiceUtility
+    public static partial class ServiceUtility
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(ServiceUtility));
 
@@ -31,6 +31,10 @@ namespace IxnoLia.UI.Source.Utils
 
         public static bool IsAgentServiceRunning()
         {
+            if (!HasServiceControlManager)
+            {
+                return Process.GetProcessesByName(AgentServiceName).Length > 0;
+            }
             using (var service = new ServiceController(AgentServiceName))
             {
                 try
