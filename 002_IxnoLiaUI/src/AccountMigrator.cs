@@ -13,7 +13,7 @@ using System.Text;
 
 namespace IxnoLia.UI {
     public class AccountMigrator : AccountActivator {
-        public AccountMigrator(ClusterAssignmentService.Datacontracts.AgentConfiguration agentConfig) : base(agentConfig) {
+        public AccountMigrator(Connected.ClusterAssignmentService.Datacontracts.AgentConfiguration agentConfig) : base(agentConfig) {
         }
         /// <summary>
         /// Percentages rise with each step, so the bar keeps climbing from the 50 percent the
@@ -85,8 +85,8 @@ namespace IxnoLia.UI {
             return new System.Diagnostics.ProcessStartInfo {
                 FileName = fileName,
                 Arguments = arguments,
-                CreateNoWindow = Agent.Properties.CommonSettings.Default.CreateNoWindow,
-                UseShellExecute = Agent.Properties.CommonSettings.Default.UseShellExecute,
+                CreateNoWindow = IxnoLia.Properties.CommonSettings.Default.CreateNoWindow,
+                UseShellExecute = IxnoLia.Properties.CommonSettings.Default.UseShellExecute,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 WorkingDirectory = workingDirectory

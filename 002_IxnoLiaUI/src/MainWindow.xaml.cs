@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using IxnoLia.UI.Controls.CredentialControls.View;
 using IxnoLia.UI.Controls.Dialogs;
-using IxnoLia.UI.Controls.Extensions;
-using IxnoLia.UI.Controls.Navigation;
 using IxnoLia.UI.Pages;
 using IxnoLia.UI.Presentation;
 using IxnoLia.UI.Source;
@@ -478,7 +476,7 @@ namespace IxnoLia.UI
         protected override ApplicationContext AppContext { get { return RegistrationApplicationContext.Instance; } }
 
         public override string HelpContextID { get {
-            string helpContext = UIAttributes.AttributeHelpers.GetHelpContext(ContentFrame.Content.GetType());
+            string helpContext = Presentation.UIAttributes.AttributeHelpers.GetHelpContext(ContentFrame.Content.GetType());
             if (String.IsNullOrWhiteSpace(helpContext))
             {
                 return base.HelpContextID;

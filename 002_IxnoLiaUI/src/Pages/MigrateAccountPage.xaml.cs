@@ -86,7 +86,7 @@ namespace IxnoLia.UI.Pages
 
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
         {
-            var w = GetWindow(this);
+            var w = Window.GetWindow(this);
             _main = w as MainWindow;
 
             if (_main != null)

@@ -58,6 +58,11 @@ namespace IxnoLia.UI.Source
         {
         }
 
+        protected override int CredentialTimeoutInMinutes
+        {
+            get { return IxnoLia.Properties.CommonSettings.Default.CredentialTimeoutInMinutes; }
+        }
+
         protected override void CreateStartupParametersObject(System.Collections.Generic.IEnumerable<string> commandLineArguments)
         {
             StartupParameters = new RegistrationStartupParameters(commandLineArguments);

@@ -32,6 +32,11 @@ namespace IxnoLia.UI.Source.Utils
 
         private static bool ChangeServiceStatus(Action<ServiceController> change, ServiceControllerStatus wanted)
         {
+            if (!HasServiceControlManager)
+            {
+                // The stand-in's process is not ours to start or stop.
+                return IsAgentServiceRunning() == (wanted == ServiceControllerStatus.Running);
+            }
             using (var service = new ServiceController(AgentServiceName))
             {
                 try

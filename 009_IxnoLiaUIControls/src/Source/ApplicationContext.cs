@@ -139,13 +139,18 @@ namespace IxnoLia.UI.Source
             }
         }
 
-        protected void PromptForRetry(string header, string message)
+        /// <summary>
+        /// Returns once the user chose to retry (choosing to exit ends the program); false when no
+        /// window is there to ask.
+        /// </summary>
+        public bool PromptForRetry(string header, string message)
         {
             RetryPromptHandler handler = OnRetryPrompt;
             if (handler != null)
             {
                 handler(header, message);
             }
+            return handler != null;
         }
     }
 }

@@ -3,7 +3,6 @@
  * any other value as a string. A null, empty or non-string value fails as missing, whitespace-only
  * text fails with its own message, and other text passes.
  */
-using IxnoLia.UI.Controls.Payment.Model;
 using IxnoLia.UI.Controls.Payment.ViewModel;
 using System.Windows.Controls;
 

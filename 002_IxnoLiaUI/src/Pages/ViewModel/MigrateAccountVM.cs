@@ -11,7 +11,6 @@ using IxnoLia.UI.Source.Service;
 using IxnoLia.UI.Source.Utils;
 using Connected.ClusterAssignmentService.Datacontracts;
 using IxnoLia.UI.Source;
-using IxnoLia.UI.Controls.Payment.Model;
 using IxnoLia.UI.Controls.Payment.ViewModel;
 using System.Windows.Controls;
 using log4net;
