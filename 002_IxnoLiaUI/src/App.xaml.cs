@@ -62,7 +62,7 @@ namespace IxnoLia.UI
                 //This prevents updating changes from getting pushed to background.
                 if (!_context.RelaunchedAfterUpgrade)
                 {
-                    _splashScreen = new SplashScreen("Resources\\SplashScreen.png");
+                    _splashScreen = new SplashScreen("Resources/SplashScreen.png");
                     _splashScreen.Show(false);
                 }
 
