@@ -35,6 +35,9 @@ namespace IxnoLia.UI.Source
 
         bool HasMigrationFailed { get; }
 
+        /// <summary>The computer that has taken over this computer's account; empty while none has.</summary>
+        string AccountMigratedToComputerName { get; }
+
         #endregion
 
         #region Transfers

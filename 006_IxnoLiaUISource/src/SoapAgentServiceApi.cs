@@ -116,6 +116,11 @@ namespace IxnoLia.UI.Source
             get { return Invoke<bool>("HasMigrationFailed"); }
         }
 
+        public string AccountMigratedToComputerName
+        {
+            get { return Invoke<string>("AccountMigratedToComputerName"); }
+        }
+
         public bool isAnyProtocolActivityInProgress()
         {
             return Invoke<bool>("isAnyProtocolActivityInProgress");

@@ -19,6 +19,7 @@ namespace AgentServiceStandIn
         public bool Expired;
         public bool MigrationRequested;
         public bool MigrationFailed;
+        public string MigratedToComputerName;
     }
 
     public partial class AgentServiceHost
@@ -74,6 +75,9 @@ namespace AgentServiceStandIn
         public bool WasMigrationAlreadyRequested() => Account().MigrationRequested;
 
         public bool HasMigrationFailed() => Account().MigrationFailed;
+
+        /// <summary>The computer that took the account over (set in Account.xml); empty while none has.</summary>
+        public string AccountMigratedToComputerName() => Account().MigratedToComputerName ?? string.Empty;
 
         public CNSBackupSchedule GetBackupSchedule()
         {

@@ -236,12 +236,12 @@ namespace IxnoLia.Pages.Backup
 			{
 				_log.Warn("Can not start backup.  There may be another backup or restore running.");
 
-				if (_context.CurrentState == ApplicationState.BackingUp)
+				if (_context.CurrentState == ApplicationState.Backup)
 				{
 					_lastErrorMessage = UI.Resources.Resources.UploadConfirmation_Error_Another_Upload_In_progress;
 					_context.BackupFailed();
 				}
-				else if (_context.CurrentState == ApplicationState.Restoring)
+				else if (_context.CurrentState == ApplicationState.Restore)
 				{
 					_lastErrorMessage = UI.Resources.Resources.UploadConfirmation_Upload_Restore_In_Progress;
 					_context.BackupFailed();

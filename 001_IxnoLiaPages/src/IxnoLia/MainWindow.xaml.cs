@@ -485,13 +485,13 @@ namespace IxnoLia
 		
 		private void ShowProgressIfAnyTransferInProgress()
 		{
-			if (AgentAppContext.CurrentState == ApplicationState.Retrieving)
+			if (AgentAppContext.CurrentState == ApplicationState.Restore)
 			{
 				ShowRetrieveProgress();
 				return;
 			}
 
-			if (AgentAppContext.CurrentState == ApplicationState.Uploading)
+			if (AgentAppContext.CurrentState == ApplicationState.Backup)
 			{
 				ShowUploadProgress();
 				return;
@@ -911,7 +911,7 @@ namespace IxnoLia
 		{
 			EnableUploadAndRefreshButton(enable: false, checkVisible: false);
 
-			if (AgentAppContext.CurrentState != ApplicationState.Uploading)
+			if (AgentAppContext.CurrentState != ApplicationState.Backup)
 			{
 				restoreExplorer.PrepareRetrieve();
 			}

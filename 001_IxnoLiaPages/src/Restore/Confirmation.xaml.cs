@@ -345,7 +345,7 @@ namespace IxnoLia.Pages.Restore
             {
                 _log.Warn("Can not start restore.  There may be another backup or restore running.");
 
-                if (_context.CurrentState == ApplicationState.Retrieve)
+                if (_context.CurrentState == ApplicationState.Restore)
                 {
                     _log.Error("Restore in progress. Wait.");
 

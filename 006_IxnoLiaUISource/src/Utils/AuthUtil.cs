@@ -44,6 +44,15 @@ namespace IxnoLia.UI.Source.Utils
             }
         }
 
+        /// <summary>
+        /// Whether the program of that name is in the folder and validly signed.
+        /// </summary>
+        public static bool IsSecureAndValidExe(string exeName, string folder)
+        {
+            string path = System.IO.Path.Combine(folder, exeName);
+            return System.IO.File.Exists(path) && IsValidDigitalSignature(path);
+        }
+
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private class WinTrustFileInfo
         {

@@ -54,6 +54,40 @@ namespace IxnoLia.UI.Source.Utils
         }
 
         /// <summary>
+        /// Whether a process of this name runs.
+        /// </summary>
+        public static bool IsSpecifiedAppRunning(string processName)
+        {
+            return Process.GetProcessesByName(processName).Length > 0;
+        }
+
+        /// <summary>
+        /// Ends every other process of this name.
+        /// </summary>
+        public static void KillProcess(string processName)
+        {
+            int currentId = Process.GetCurrentProcess().Id;
+            foreach (Process process in Process.GetProcessesByName(processName).Where(p => p.Id != currentId))
+            {
+                using (process)
+                {
+                    Log.InfoFormat("Ending {0} (process {1})", processName, process.Id);
+                    process.Kill();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The session of the other (first started) process of this name; the current one's when it is alone.
+        /// </summary>
+        public static int GetProcessSession(string processName)
+        {
+            Process current = Process.GetCurrentProcess();
+            Process other = Process.GetProcessesByName(processName).Where(p => p.Id != current.Id).OrderBy(p => p.StartTime).FirstOrDefault();
+            return (other ?? current).SessionId;
+        }
+
+        /// <summary>
         /// Closes every other instance of the program: asks its main window to close, and ends the
         /// process when it has not exited in time.
         /// </summary>
