@@ -163,23 +163,23 @@ namespace IxnoLia.Pages
                 else
                 {
                     this.NotifyBackupOrRestoreAction(
-                        Resources.Resources.Restore + " " + Resources.Resources.Restore_Failed,
-                        Resources.Resources.Notification_RestoreFailed,
+                        UI.Resources.Resources.Restore + " " + UI.Resources.Resources.Restore_Failed,
+                        UI.Resources.Resources.Notification_RestoreFailed,
                         true);
                 }
             }
 
-            tb.ToolTipText = Resources.Resources.Application_Title;
+            tb.ToolTipText = UI.Resources.Resources.Application_Title;
         }
 
         private Balloon CreateBackupFailureToast()
         {
-            string text = Resources.Resources.Notification_BackupFailed;
+            string text = UI.Resources.Resources.Notification_BackupFailed;
             try
             {
                 HistoryViewModel noOfFileModel = new HistoryViewModel();
                 
-                string nextBackup = string.Format(Resources.Resources.Notification_NextBackup, noOfFileModel.NextBackup);
+                string nextBackup = string.Format(UI.Resources.Resources.Notification_NextBackup, noOfFileModel.NextBackup);
                 if (!string.IsNullOrEmpty(nextBackup))
                 {
                     text += Environment.NewLine + nextBackup;
@@ -190,11 +190,11 @@ namespace IxnoLia.Pages
                 NotificationControl.Log.Error("Failed to retrieve the next backup date", e);
             }
 
-            Balloon tip = new Balloon(Resources.Resources.Backup_Failed, text, IconType.Error);
+            Balloon tip = new Balloon(UI.Resources.Resources.Backup_Failed, text, IconType.Error);
             tip.HasSecondaryButton = true;
             tip.HasPrimaryButton = true;
-            tip.PrimaryButtonText = Resources.Resources.Notification_WaitForBackup;
-            tip.SecondaryButtonText = Resources.Resources.Notification_BackupNow;
+            tip.PrimaryButtonText = UI.Resources.Resources.Notification_WaitForBackup;
+            tip.SecondaryButtonText = UI.Resources.Resources.Notification_BackupNow;
 
             tip.OnPrimaryButtonClicked += this.HideBaloon;
             tip.OnSecondaryButtonClicked += this.BackupNow;
@@ -240,8 +240,8 @@ namespace IxnoLia.Pages
         private void StartBackupProgress()
         {
             _pController.StartProgress(ProgressMode.Backup);
-            this.ShowBackupOrRestoreActionToast(Resources.Resources.Backup
-                ,Resources.Resources.Backup + " " + Resources.Resources.Notification_Started,
+            this.ShowBackupOrRestoreActionToast(UI.Resources.Resources.Backup
+                ,UI.Resources.Resources.Backup + " " + UI.Resources.Resources.Notification_Started,
                 false);
         }
 
@@ -277,7 +277,7 @@ namespace IxnoLia.Pages
                     if (_viewModel.EnableUploadInProgressPopup)
                     {
                         this.NotifyBackupOrRestoreAction(
-                            Resources.Resources.Backup + " " + Resources.Resources.Notification_Started,
+                            UI.Resources.Resources.Backup + " " + UI.Resources.Resources.Notification_Started,
                             NotifyHelper.GetProgressText(),
                             false);
                     }   
@@ -285,7 +285,7 @@ namespace IxnoLia.Pages
                 else
                 {
                     this.NotifyBackupOrRestoreAction(
-                        Resources.Resources.Restore + " " + Resources.Resources.Notification_Started,
+                        UI.Resources.Resources.Restore + " " + UI.Resources.Resources.Notification_Started,
                         NotifyHelper.GetProgressText(),
                         false);
                 }
@@ -302,10 +302,10 @@ namespace IxnoLia.Pages
                                  : this.CreateRestoreProgressHover();
 
             string message = mode == ProgressMode.Backup
-                                 ? Resources.Resources.Backup
-                                 : Resources.Resources.Restore;
+                                 ? UI.Resources.Resources.Backup
+                                 : UI.Resources.Resources.Restore;
             
-            (tb.TrayToolTip as Balloon).InfoText = message + " " + Resources.Resources.Notification_Started;
+            (tb.TrayToolTip as Balloon).InfoText = message + " " + UI.Resources.Resources.Notification_Started;
         }
 
         private void ShowCompletedBalloon(ProgressMode mode)
@@ -347,7 +347,7 @@ namespace IxnoLia.Pages
                     if (_viewModel.EnableUploadCompletePopup)
                     {
                         this.NotifyBackupOrRestoreAction(
-                            Resources.Resources.Backup + " " + Resources.Resources.Notification_Completed,
+                            UI.Resources.Resources.Backup + " " + UI.Resources.Resources.Notification_Completed,
                             NotifyHelper.GetCompletedText(mode),
                             true);
                     }
@@ -355,13 +355,13 @@ namespace IxnoLia.Pages
                 else
                 {
                     this.NotifyBackupOrRestoreAction(
-                        Resources.Resources.Restore + " " + Resources.Resources.Notification_Completed,
+                        UI.Resources.Resources.Restore + " " + UI.Resources.Resources.Notification_Completed,
                         NotifyHelper.GetCompletedText(mode),
                         true);
                 }
             }
 
-            tb.ToolTipText = Resources.Resources.Application_Title;
+            tb.ToolTipText = UI.Resources.Resources.Application_Title;
         }
 
         // Called wen tool tip in about to pop up
@@ -409,19 +409,19 @@ namespace IxnoLia.Pages
         private void ShowBackupOrRestoreActionToast(string header, string detail, bool showUpgrade)
         {
             string upgradeTextInfo =
-                    string.Format(Resources.Resources.MainWindow_OfferHeader_CollapsedOfferText, this.DaysLeft);
+                    string.Format(UI.Resources.Resources.MainWindow_OfferHeader_CollapsedOfferText, this.DaysLeft);
             Balloon b = new Balloon(header, detail, IconType.Refresh);
             b.ImageType = IconType.Refresh;
             b.HasSecondaryButton = true;
             b.HasPrimaryButton = false;
-            b.SecondaryButtonText = Resources.Resources.Dismiss;
+            b.SecondaryButtonText = UI.Resources.Resources.Dismiss;
             b.OnSecondaryButtonClicked += this.HideBaloon;
 
             if (showUpgrade && IsUserInTrial)
             {
                 b.DetailText = b.DetailText + Environment.NewLine + upgradeTextInfo;
                 b.HasPrimaryButton = true;
-                b.PrimaryButtonText = Resources.Resources.Notification_UpgradeToday;
+                b.PrimaryButtonText = UI.Resources.Resources.Notification_UpgradeToday;
                 b.OnPrimaryButtonClicked += this.UpgradeToday;
             }
 
@@ -566,8 +566,8 @@ namespace IxnoLia.Pages
         {
             Balloon b = new Balloon { ImageType = IconType.Alert };
             b.HasSecondaryButton = b.HasPrimaryButton = true;
-            b.SecondaryButtonText = Resources.Resources.Dismiss;
-            b.PrimaryButtonText = Resources.Resources.Notification_BackupNow;
+            b.SecondaryButtonText = UI.Resources.Resources.Dismiss;
+            b.PrimaryButtonText = UI.Resources.Resources.Notification_BackupNow;
 
             b.OnSecondaryButtonClicked += this.HideBaloon;
             b.OnPrimaryButtonClicked += this.BackupNow;
@@ -597,7 +597,7 @@ namespace IxnoLia.Pages
                     if (_context.CurrentState == ApplicationState.Backup)
                     {
                         MessageUtil.ShowError(
-                            null, Resources.Resources.Error, Resources.Resources.Error_BackupInProgress);
+                            null, UI.Resources.Resources.Error, UI.Resources.Resources.Error_BackupInProgress);
                     }
                 }
             }
@@ -666,18 +666,18 @@ namespace IxnoLia.Pages
         {
             string upgradeTextInfo =
                 DaysLeft > 0 ?
-                string.Format(Resources.Resources.MainWindow_OfferHeader_CollapsedOfferText, this.DaysLeft)
-                : Resources.Resources.SubscriptionPlan_TrialExpired;
+                string.Format(UI.Resources.Resources.MainWindow_OfferHeader_CollapsedOfferText, this.DaysLeft)
+                : UI.Resources.Resources.SubscriptionPlan_TrialExpired;
 
             Balloon b = new Balloon { ImageType = IconType.Alert };
             b.HasSecondaryButton = b.HasPrimaryButton = true;
-            b.SecondaryButtonText = Resources.Resources.Dismiss;
-            b.PrimaryButtonText = Resources.Resources.Notification_UpgradeNow;
+            b.SecondaryButtonText = UI.Resources.Resources.Dismiss;
+            b.PrimaryButtonText = UI.Resources.Resources.Notification_UpgradeNow;
 
             b.OnSecondaryButtonClicked += this.HideBaloon;
             b.OnPrimaryButtonClicked += this.UpgradeToday;
             b.DetailText = upgradeTextInfo;
-            b.InfoText = Resources.Resources.Notification_UpgradeToday;
+            b.InfoText = UI.Resources.Resources.Notification_UpgradeToday;
 
             tb.ShowCustomBalloon(b, PopupAnimation.Scroll, NotificationControl.TriaUpgradeDisplayTime);
         }

@@ -191,8 +191,8 @@ namespace IxnoLia
                 if (_context.DisplayWelcome || AgentGlobalSettings.FirstTimeLoadingUI)
                 {
                     var welcomeMode = _context.StartRecoverNow || SoapAgentServiceApi.GetInstance().WasMigrationAlreadyRequested
-                                          ? WelcomeWindow.WelcomeMode.MigrationMode
-                                          : WelcomeWindow.WelcomeMode.NormalMode;
+                                          ? WelcomeWindow.WelcomeMode.Migrated
+                                          : WelcomeWindow.WelcomeMode.First;
 
                     _main.ContentRendered += (c, d) =>
                         {

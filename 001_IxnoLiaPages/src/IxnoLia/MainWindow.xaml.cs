@@ -166,7 +166,7 @@ namespace IxnoLia
 			}
 
 			//Set the focus on the main window
-			var windowHandle = WinApi.FindWindow(null, Resources.Resources.Application_Title);
+			var windowHandle = WinApi.FindWindow(null, UI.Resources.Resources.Application_Title);
 			WinApi.SetForegroundWindow(windowHandle);
 
 			if (IsUserAccountExpired())
@@ -427,8 +427,8 @@ namespace IxnoLia
 			{
 				MessageUtil.ShowError(
 					null,
-					Resources.Resources.App_OnStartup_PortraitOrientation_Title,
-					Resources.Resources.App_OnStartup_PortraitOrientation_Instruction);
+					UI.Resources.Resources.App_OnStartup_PortraitOrientation_Title,
+					UI.Resources.Resources.App_OnStartup_PortraitOrientation_Instruction);
 
 				WindowState = WindowState.Minimized;
 			}
@@ -999,7 +999,7 @@ namespace IxnoLia
 
 		private void DisplayTaskBarItem()
 		{
-			TaskbarItemInfo = new TaskbarItemInfo {Description = Resources.Resources.MainWindow_TaskBar_Title};
+			TaskbarItemInfo = new TaskbarItemInfo {Description = UI.Resources.Resources.MainWindow_TaskBar_Title};
 		}
 
 		private void OnStartWaiting()
@@ -1008,9 +1008,9 @@ namespace IxnoLia
 			_pleaseWaitPopupWindow = new PleaseWaitPopupWindow
 					                     {
 						                     HideClose = true,
-						                     PleaseWaitHeadingText = Resources.Resources.PleaseWaitText,
-										     PleaseWaitTitle = Resources.Resources.PleaseWait_ServiceDownTitle,
-										     PleaseWaitDescription = Resources.Resources.PleaseWait_ServiceDownMessage,
+						                     PleaseWaitHeadingText = UI.Resources.Resources.PleaseWaitText,
+										     PleaseWaitTitle = UI.Resources.Resources.PleaseWait_ServiceDownTitle,
+										     PleaseWaitDescription = UI.Resources.Resources.PleaseWait_ServiceDownMessage,
 						                     ShowInTaskbar = false,
 						                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
 						                     Owner = this
@@ -1112,14 +1112,14 @@ namespace IxnoLia
 		private void RestoreExpanderSelected(object sender, RoutedEventArgs e)
 		{
 			restoreExpanderHeaderGrid.ToolTip = null;
-			backupExpanderHeaderGrid.ToolTip = Resources.Resources.Expander_Upload_Tooltip;
+			backupExpanderHeaderGrid.ToolTip = UI.Resources.Resources.Expander_Upload_Tooltip;
 
 			OpenRestore();
 		}
 
 		private void BackupExpanderSelected(object sender, RoutedEventArgs e)
 		{
-			restoreExpanderHeaderGrid.ToolTip = Resources.Resources.Expander_Restore_Tooltip;
+			restoreExpanderHeaderGrid.ToolTip = UI.Resources.Resources.Expander_Restore_Tooltip;
 			backupExpanderHeaderGrid.ToolTip = null;
 
 			OpenBackup();
@@ -1360,7 +1360,7 @@ namespace IxnoLia
 			catch (Exception exception)
 			{
 				Log.Error("Could not start asynchronious validation of credentials", exception);
-				LoginInErrorMessageLabel.Text = Resources.Resources.InvalidCredentialsMessage;
+				LoginInErrorMessageLabel.Text = UI.Resources.Resources.InvalidCredentialsMessage;
 				IndicateReady();
 			}
 		}
@@ -1370,11 +1370,11 @@ namespace IxnoLia
 			KeyDownHelper.SubmitOnEnter(sender, e, loginButton);
 		}
 
-		private void IsDeviceRegisteredEventHandler(object sender, AsyncEventArgsGeneric<ClusterAssignmentService.Datacontracts.DeviceStatus> e)
+		private void IsDeviceRegisteredEventHandler(object sender, AsyncEventArgsGeneric<Connected.ClusterAssignmentService.Datacontracts.DeviceStatus> e)
 		{
 			try
 			{
-				if (e.Error == null && !e.Cancled && e.ResultData == ClusterAssignmentService.Datacontracts.DeviceStatus.StatusOk)
+				if (e.Error == null && !e.Cancled && e.ResultData == Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.StatusOk)
 				{
 					SetLoggedInUser(e);
 				}
@@ -1390,12 +1390,12 @@ namespace IxnoLia
 			}
 		}
 
-		private void HandleCredentialIssues(AsyncEventArgsGeneric<ClusterAssignmentService.Datacontracts.DeviceStatus> e)
+		private void HandleCredentialIssues(AsyncEventArgsGeneric<Connected.ClusterAssignmentService.Datacontracts.DeviceStatus> e)
 		{
 			if (e.Error != null)
 			{
 				Log.Warn("Failed to validate credentials in response", e.Error);
-				LoginInErrorMessageLabel.Text = Resources.Resources.InvalidCredentialsMessage;
+				LoginInErrorMessageLabel.Text = UI.Resources.Resources.InvalidCredentialsMessage;
 				return;
 			}
 
@@ -1408,29 +1408,29 @@ namespace IxnoLia
 
 			switch (e.ResultData)
 			{
-				case ClusterAssignmentService.Datacontracts.DeviceStatus.StatusOk:
+				case Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.StatusOk:
 					break;
-				case ClusterAssignmentService.Datacontracts.DeviceStatus.InvalidCredentials:
-					LoginInErrorMessageLabel.Text = Resources.Resources.InvalidCredentialsMessage;
+				case Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.InvalidCredentials:
+					LoginInErrorMessageLabel.Text = UI.Resources.Resources.InvalidCredentialsMessage;
 					break;
-				case ClusterAssignmentService.Datacontracts.DeviceStatus.Unknown:
-					LoginInErrorMessageLabel.Text = Resources.Resources.InvalidCredentialsForThisDeviceMessage;
+				case Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.Unknown:
+					LoginInErrorMessageLabel.Text = UI.Resources.Resources.InvalidCredentialsForThisDeviceMessage;
 					break;
-				case ClusterAssignmentService.Datacontracts.DeviceStatus.NotRegistered:
-					MessageUtil.ShowError(this, Resources.Resources.Error, Resources.Resources.Error_NotRegistered);
+				case Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.NotRegistered:
+					MessageUtil.ShowError(this, UI.Resources.Resources.Error, UI.Resources.Resources.Error_NotRegistered);
 					break;
-				case ClusterAssignmentService.Datacontracts.DeviceStatus.AccountLocked:
-					MessageUtil.ShowError(this, Resources.Resources.Error, Resources.Resources.Error_AccountLocked);
+				case Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.AccountLocked:
+					MessageUtil.ShowError(this, UI.Resources.Resources.Error, UI.Resources.Resources.Error_AccountLocked);
 					break;
-				case ClusterAssignmentService.Datacontracts.DeviceStatus.InvalidServersGroup:
-					MessageUtil.ShowError(this, Resources.Resources.Error, Resources.Resources.CouldNotConnectToServers);
+				case Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.InvalidServersGroup:
+					MessageUtil.ShowError(this, UI.Resources.Resources.Error, UI.Resources.Resources.CouldNotConnectToServers);
 					break;
 				default:
 					throw new ArgumentOutOfRangeException();
 			}
 		}
 
-		private void SetLoggedInUser(AsyncEventArgsGeneric<ClusterAssignmentService.Datacontracts.DeviceStatus> e)
+		private void SetLoggedInUser(AsyncEventArgsGeneric<Connected.ClusterAssignmentService.Datacontracts.DeviceStatus> e)
 		{
 			LoginInErrorMessageLabel.Text = String.Empty;
 
@@ -1589,11 +1589,11 @@ namespace IxnoLia
 					HideWindowsForCredentialPrompting();
 
 					var heading = String.IsNullOrWhiteSpace(windowHeading) ?
-						Resources.Resources.GeneralLoginRequestTitle
+						UI.Resources.Resources.GeneralLoginRequestTitle
 						: windowHeading;
 
 					var positiveActionButtonLabel = String.IsNullOrWhiteSpace(positiveActionButtonContent) ?
-						Resources.Resources.MainWindow_LoginButton
+						UI.Resources.Resources.MainWindow_LoginButton
 						: positiveActionButtonContent;
 
 					var mainWindowRect = new Rect(

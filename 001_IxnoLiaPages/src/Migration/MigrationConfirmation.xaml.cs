@@ -23,7 +23,7 @@ namespace IxnoLia.Pages.Migration
 
             if (DesignerProperties.GetIsInDesignMode(this)) return;
 
-            _progressViewModel = new UI.Controls.Progress.ViewModel.MigrationProgressViewModel(Settings.Default.MigrationStatusPollingIntervalMilliseconds);
+            _progressViewModel = new UI.Controls.Progress.ViewModel.MigrationProgressViewModel(Properties.Settings.Default.MigrationStatusPollingIntervalMilliseconds);
             _progressViewModel.OnSuccess += MigrationSuccess;
             _progressViewModel.OnError += MigrationFailed;
             _progressViewModel.StartProgressAsBackgroundWorker();

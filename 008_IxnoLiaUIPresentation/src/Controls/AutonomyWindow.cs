@@ -1,6 +1,8 @@
 using System;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Interop;
 
 namespace IxnoLia.UI.Presentation.Controls
@@ -17,6 +19,60 @@ namespace IxnoLia.UI.Presentation.Controls
         /// When set before the window is shown, the window has no close button (nor system menu).
         /// </summary>
         public bool HideClose { get; set; }
+
+        /// <summary>
+        /// While false, the window cannot be closed.
+        /// </summary>
+        public bool AllowClose { get; set; } = true;
+
+        /// <summary>
+        /// While true, the window moves with the mouse held down on it.
+        /// </summary>
+        public bool AllowDragging { get; set; }
+
+        public AutonomyWindow()
+        {
+            CommandBindings.Add(new CommandBinding(SystemCommands.MinimizeWindowCommand, OnMinimizeCommand));
+        }
+
+        /// <summary>
+        /// Minimizes the window (the window's minimize command).
+        /// </summary>
+        protected virtual void OnMinimizeCommand(object sender, ExecutedRoutedEventArgs e)
+        {
+            WindowState = WindowState.Minimized;
+        }
+
+        /// <summary>
+        /// Shows the window again after MakeHidden.
+        /// </summary>
+        public void MakeVisible()
+        {
+            Show();
+        }
+
+        /// <summary>
+        /// Hides the window without closing it.
+        /// </summary>
+        public void MakeHidden()
+        {
+            Hide();
+        }
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            e.Cancel = e.Cancel || !AllowClose;
+            base.OnClosing(e);
+        }
+
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            if (AllowDragging && e.ButtonState == MouseButtonState.Pressed)
+            {
+                DragMove();
+            }
+        }
 
         /// <summary>
         /// The help topic of what the window shows; empty when it has none.

@@ -30,7 +30,7 @@ namespace IxnoLia.UI.Source
     /// </summary>
     public partial class ApplicationContext
     {
-        private readonly ManualResetEvent _initialLoginCompleted = new ManualResetEvent(false);
+        private readonly ManualResetEvent _firstLoginOver = new ManualResetEvent(false);
         private readonly AutoResetEvent _loginWindowAllowed = new AutoResetEvent(true);
         private volatile InitialLoginState _initialLoginState = InitialLoginState.Unknown;
 
@@ -46,7 +46,7 @@ namespace IxnoLia.UI.Source
                 _initialLoginState = value;
                 if (value == InitialLoginState.Completed)
                 {
-                    _initialLoginCompleted.Set();
+                    _firstLoginOver.Set();
                 }
             }
         }
@@ -64,7 +64,7 @@ namespace IxnoLia.UI.Source
         /// </summary>
         public void WaitForInitialLogin()
         {
-            Wait(_initialLoginCompleted);
+            Wait(_firstLoginOver);
         }
 
         /// <summary>

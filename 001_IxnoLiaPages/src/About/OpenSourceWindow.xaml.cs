@@ -1,0 +1,32 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Navigation;
+using IxnoLia.Pages.About.ViewModel;
+
+namespace IxnoLia.Pages.About
+{
+    /// <summary>
+    /// The open-source projects the agent uses, with links to each one's license and home page.
+    /// </summary>
+    public partial class OpenSourceWindow
+    {
+        public OpenSourceWindow()
+        {
+            InitializeComponent();
+            projectsItemsControl.ItemsSource = OpenSourceProjectList.Create();
+        }
+
+        private void LinkRequestNavigate(object sender, RequestNavigateEventArgs e)
+        {
+            using (Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }))
+            {
+            }
+            e.Handled = true;
+        }
+
+        private void ButtonCloseClick(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
