@@ -5,7 +5,7 @@ namespace IxnoLia.UI.Source.Utils
     /// <summary>
     /// File and version helpers.
     /// </summary>
-    public static class FileUtil
+    public static partial class FileUtil
     {
         /// <summary>
         /// Less than 0 when first is older than second, 0 when they are the same, more than 0 when it
