@@ -1,5 +1,4 @@
 using System.Windows;
-using IxnoLia.Pages.CatalogSync;
 using IxnoLia.Properties;
 using IxnoLia.UI.Controls.Progress;
 using IxnoLia.UI.Controls.Progress.ViewModel;

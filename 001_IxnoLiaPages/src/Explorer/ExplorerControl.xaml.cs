@@ -80,7 +80,7 @@ namespace IxnoLia.Pages.Explorer
 
             // We only want to refresh if the current mode is backups. Restores need to refresh based
             // on version changes rather than refreshes from backups.
-            if (_viewModel.Mode == TreeViewModelMode.Restores)
+            if (_viewModel.Mode == TreeViewModelMode.Restore)
             {
                 return;
             }

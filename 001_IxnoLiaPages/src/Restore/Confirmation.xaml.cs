@@ -13,6 +13,7 @@ using IxnoLia.UI.Source.Service;
 using IxnoLia.UI.Source.UserLogs;
 using System.Windows.Media.Imaging;
 using log4net;
+using Utils = IxnoLia.UI.Source.Utils;
 
 namespace IxnoLia.Pages.Restore
 {
@@ -81,7 +82,7 @@ namespace IxnoLia.Pages.Restore
 
         }
 
-        private void OnStateChanged(object sender, EventArgs eventArgs)
+        private void OnStateChanged(object sender, System.EventArgs eventArgs)
         {
             if (WindowState != WindowState.Minimized)
             {
@@ -123,14 +124,14 @@ namespace IxnoLia.Pages.Restore
                 lblSizeOfFiles.Text = Utils.FileSizeFormatter.Format(selectionStatus.nSizeSelected);
                 if (!_filesOrFolderSelected)
                 {
-                    ErrorMessage.Text = Resources.Resources.Restore_Confirmation_NoFilesSelected;
+                    ErrorMessage.Text = UI.Resources.Resources.Restore_Confirmation_NoFilesSelected;
                     ErrorMessagePanel.Visibility = Visibility.Visible;
                     SelectionPanel.Visibility = Visibility.Collapsed;
                     btnOk.IsEnabled = false;
                 }
                 else if (!_doesOriginalDriveExist)
                 {
-                    ErrorMessage.Text = Resources.Resources.Restore_Confirmation_NonExistentDrive;
+                    ErrorMessage.Text = UI.Resources.Resources.Restore_Confirmation_NonExistentDrive;
                     ErrorMessagePanel.Visibility = Visibility.Visible;
                     SelectFolderPanel.Visibility = Visibility.Visible;
                     SelectionPanel.Visibility = Visibility.Collapsed;
@@ -138,7 +139,7 @@ namespace IxnoLia.Pages.Restore
                 }
                 else if (_pathTooLongForRestore)
                 {
-                    ErrorMessage.Text = Resources.Resources.Restore_Confirmation_TooLongPath;
+                    ErrorMessage.Text = UI.Resources.Resources.Restore_Confirmation_TooLongPath;
                     ErrorMessagePanel.Visibility = Visibility.Visible;
                     SelectFolderPanel.Visibility = Visibility.Visible;
                     SelectionPanel.Visibility = Visibility.Collapsed;
@@ -243,14 +244,14 @@ namespace IxnoLia.Pages.Restore
                         if (success)
                         {
                             SetImageSourceUsingDispatcher(imgResult, LogEvent.OutcomeImageType.Pass);
-                            lblSuccessMessage.Text = Resources.Resources.Restore_Success;
+                            lblSuccessMessage.Text = UI.Resources.Resources.Restore_Success;
                             _context.RestoreComplete();
                             _state = RestoreState.Finished;
                         }
                         else
                         {
                             SetImageSourceUsingDispatcher(imgResult, LogEvent.OutcomeImageType.Fail);
-                            lblSuccessMessage.Text = Resources.Resources.Restore_Failed;
+                            lblSuccessMessage.Text = UI.Resources.Resources.Restore_Failed;
                             _context.RestoreFailed();
                             _state = RestoreState.Finished;
                         }
@@ -328,7 +329,7 @@ namespace IxnoLia.Pages.Restore
                         _log.Error("Soap exception for restore.");
 
                         _context.RestoreFailed();
-                        _lastErrorMessage = Resources.Resources.Confirmation_Retrieve_Failed;
+                        _lastErrorMessage = UI.Resources.Resources.Confirmation_Retrieve_Failed;
                         ProcessRestoreCompleted(ProgressMode.Retrieve, false);
                     }
                 }
@@ -337,7 +338,7 @@ namespace IxnoLia.Pages.Restore
                     _log.Error("Exception while trying to run restore." + ex.Message);
 
                     _context.RestoreFailed();
-                    _lastErrorMessage = Resources.Resources.Confirmation_Retrieve_Failed;
+                    _lastErrorMessage = UI.Resources.Resources.Confirmation_Retrieve_Failed;
                     ProcessRestoreCompleted(ProgressMode.Retrieve, false);
                 }
             }
@@ -350,12 +351,12 @@ namespace IxnoLia.Pages.Restore
                     _log.Error("Restore in progress. Wait.");
 
                     _context.RestoreFailed();
-                    _lastErrorMessage = Resources.Resources.Confirmation_Error_Another_Restore_In_Progress;
+                    _lastErrorMessage = UI.Resources.Resources.Confirmation_Error_Another_Restore_In_Progress;
                     ProcessRestoreCompleted(ProgressMode.Retrieve, false);
                 }
                 else if (_context.CurrentState == ApplicationState.Backup)
                 {
-                    var strText = Resources.Resources.Confirmation_Error_Backup_In_Progress;
+                    var strText = UI.Resources.Resources.Confirmation_Error_Backup_In_Progress;
                     _log.Error(strText);
                     _context.RestoreFailed();
                     _lastErrorMessage = strText;
@@ -473,7 +474,7 @@ namespace IxnoLia.Pages.Restore
                 else
                 {
                     ErrorMessage.Visibility = Visibility.Visible;
-                    ErrorMessage.Text = Resources.Resources.Restore_Confirmation_NetworkDrive_NotAllowed;
+                    ErrorMessage.Text = UI.Resources.Resources.Restore_Confirmation_NetworkDrive_NotAllowed;
                 }
             }
         }

@@ -15,6 +15,10 @@ namespace IxnoLia.Pages.Restore {
             InitializeComponent();
 
             DesignerProperties.GetIsInDesignMode(this);
+            ctrlTree.OnSearchStateChangedEvent += EventHandler_OnSearchStateChanged;
+            ctrlSearch.OnSearchStateChangedEvent += EventHandler_OnSearchStateChanged;
+            ctrlTree.OnSelectionChanged += ctrlSearch_OnSelectionChanged;
+            ctrlSearch.OnSelectionChanged += ctrlSearch_OnSelectionChanged;
         }
 
         private void ctrlHeader_OnSearch(string searchText) {

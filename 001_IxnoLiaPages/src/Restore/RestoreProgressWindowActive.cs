@@ -1,5 +1,4 @@
 using System.Windows;
-using IxnoLia.UI.Controls.Restore.Models.Apex;
 
 namespace IxnoLia.Pages.Restore
 {

@@ -33,6 +33,7 @@ namespace IxnoLia.Pages.Restore
         public SearchControl()
         {
             InitializeComponent();
+            DataContext = new SearchViewModel();
             Loaded += SearchControl_Loaded;
         }
 

@@ -1,4 +1,3 @@
-using IxnoLia.UI.Controls.Restore.Models.Apex;
 
 namespace IxnoLia.Pages.Restore.Model
 {
