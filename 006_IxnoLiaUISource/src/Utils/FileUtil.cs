@@ -6,7 +6,7 @@ namespace IxnoLia.UI.Source.Utils
     /// <summary>
     /// File and version helpers.
     /// </summary>
-    public static class FileUtil
+    public static partial class FileUtil
     {
         /// <summary>
         /// Whether a file can be created (and deleted) in the folder.
