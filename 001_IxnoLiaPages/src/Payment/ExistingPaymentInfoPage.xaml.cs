@@ -13,7 +13,6 @@ namespace IxnoLia.Pages.Payment
     using IxnoLia.UI.Controls.Payment.ViewModel;
     using UI.Controls.Payment;
     using UI.Presentation.Controls;
-    using UI.Presentation.Utils;
     using System.ComponentModel;
     /// <summary>
     /// Interaction logic for ExistingPaymentInfoPage.xaml

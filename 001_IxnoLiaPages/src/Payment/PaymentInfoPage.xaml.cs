@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using IxnoLia.UI.Controls.Payment.ViewModel;
-using IxnoLia.Pages.Status;
 
 namespace IxnoLia.Pages.Payment
 {

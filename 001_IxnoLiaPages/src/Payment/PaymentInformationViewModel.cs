@@ -20,6 +20,7 @@ using IxnoLia.UI.Source.Service;
 using Connected.ClusterAssignmentService.Datacontracts;
 using IxnoLia.UI.Source.Model.Service;
 using IxnoLia.Pages.Payment.Validators;
+using Utils = IxnoLia.UI.Source.Utils;
 
 namespace IxnoLia.Pages.Payment
 {

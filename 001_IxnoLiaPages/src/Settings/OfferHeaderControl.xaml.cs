@@ -25,6 +25,7 @@ using IxnoLia.UI.Source.AsyncHelpers;
 using IxnoLia.UI.Source.Model;
 using IxnoLia.UI.Source.Service;
 using IxnoLia.UI.Source.Utils;
+using ClusterAssignmentService = Connected.ClusterAssignmentService;
 
 namespace IxnoLia.Pages.Settings
 {

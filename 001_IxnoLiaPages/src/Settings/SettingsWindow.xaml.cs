@@ -86,6 +86,7 @@ namespace IxnoLia.Pages.Settings
                 PaymentSummaryControlSubscriptionCancelledEvent;
             paymentSummaryControl.PaymentInfoChangedEvent += PaymentSummaryControlPaymentInfoChangedEvent;
             paymentSummaryControl.creditCardGroupBoxControl.buttonChange.Click += ButtonChangeClick;
+            paymentSummaryControl.ShowCancelSubscriptionLink = true;
             var viewModel = new PaymentInformationViewModel();
             paymentSummaryControl.SetDataContexts(viewModel);
         }
