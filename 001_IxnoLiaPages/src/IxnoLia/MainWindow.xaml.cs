@@ -29,7 +29,6 @@ using IxnoLia.UI.Controls.NotifyIcon.Interop;
 using IxnoLia.UI.Controls.Payment.ViewModel;
 using IxnoLia.UI.Controls.Progress;
 using IxnoLia.UI.Controls.QuickTips;
-using IxnoLia.UI.Library;
 using IxnoLia.UI.Presentation.Controls;
 using IxnoLia.UI.Source;
 using IxnoLia.UI.Source.AsyncHelpers;

@@ -12,6 +12,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using IxnoLia.Properties;
 using IxnoLia.UI.Source.Model;
 using IxnoLia.UI.Source.Service;
 using IxnoLia.UI.Source.UserLogs;
@@ -81,6 +82,11 @@ namespace IxnoLia.UI.Source
         }
 
         public ApplicationState CurrentState { get; set; }
+
+        protected override int CredentialTimeoutInMinutes
+        {
+            get { return CommonSettings.Default.CredentialTimeoutInMinutes; }
+        }
 
         #region Command line
 
