@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using IxnoLia.UI;
@@ -72,6 +73,40 @@ namespace IxnoLia.Tests
             tray.Initialize();
             Assert.Equal((true, false, true, false),
                 (tray.EnableUploadInProgressPopup, tray.EnableUploadCompletePopup, tray.EnableUploadFailedPopup, tray.EnableWarnOnNoBackupFor7Days));
+        }
+
+        private sealed class ClientContext : AgentApplicationContext
+        {
+            public ClientContext() : base("none.xml") { }
+        }
+
+        [Fact]
+        public void TheContextTellsABackupTheAgentStartedByItselfFromTheClientsOwnAndHowEachEnded()
+        {
+            string folder = Repo.TempFolder();
+            File.WriteAllBytes(Path.Combine(folder, "photo.jpg"), new byte[30000]);
+            _agent.WriteFile("UserPrefs.xml", "<UserPrefs><BandwidthLimit>15000</BandwidthLimit></UserPrefs>");
+            _agent.Api.IncludeBackupFolder(folder);
+            var context = new ClientContext();
+            var events = new List<string>();
+            context.OnScheduledBackupStart += () => events.Add("scheduled");
+            context.OnBackupSuccess += () => events.Add("success");
+            context.OnBackupFailed += () => events.Add("failed");
+            context.OnUiFileCacheUpdated += path => events.Add("refresh " + path);
+
+            Assert.True(_agent.Api.StartBackup());
+            Assert.False(context.CanBackup());
+            Assert.Equal(ApplicationState.Backup, context.CurrentState);
+            _agent.WaitForTransfer();
+            Assert.True(context.CanBackup());
+
+            _agent.Api.SetAccountExpired(true);
+            Assert.True(context.Backup());
+            _agent.WaitForTransfer();
+            Assert.True(context.CanBackup());
+
+            Assert.Equal(new[] { "scheduled", "refresh ", "success", "refresh ", "failed" }, events);
+            Assert.Equal(ApplicationState.Idle, context.CurrentState);
         }
 
         [Theory]

@@ -70,6 +70,7 @@ namespace IxnoLia
                     else
                     {
                         MessageUtil.ShowError(null, AgentResources.Error, AgentResources.Error_RegistrationNotFinished_OpenRegistration); // This should not have.  It indicates that registration didn't register and user needs to register.  Indicates issue with registration.
+                        LaunchRegistration();
                         Environment.Exit(-4);
                     }
                 }

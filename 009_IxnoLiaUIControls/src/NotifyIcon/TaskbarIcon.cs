@@ -5,7 +5,8 @@ namespace IxnoLia.UI.Controls.NotifyIcon
 {
     /// <summary>
     /// The client's tray icon: H.NotifyIcon's TaskbarIcon (balloons, tool tip, context menu, tray
-    /// mouse events), showing a generated placeholder icon when none is set.
+    /// mouse events), showing a generated placeholder icon. It is created at once, so that it is in
+    /// the tray even while the main window was never shown (silent start).
     /// </summary>
     public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
     {
@@ -18,6 +19,7 @@ namespace IxnoLia.UI.Controls.NotifyIcon
                 Background = new SolidColorBrush(Color.FromRgb(0x2B, 0x6C, 0xB0))
             };
             ToolTipText = IxnoLia.UI.Resources.Resources.Application_Title;
+            ForceCreate(false);
         }
     }
 }

@@ -27,13 +27,14 @@ namespace IxnoLia.UI.Source
         private const string AgentLogSettingsFile = "AgentLogSettings.xml";
         private const int StatusPollIntervalMilliseconds = 2000;
         private static readonly TimeSpan MissedBackupCheckInterval = TimeSpan.FromDays(1);
+        private static readonly TimeSpan FirstMissedBackupCheckDelay = TimeSpan.FromMinutes(1);
         private static readonly TimeSpan ServiceDownShutdownTime = TimeSpan.FromMinutes(5);
 
         private readonly object _stateLock = new object();
         private Timer _statusPoll;
         private SOAPLOGINTYPE _lastTransferType = SOAPLOGINTYPE.NONE;
         private CNSNotificationSettings _lastNotificationSettings;
-        private DateTime _lastMissedBackupCheck = DateTime.MinValue;
+        private DateTime _nextMissedBackupCheck;
         private DateTime? _serviceDownSince;
         private bool _shutdownRaised;
 
@@ -190,12 +191,14 @@ namespace IxnoLia.UI.Source
         #region Agent service
 
         /// <summary>
-        /// Starts the poll of the agent service's status.
+        /// Starts the poll of the agent service's status; the first missed-backup check comes a
+        /// minute later, once the windows are there.
         /// </summary>
         public void StartServices()
         {
             if (_statusPoll == null)
             {
+                _nextMissedBackupCheck = DateTime.Now + FirstMissedBackupCheckDelay;
                 _statusPoll = new Timer(PollAgentStatus, null, 0, StatusPollIntervalMilliseconds);
             }
         }
@@ -230,7 +233,7 @@ namespace IxnoLia.UI.Source
                     _statusPoll.Change(Timeout.Infinite, Timeout.Infinite);
                     return;
                 }
-                if (expired && CurrentState == ApplicationState.Idle)
+                if (expired && NothingRuns)
                 {
                     CancelAccount();
                 }
@@ -242,9 +245,9 @@ namespace IxnoLia.UI.Source
                     }
                     _lastNotificationSettings = notifications;
                 }
-                if (DateTime.Now - _lastMissedBackupCheck >= MissedBackupCheckInterval)
+                if (DateTime.Now >= _nextMissedBackupCheck)
                 {
-                    _lastMissedBackupCheck = DateTime.Now;
+                    _nextMissedBackupCheck = DateTime.Now + MissedBackupCheckInterval;
                     Raise(OnBackupMissed);
                 }
             }
@@ -343,6 +346,14 @@ namespace IxnoLia.UI.Source
         #region Backup and restore
 
         /// <summary>
+        /// No transfer runs (also after a migration that succeeded), and the account has not expired.
+        /// </summary>
+        private bool NothingRuns
+        {
+            get { return CurrentState == ApplicationState.Idle || CurrentState == ApplicationState.MigrationNewSiteReady; }
+        }
+
+        /// <summary>
         /// Whether nothing runs, so that a backup may start (not while the account has expired).
         /// </summary>
         public bool CanBackup()
@@ -350,7 +361,7 @@ namespace IxnoLia.UI.Source
             lock (_stateLock)
             {
                 UpdateTransferState(SoapAgentServiceApi.GetInstance());
-                return CurrentState == ApplicationState.Idle;
+                return NothingRuns;
             }
         }
 
@@ -409,7 +420,7 @@ namespace IxnoLia.UI.Source
             lock (_stateLock)
             {
                 UpdateTransferState(SoapAgentServiceApi.GetInstance());
-                return CurrentState == ApplicationState.Idle;
+                return NothingRuns;
             }
         }
 
