@@ -101,11 +101,12 @@ namespace AgentServiceStandIn
             });
         }
 
-        /// <summary>Resets the restore options to the original place, without overwriting, and marks the cache current.</summary>
+        /// <summary>Clears the selections, resets the restore options to the original place, without overwriting, and marks the cache current.</summary>
         public void PrepareRetrieve()
         {
             Update<RestoreState>(RestoreStateFile, state =>
             {
+                state.Rules.Clear();
                 state.ReplaceExisting = false;
                 state.AlternatePath = null;
                 state.CacheValid = true;
