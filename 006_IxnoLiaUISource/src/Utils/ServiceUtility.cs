@@ -9,7 +9,7 @@ namespace IxnoLia.UI.Source.Utils
     /// <summary>
     /// The agent's Windows service and the programs' running instances.
     /// </summary>
-    public static class ServiceUtility
+    public static partial class ServiceUtility
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(ServiceUtility));
 
@@ -31,6 +31,10 @@ namespace IxnoLia.UI.Source.Utils
 
         public static bool IsAgentServiceRunning()
         {
+            if (!HasServiceControlManager)
+            {
+                return Process.GetProcessesByName(AgentServiceName).Length > 0;
+            }
             using (var service = new ServiceController(AgentServiceName))
             {
                 try
@@ -51,6 +55,40 @@ namespace IxnoLia.UI.Source.Utils
         public static bool AreTwoOrMoreInstancesRunning(string processName)
         {
             return Process.GetProcessesByName(processName).Length >= 2;
+        }
+
+        /// <summary>
+        /// Whether a process of this name runs.
+        /// </summary>
+        public static bool IsSpecifiedAppRunning(string processName)
+        {
+            return Process.GetProcessesByName(processName).Length > 0;
+        }
+
+        /// <summary>
+        /// Ends every other process of this name.
+        /// </summary>
+        public static void KillProcess(string processName)
+        {
+            int currentId = Process.GetCurrentProcess().Id;
+            foreach (Process process in Process.GetProcessesByName(processName).Where(p => p.Id != currentId))
+            {
+                using (process)
+                {
+                    Log.InfoFormat("Ending {0} (process {1})", processName, process.Id);
+                    process.Kill();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The session of the other (first started) process of this name; the current one's when it is alone.
+        /// </summary>
+        public static int GetProcessSession(string processName)
+        {
+            Process current = Process.GetCurrentProcess();
+            Process other = Process.GetProcessesByName(processName).Where(p => p.Id != current.Id).OrderBy(p => p.StartTime).FirstOrDefault();
+            return (other ?? current).SessionId;
         }
 
         /// <summary>
