@@ -412,7 +412,6 @@ namespace IxnoLia.Pages.History
                 return;
             }
 
-            this.PopulateDescription();
             // This counts the displayed rows: errors and warnings together plus the capped file
             // rows.
             this.ResultCount = _record.Errors.Count + _record.Files.Count;
@@ -430,6 +429,8 @@ namespace IxnoLia.Pages.History
                     this.PopulateRestoreSummary();
                     break;
             }
+            // The description reads Type, so it follows the switch that sets it.
+            this.PopulateDescription();
 
             // IsLoaded is set only after the summary strings are filled, so the sections appear
             // with their text ready. The two lists are still filling at this point and grow
