@@ -30,25 +30,22 @@ namespace IxnoLia.UI.Source
     /// </summary>
     public partial class ApplicationContext
     {
-        private readonly ManualResetEvent _initialLoginCompleted = new ManualResetEvent(false);
         private readonly AutoResetEvent _loginWindowAllowed = new AutoResetEvent(true);
         private volatile InitialLoginState _initialLoginState = InitialLoginState.Unknown;
 
         /// <summary>
-        /// Where the first sign-in stands; set to Completed (by IndicateInitialLoginCompleted), it
+        /// Where the first sign-in stands; IndicateInitialLoginCompleted sets it to Completed and
         /// releases WaitForInitialLogin.
         /// </summary>
         public InitialLoginState InitialLoginAttemptCurrentStatus
         {
             get { return _initialLoginState; }
-            protected set
-            {
-                _initialLoginState = value;
-                if (value == InitialLoginState.Completed)
-                {
-                    _initialLoginCompleted.Set();
-                }
-            }
+            protected set { _initialLoginState = value; }
+        }
+
+        partial void InitialLoginCompleted()
+        {
+            InitialLoginAttemptCurrentStatus = InitialLoginState.Completed;
         }
 
         /// <summary>
