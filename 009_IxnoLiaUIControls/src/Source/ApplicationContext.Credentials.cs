@@ -21,6 +21,9 @@ namespace IxnoLia.UI.Source
         /// <summary>The entry now cached: an entry replaced by a newer one is removed unnoticed.</summary>
         private CachedCredentials _cachedCredentials;
 
+        /// <summary>Set once the program's first login attempt is over (IndicateInitialLoginCompleted).</summary>
+        private readonly ManualResetEvent _initialLoginCompleted = new ManualResetEvent(false);
+
         public delegate void RetrieveCredentialsEventHandler(CredentialEventArgs e);
 
         public delegate void UserLoggedInEventHandler(Credentials credentials);
