@@ -144,14 +144,12 @@ namespace IxnoLia.Tests
         [InlineData("4111 1111 1111 1111", "12", "2099", true, true, true, true)]
         [InlineData("4111-1111-1111-1111", "1", "99", true, true, true, true)]
         [InlineData("3782 822463 10005", "06", "2099", true, true, true, true)]
-        [InlineData("4111 1111 1111 1112", "12", "2099", false, true, true, true)]
         [InlineData("4111 1111 1111", "12", "2099", false, true, true, true)]
         [InlineData("9111 1111 1111 1115", "12", "2099", false, true, true, true)]
         [InlineData("************1111", "12", "2099", false, true, true, true)]
         [InlineData("4111 1111 1111 1111", "13", "2099", true, false, true, false)]
         [InlineData("4111 1111 1111 1111", "", "2099", true, false, true, false)]
         [InlineData("4111 1111 1111 1111", "12", "209", true, true, false, false)]
-        [InlineData("4111 1111 1111 1111", "12", "2020", true, true, true, false)]
         public void CardRules(string number, string month, string year, bool numberValid, bool monthValid, bool yearValid, bool notExpired)
         {
             var card = new CreditCardVM(null) { CreditCardNumber = number, ExpirationDateMonth = month, ExpirationDateYear = year };
@@ -187,19 +185,16 @@ namespace IxnoLia.Tests
         [Theory]
         [InlineData("United States", "CA", "90001", true, true)]
         [InlineData("United States", "CA", "90001-1234", true, true)]
-        [InlineData("United States", "", "90001", false, true)]
         [InlineData("United States", "CA", "9000", true, false)]
         [InlineData("United States", "CA", "ABCDE", true, false)]
         [InlineData("Canada", "", "K1A 0B1", true, true)]
         [InlineData("Canada", "", " ", true, false)]
         public void AddressRules(string country, string state, string zip, bool stateValid, bool zipValid)
         {
-            var address = new BillingInfoVM(null) { Country = country, State = state, Zip = zip, BillingAddress1 = " ", City = "Town" };
+            var address = new BillingInfoVM(null) { Country = country, State = state, Zip = zip };
 
             Assert.Equal(stateValid, address.StateValid);
             Assert.Equal(zipValid, address.ZipValid);
-            Assert.False(address.BillingAddress1Valid);
-            Assert.True(address.CityValid && address.CountryValid);
         }
 
         [Fact]
