@@ -450,6 +450,7 @@ namespace IxnoLia.UI.Source
 
         public void CancelRestore()
         {
+            SoapAgentServiceApi.GetInstance().CancelTransfer();
             EndRestore();
         }
 
