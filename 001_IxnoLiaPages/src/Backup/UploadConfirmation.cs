@@ -59,6 +59,10 @@ namespace IxnoLia.Pages.Backup
 			else
 				Upload();
 
+			// An upload that did not start is reported here, as no progress will report it.
+			if (_state == UploadState.None)
+				UploadFailed(ProgressMode.Backup, 0);
+
 			StateChanged += OnStateChanged;
 		}
 

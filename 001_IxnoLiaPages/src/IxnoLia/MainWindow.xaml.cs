@@ -1748,7 +1748,7 @@ namespace IxnoLia
 		private void UserKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
 		{
 			// F5 refreshes the backup view only
-			if (restoreExplorer.Visibility == Visibility.Visible)
+			if (restoreExplorer.IsVisible)
 			{
 				return;
 			}
