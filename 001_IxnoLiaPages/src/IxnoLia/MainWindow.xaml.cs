@@ -125,7 +125,6 @@ namespace IxnoLia
 			_historyViewModel = new HistoryViewModel();
 			backupExpander.DataContext = _historyViewModel;
 			Loaded += MainWindowLoaded;
-			SizeChanged += MainWindowSizeChanged;
 			ContentRendered += MainWindowContentRendered;
 			MouseDown += delegate
 			{
@@ -346,6 +345,8 @@ namespace IxnoLia
 			ShowProgressIfAnyTransferInProgress();
 			SizeWindowFromPersistedData();
 			SizeWindowToScreen();
+			// Only now: the first layout, before Loaded, would keep the default size over the one kept.
+			SizeChanged += MainWindowSizeChanged;
 		}
 
 		private bool IsMouseOverElement(FrameworkElement element)

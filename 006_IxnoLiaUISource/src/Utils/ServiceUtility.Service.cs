@@ -10,12 +10,12 @@ namespace IxnoLia.UI.Source.Utils
         private static readonly TimeSpan ServiceTimeout = TimeSpan.FromSeconds(60);
 
         /// <summary>
-        /// Whether Windows' service control manager is there. Where it is not (this machine), the
-        /// agent service is the process of its name: the stand-in.
+        /// Whether Windows' service control manager holds the agent service. Where it does not (this
+        /// machine, or Windows with the stand-in), the agent service is the process of its name: the stand-in.
         /// </summary>
         private static bool HasServiceControlManager
         {
-            get { return RuntimeInformation.IsOSPlatform(OSPlatform.Windows); }
+            get { return RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && IsAgentServiceInstalled(); }
         }
 
         /// <summary>Starts the agent service and waits until it runs; false when it does not.</summary>

@@ -1,13 +1,15 @@
 using System;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 
 namespace IxnoLia.UI.Controls.Dialogs
 {
     /// <summary>
     /// The programs' message boxes. The owner may be a window, an element inside one (page, control),
-    /// or null (also the Application): the box is then owned by no window.
+    /// or null (also the Application): the box is then owned by no window. Called from a worker, the
+    /// box is shown on the owner's thread.
     /// </summary>
     public static class MessageUtil
     {
@@ -38,6 +40,11 @@ namespace IxnoLia.UI.Controls.Dialogs
 
         private static MessageBoxResult Show(object owner, string text, string caption, MessageBoxButton button, MessageBoxImage image)
         {
+            var dispatcherObject = owner as DispatcherObject;
+            if (dispatcherObject != null && !dispatcherObject.CheckAccess())
+            {
+                return (MessageBoxResult)dispatcherObject.Dispatcher.Invoke(new Func<MessageBoxResult>(() => Show(owner, text, caption, button, image)));
+            }
             Window window = OwnerWindow(owner);
             return window == null
                 ? MessageBox.Show(text, caption, button, image)

@@ -9,6 +9,7 @@ namespace IxnoLia.UI.Controls.Progress.ViewModel
     /// Follows the agent's migration (recover) of an account on a worker: every polling interval it
     /// asks the agent whether the migration failed (OnError, with a MigrationException) or, once
     /// requested, is over (OnSuccess). An agent that cannot be reached ends it with OnError too.
+    /// Started as a background worker, it raises them on the thread that started it (the window's).
     /// </summary>
     public class MigrationProgressViewModel
     {
@@ -26,7 +27,8 @@ namespace IxnoLia.UI.Controls.Progress.ViewModel
         public void StartProgressAsBackgroundWorker()
         {
             var worker = new BackgroundWorker();
-            worker.DoWork += (sender, e) => FollowMigration();
+            worker.DoWork += (sender, e) => e.Result = WaitForMigrationEnd();
+            worker.RunWorkerCompleted += (sender, e) => End((Exception)e.Result);
             worker.RunWorkerAsync();
         }
 
@@ -34,6 +36,14 @@ namespace IxnoLia.UI.Controls.Progress.ViewModel
         /// Polls the agent until the migration has failed or is over.
         /// </summary>
         public void FollowMigration()
+        {
+            End(WaitForMigrationEnd());
+        }
+
+        /// <summary>
+        /// Null once the migration is over, else why it failed.
+        /// </summary>
+        private Exception WaitForMigrationEnd()
         {
             try
             {
@@ -43,34 +53,39 @@ namespace IxnoLia.UI.Controls.Progress.ViewModel
                     if (agent.HasMigrationFailed)
                     {
                         var status = new AccountActionStatus { eAccountActionType = SOAPLOGINTYPE.MIGRATION.ToString(), status = "Failed", errorCode = -1 };
-                        Raise(new MigrationException(IxnoLia.UI.Resources.Resources.MigrationConfirmation_Migration_Failed, status));
-                        return;
+                        return new MigrationException(IxnoLia.UI.Resources.Resources.MigrationConfirmation_Migration_Failed, status);
                     }
                     CNSTransferStatus transfer = agent.GetTransferStatus();
                     if (agent.WasMigrationAlreadyRequested && (transfer == null || transfer.eTransferType != SOAPLOGINTYPE.MIGRATION))
                     {
-                        Action handler = OnSuccess;
-                        if (handler != null)
-                        {
-                            handler();
-                        }
-                        return;
+                        return null;
                     }
                     Thread.Sleep(_pollingIntervalMilliseconds);
                 }
             }
             catch (Exception e)
             {
-                Raise(e);
+                return e;
             }
         }
 
-        private void Raise(Exception e)
+        private void End(Exception error)
         {
-            Action<Exception> handler = OnError;
-            if (handler != null)
+            if (error == null)
             {
-                handler(e);
+                Action handler = OnSuccess;
+                if (handler != null)
+                {
+                    handler();
+                }
+            }
+            else
+            {
+                Action<Exception> handler = OnError;
+                if (handler != null)
+                {
+                    handler(error);
+                }
             }
         }
     }

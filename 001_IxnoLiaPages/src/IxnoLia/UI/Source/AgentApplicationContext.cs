@@ -227,7 +227,8 @@ namespace IxnoLia.UI.Source
                 CNSNotificationSettings notifications = agent.GetNotificationSettings();
                 ServiceAvailable();
 
-                if (!string.IsNullOrEmpty(migratedTo))
+                // Until the client listens (it subscribes once its main window is made), polling goes on.
+                if (!string.IsNullOrEmpty(migratedTo) && OnAccountMigrated != null)
                 {
                     Raise(OnAccountMigrated, migratedTo);
                     _statusPoll.Change(Timeout.Infinite, Timeout.Infinite);
