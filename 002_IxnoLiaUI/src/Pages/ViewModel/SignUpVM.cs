@@ -34,7 +34,6 @@ namespace IxnoLia.UI.Pages.ViewModel
         /// <summary>This computer, added to the account the user logged in to.</summary>
         public SignUpVM(string accountId, string computerName, Credentials credentials)
         {
-            AccountId = accountId;
             ComputerName = computerName;
             Email = credentials.ID;
             Password = credentials.Password;
@@ -42,9 +41,6 @@ namespace IxnoLia.UI.Pages.ViewModel
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
-
-        /// <summary>The billing account's ID, when adding to an existing account.</summary>
-        public string AccountId { get; private set; }
 
         public bool AddingToExistingAccount { get; private set; }
 

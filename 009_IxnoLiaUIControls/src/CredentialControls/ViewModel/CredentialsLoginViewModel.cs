@@ -22,7 +22,6 @@ namespace IxnoLia.UI.Controls.CredentialControls.ViewModel
         private string _password;
         private bool _keepLoggedIn;
         private string _errorMessage;
-        private bool _isBusy;
 
         public CredentialsLoginViewModel(AuthenticationMode mode)
         {
@@ -56,13 +55,6 @@ namespace IxnoLia.UI.Controls.CredentialControls.ViewModel
             private set { _errorMessage = value; OnPropertyChanged("ErrorMessage"); }
         }
 
-        /// <summary>A sign-in is being checked with the service.</summary>
-        public bool IsBusy
-        {
-            get { return _isBusy; }
-            private set { _isBusy = value; OnPropertyChanged("IsBusy"); }
-        }
-
         public bool IsUserAuthentic { get; private set; }
 
         /// <summary>The service's answer to the last sign-in.</summary>
@@ -79,14 +71,12 @@ namespace IxnoLia.UI.Controls.CredentialControls.ViewModel
         /// </summary>
         public void Authenticate(object dispatcher, Action completed)
         {
-            IsBusy = true;
             IsUserAuthentic = false;
             ErrorMessage = string.Empty;
             ZuoraBillingService.GetInstance().IsDeviceRegisteredAsync(ID, Password, HardwareIdentifier.ReadLocal().Id, dispatcher,
                 (sender, e) =>
                 {
                     Evaluate(e);
-                    IsBusy = false;
                     completed();
                 });
         }
