@@ -284,7 +284,8 @@ namespace IxnoLia.UI.Source
             else if (type == SOAPLOGINTYPE.UPLOAD && previous != SOAPLOGINTYPE.UPLOAD && CurrentState != ApplicationState.Backup)
             {
                 CurrentState = ApplicationState.Backup;
-                Raise(OnScheduledBackupStart);
+                // Apart from the lock held here: its listener waits for the UI thread, which may wait for the lock.
+                ThreadPool.QueueUserWorkItem(state => Raise(OnScheduledBackupStart));
             }
             else if (type == SOAPLOGINTYPE.RECOVER_FILE)
             {
