@@ -227,7 +227,8 @@ namespace IxnoLia.UI.Source
                 CNSNotificationSettings notifications = agent.GetNotificationSettings();
                 ServiceAvailable();
 
-                if (!string.IsNullOrEmpty(migratedTo))
+                // Until the client listens (it subscribes once its main window is made), polling goes on.
+                if (!string.IsNullOrEmpty(migratedTo) && OnAccountMigrated != null)
                 {
                     Raise(OnAccountMigrated, migratedTo);
                     _statusPoll.Change(Timeout.Infinite, Timeout.Infinite);
@@ -283,7 +284,8 @@ namespace IxnoLia.UI.Source
             else if (type == SOAPLOGINTYPE.UPLOAD && previous != SOAPLOGINTYPE.UPLOAD && CurrentState != ApplicationState.Backup)
             {
                 CurrentState = ApplicationState.Backup;
-                Raise(OnScheduledBackupStart);
+                // Apart from the lock held here: its listener waits for the UI thread, which may wait for the lock.
+                ThreadPool.QueueUserWorkItem(state => Raise(OnScheduledBackupStart));
             }
             else if (type == SOAPLOGINTYPE.RECOVER_FILE)
             {
