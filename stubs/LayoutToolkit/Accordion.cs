@@ -13,8 +13,6 @@ namespace System.Windows.Controls
     public enum AccordionSelectionMode
     {
         One,
-        OneOrMore,
-        ZeroOrOne,
         ZeroOrMore
     }
 
@@ -49,18 +47,17 @@ namespace System.Windows.Controls
         }
 
         /// <summary>
-        /// Keeps the selection within the mode: with One or ZeroOrOne, selecting an item unselects
-        /// the others; with One or OneOrMore, the last selected item cannot be unselected.
+        /// Keeps the selection within the mode: with One, selecting an item unselects the others,
+        /// and the last selected item cannot be unselected.
         /// </summary>
         internal bool ChangeSelection(AccordionItem item, bool selected)
         {
             var others = Items.OfType<AccordionItem>().Where(other => other != item).ToList();
-            if (selected && (SelectionMode == AccordionSelectionMode.One || SelectionMode == AccordionSelectionMode.ZeroOrOne))
+            if (selected && SelectionMode == AccordionSelectionMode.One)
             {
                 others.ForEach(other => other.IsSelected = false);
             }
-            return selected || SelectionMode == AccordionSelectionMode.ZeroOrOne || SelectionMode == AccordionSelectionMode.ZeroOrMore
-                   || others.Any(other => other.IsSelected);
+            return selected || SelectionMode == AccordionSelectionMode.ZeroOrMore || others.Any(other => other.IsSelected);
         }
     }
 
@@ -74,9 +71,6 @@ namespace System.Windows.Controls
 
         public static readonly RoutedEvent SelectedEvent = EventManager.RegisterRoutedEvent(
             "Selected", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(AccordionItem));
-
-        public static readonly RoutedEvent UnselectedEvent = EventManager.RegisterRoutedEvent(
-            "Unselected", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(AccordionItem));
 
         static AccordionItem()
         {
@@ -95,12 +89,6 @@ namespace System.Windows.Controls
             remove { RemoveHandler(SelectedEvent, value); }
         }
 
-        public event RoutedEventHandler Unselected
-        {
-            add { AddHandler(UnselectedEvent, value); }
-            remove { RemoveHandler(UnselectedEvent, value); }
-        }
-
         private Accordion ParentAccordion
         {
             get { return ItemsControl.ItemsControlFromItemContainer(this) as Accordion; }
@@ -115,8 +103,10 @@ namespace System.Windows.Controls
 
         private static void OnIsSelectedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var item = (AccordionItem)d;
-            item.RaiseEvent(new RoutedEventArgs((bool)e.NewValue ? SelectedEvent : UnselectedEvent, item));
+            if ((bool)e.NewValue)
+            {
+                ((AccordionItem)d).RaiseEvent(new RoutedEventArgs(SelectedEvent, d));
+            }
         }
     }
 

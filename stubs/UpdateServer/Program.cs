@@ -2,7 +2,7 @@
 // holds one installer file and the software version it installs. GetLatestSoftware answers that
 // version and the installer's address (UpdateSoftwareService.IsUpdateNeeded compares it with the
 // installed version); a GET of that address downloads the file (the update helper's DownloadInstaller).
-//   UpdateServer --installer file --version 1.2.3.4 [--url http://127.0.0.1:port/UpdateService/]
+//   UpdateServer --installer file --version 2.0.1 [--url http://127.0.0.1:port/UpdateService/]
 // The default address is the client's own setting UpdateServiceUrl.
 using System;
 using System.IO;
