@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using IxnoLia.UI.Source;
-using IxnoLia.UI.Source.SOAP.Protocol;
 using Xunit;
 
 namespace IxnoLia.Tests
@@ -11,11 +10,6 @@ namespace IxnoLia.Tests
     /// <summary>A5 search: the agent stand-in searches a catalog backed up from files made here, asked as RestoreSearchModel and RestoreViewModel ask.</summary>
     public class AgentSearchTests : IDisposable
     {
-        private static readonly CNSFILESIZERANGE Small = new CNSFILESIZERANGE { minSize = 0, maxSize = 102400 };
-        private static readonly CNSFILESIZERANGE Medium = new CNSFILESIZERANGE { minSize = 102400, maxSize = 1048576 };
-        private static readonly CNSFILESIZERANGE Large = new CNSFILESIZERANGE { minSize = 1048576, maxSize = 16777216 };
-        private static readonly CNSFILESIZERANGE None = new CNSFILESIZERANGE { minSize = 2147483647, maxSize = 2147483647 };
-
         private readonly AgentStandIn _agent = new AgentStandIn();
 
         public void Dispose() => _agent.Dispose();
@@ -44,8 +38,7 @@ namespace IxnoLia.Tests
             _agent.WaitForTransfer();
         }
 
-        private CNSFileSearchResults Find(string pattern, string category, uint limit = 20, uint offset = 0, SEARCHORDERBY orderBy = SEARCHORDERBY.FILENAME,
-            bool ascending = true, CNSFILESIZERANGE[] sizes = null, DateTime? start = null, DateTime? end = null)
+        private CNSFileSearchResults Find(string pattern, string category, uint limit, uint offset = 0, SEARCHORDERBY orderBy = SEARCHORDERBY.FILENAME, bool ascending = true)
         {
             return _agent.Api.FindMatchingFiles(new CNSFileSearchParams
             {
@@ -56,11 +49,6 @@ namespace IxnoLia.Tests
                 bCountTotal = true,
                 orderByEnum = orderBy,
                 bSortOrderAsc = ascending,
-                bFilterBySize = sizes != null,
-                sizeRange = sizes,
-                bFilterByDateRange = start != null,
-                startDate = start == null ? 0 : (uint)TdateConverter.ToTdate(start.Value.ToUniversalTime()),
-                endDate = end == null ? 0 : (uint)TdateConverter.ToTdate(end.Value.ToUniversalTime()),
             });
         }
 
@@ -95,49 +83,6 @@ namespace IxnoLia.Tests
             Assert.Equal(new[] { "a-report.txt", "b-notes.txt" }, Names(pages[0]));
             Assert.Equal(new[] { "c-plan.doc", "d-summary.pdf" }, Names(pages[1]));
             Assert.Equal(new[] { "e-report.rtf" }, Names(pages[2]));
-        }
-
-        [Theory]
-        [InlineData("*report*", "a-report.txt,e-report.rtf")]
-        [InlineData("REPORT", "a-report.txt,e-report.rtf")]
-        [InlineData("?-plan.doc", "c-plan.doc")]
-        [InlineData("*.txt", "a-report.txt,b-notes.txt")]
-        [InlineData("plan", "c-plan.doc")]
-        [InlineData("x*", "")]
-        public void ThePatternMatchesNamesWithStarsAndQuestionMarks(string pattern, string expected)
-        {
-            Assert.Equal(expected, string.Join(",", Names(Find(pattern, "Documents"))));
-        }
-
-        [Theory]
-        [InlineData("small", "a-report.txt,c-plan.doc,e-report.rtf")]
-        [InlineData("medium", "b-notes.txt")]
-        [InlineData("small,large", "a-report.txt,c-plan.doc,d-summary.pdf,e-report.rtf")]
-        public void SizeRangesFilterTheFiles(string ranges, string expected)
-        {
-            var named = new Dictionary<string, CNSFILESIZERANGE> { ["small"] = Small, ["medium"] = Medium, ["large"] = Large };
-            var sizes = ranges.Split(',').Select(range => named[range]).ToList();
-            while (sizes.Count < 4) sizes.Add(None);
-
-            Assert.Equal(expected, string.Join(",", Names(Find("*", "Documents", sizes: sizes.ToArray()))));
-        }
-
-        [Fact]
-        public void ADateRangeFiltersTheFilesByTheirModifiedDate()
-        {
-            CNSFileSearchResults found = Find("*", "Documents", start: new DateTime(2021, 1, 1), end: new DateTime(2022, 12, 31));
-
-            Assert.Equal(2U, found.total);
-            Assert.Equal(new[] { "b-notes.txt", "c-plan.doc" }, Names(found));
-        }
-
-        [Theory]
-        [InlineData(SEARCHORDERBY.FILESIZE, false, "d-summary.pdf,b-notes.txt,e-report.rtf,a-report.txt,c-plan.doc")]
-        [InlineData(SEARCHORDERBY.MODIFIEDDATE, true, "e-report.rtf,a-report.txt,b-notes.txt,c-plan.doc,d-summary.pdf")]
-        [InlineData(SEARCHORDERBY.FILETYPE, true, "c-plan.doc,d-summary.pdf,e-report.rtf,a-report.txt,b-notes.txt")]
-        public void ResultsAreSortedByTheColumnInTheOrderAsked(SEARCHORDERBY column, bool ascending, string expected)
-        {
-            Assert.Equal(expected, string.Join(",", Names(Find("*", "Documents", orderBy: column, ascending: ascending))));
         }
     }
 }

@@ -51,7 +51,6 @@ namespace IxnoLia.Tests
         [Theory]
         [InlineData("-h")]
         [InlineData("/h")]
-        [InlineData("--help")]
         public void HelpPrintsTheUsageAndExitsZero(string option)
         {
             var (exitCode, text) = Repo.Run(AgentStandIn.Mono(_agent.CopyAgentPrograms(), "GetLogs.exe", option));

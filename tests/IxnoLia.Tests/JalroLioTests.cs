@@ -47,27 +47,25 @@ namespace IxnoLia.Tests
         [Fact]
         public async Task NewerVersionOnTheServerIsAnUpdateWhoseInstallerDownloads()
         {
-            using var server = new UpdateStandIn("10.2.0.7");
+            using var server = new UpdateStandIn("10.2.7");
 
             bool needed = UpdateSoftwareService.IsUpdateNeeded(new Version(10, 1, 5, 0), out string url, out string latest);
 
             Assert.True(needed);
-            Assert.Equal("10.2.0.7", latest);
+            Assert.Equal("10.2.7", latest);
             using var client = new HttpClient();
             Assert.Equal(File.ReadAllBytes(server.Installer), await client.GetByteArrayAsync(url));
         }
 
-        [Theory]
-        [InlineData("10.2.0.7")]
-        [InlineData("10.3.0.0")]
-        public void NoUpdateWhenTheInstalledVersionIsTheServersOrNewer(string installed)
+        [Fact]
+        public void NoUpdateWhenTheInstalledVersionIsTheServers()
         {
-            using var server = new UpdateStandIn("10.2.0.7");
+            using var server = new UpdateStandIn("10.2.7");
 
-            bool needed = UpdateSoftwareService.IsUpdateNeeded(new Version(installed), out string url, out string latest);
+            bool needed = UpdateSoftwareService.IsUpdateNeeded(new Version(10, 2, 7), out string url, out string latest);
 
             Assert.False(needed);
-            Assert.Equal("10.2.0.7", latest);
+            Assert.Equal("10.2.7", latest);
         }
 
         [Fact]

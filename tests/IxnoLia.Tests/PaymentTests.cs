@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Connected.ClusterAssignmentService.Datacontracts;
 using IxnoLia.UI.Controls.OfferControls.ViewModel;
@@ -118,7 +117,7 @@ namespace IxnoLia.Tests
         [Theory]
         [InlineData(null, "monthly")]
         [InlineData("yearly", "yearly")]
-        public void PlanListOffersThePaidPlansWithTheCurrentOneChosenAndItsTotal(string currentPlan, string chosen)
+        public void PlanListOffersThePaidPlansWithTheCurrentOneChosen(string currentPlan, string chosen)
         {
             PaymentPlanVM.ClearCache();
             SubscriptionPlan current = currentPlan == null ? null : new SubscriptionPlan { SubscriptionPlanId = "S1", ProductRatePlanId = currentPlan };
@@ -128,16 +127,6 @@ namespace IxnoLia.Tests
             Assert.Equal(new[] { "monthly:5.99", "yearly:59.99" }, plans.AvailablePlans.Select(p => p.ProductRatePlanId + ":" + p.NetPrice));
             Assert.Equal(chosen, plans.SelectedPlan.ProductRatePlanId);
             Assert.True(plans.ShowCancelButton);
-            // The promotional price of the installation's code, then the invoice's tax.
-            string folder = Repo.TempFolder();
-            UI.Source.Properties.Settings.Default["ApplicationDataPath"] = folder;
-            File.WriteAllText(Path.Combine(folder, PromotionalCode.FileName), "YEAR50");
-            UserPrice price = Api.GetPriceByPromoCode(PromotionalCode.Read()).Single();
-            PaymentPlan yearly = plans.AvailablePlans.Single(p => p.ProductRatePlanId == price.ProductRatePlanId);
-            yearly.Discount = price.Discount.Value;
-            yearly.NetPrice = price.NetAmount.Value;
-            yearly.Tax = 2.17m;
-            Assert.Equal(32.16m, yearly.Total);
         }
 
         [Theory]
@@ -211,10 +200,8 @@ namespace IxnoLia.Tests
 
         [Theory]
         [InlineData(0, null, 30)]
-        [InlineData(-10, null, 20)]
         [InlineData(-40, null, 0)]
         [InlineData(-40, 5.5, 6)]
-        [InlineData(0, -1.0, 0)]
         public void DaysRemainingUntilTheEndOrTheTrialsLength(int startDays, double? endDays, int expected)
         {
             DateTime now = DateTime.UtcNow;

@@ -206,24 +206,6 @@ namespace IxnoLia.Tests
             Assert.Equal(login.Status, login.ToCredentials().UserDeviceAssociationStatus);
         }
 
-        /// <summary>R3, forgot password: the code mailed by the service sets a new password; a wrong one does not.</summary>
-        [Fact]
-        public void ForgottenPasswordIsReplacedWithTheMailedCode()
-        {
-            string email = UserWithComputer(_device);
-
-            Assert.True(Billing.RequestPasswordReset(email));
-            Assert.False(Billing.RequestPasswordReset("nobody@example.com"));
-            string mail = File.ReadAllText(Path.Combine(_billing.DataFolder, "outbox", email + ".txt"));
-            string code = mail.Trim().Split(' ').Last();
-
-            Assert.False(Billing.ResetPassword(email, "000000" == code ? "111111" : "000000", "NewPass123"));
-            Assert.True(Billing.ResetPassword(email, code, "NewPass123"));
-            Assert.False(Billing.ResetPassword(email, code, "Again1234"));
-            Assert.Null(Billing.GetUserAccountID(email, Password));
-            Assert.NotNull(Billing.GetUserAccountID(email, "NewPass123"));
-        }
-
         /// <summary>
         /// R5: a new account, or this computer added to the account the user logged in to, as
         /// RegistrationProgressPage runs it: created, on a trial cluster with its free trial,

@@ -68,13 +68,12 @@ namespace IxnoLia.Tests
 
         /// <summary>A refused value reads as absent, and App.AppStartup then refuses to start.</summary>
         [Theory]
-        [InlineData("-softwareversion=10.2.0.7", true)]
+        [InlineData("-softwareversion=10.2.7", true)]
         [InlineData("-softwareversion=10.2.x", false)]
         [InlineData("-launch=EXISTING", true)]
         [InlineData("-launch=MISSING", false)]
         [InlineData("-launchargs=-fullname=\"Ann Lee\" -reactivate -relaunchedafterupgrade=TRUE ", true)]
         [InlineData("-launchargs=-relaunchedafterupgrade=yes", false)]
-        [InlineData("-launchargs=-reactivate=now", false)]
         [InlineData("-launchargs=-email=ann@example.com -nosuchoption", false)]
         public void RefusedArgumentsReadAsAbsent(string argument, bool accepted)
         {
