@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using IxnoLia.UI.Source;
+using IxnoLia.UI.Source.SOAP.Protocol;
 using Xunit;
 
 namespace IxnoLia.Tests
@@ -38,7 +39,8 @@ namespace IxnoLia.Tests
             _agent.WaitForTransfer();
         }
 
-        private CNSFileSearchResults Find(string pattern, string category, uint limit, uint offset = 0, SEARCHORDERBY orderBy = SEARCHORDERBY.FILENAME, bool ascending = true)
+        private CNSFileSearchResults Find(string pattern, string category, uint limit, uint offset = 0, SEARCHORDERBY orderBy = SEARCHORDERBY.FILENAME,
+            bool ascending = true, CNSFILESIZERANGE[] sizes = null, DateTime? start = null, DateTime? end = null)
         {
             return _agent.Api.FindMatchingFiles(new CNSFileSearchParams
             {
@@ -49,6 +51,11 @@ namespace IxnoLia.Tests
                 bCountTotal = true,
                 orderByEnum = orderBy,
                 bSortOrderAsc = ascending,
+                bFilterBySize = sizes != null,
+                sizeRange = sizes,
+                bFilterByDateRange = start != null,
+                startDate = start == null ? 0 : (uint)TdateConverter.ToTdate(start.Value.ToUniversalTime()),
+                endDate = end == null ? 0 : (uint)TdateConverter.ToTdate(end.Value.ToUniversalTime()),
             });
         }
 
@@ -83,6 +90,18 @@ namespace IxnoLia.Tests
             Assert.Equal(new[] { "a-report.txt", "b-notes.txt" }, Names(pages[0]));
             Assert.Equal(new[] { "c-plan.doc", "d-summary.pdf" }, Names(pages[1]));
             Assert.Equal(new[] { "e-report.rtf" }, Names(pages[2]));
+        }
+    
+        [Fact]
+        public void SizeAndDateFiltersNarrowTheResultsAndTheColumnSortsThem()
+        {
+            var medium = new CNSFILESIZERANGE { minSize = 102400, maxSize = 1048576 };
+            var none = new CNSFILESIZERANGE { minSize = 2147483647, maxSize = 2147483647 };
+
+            Assert.Equal(new[] { "b-notes.txt" }, Names(Find("*", "Documents", 20, sizes: new[] { medium, none, none, none })));
+            Assert.Equal(new[] { "b-notes.txt", "c-plan.doc" }, Names(Find("*", "Documents", 20, start: new DateTime(2021, 1, 1), end: new DateTime(2022, 12, 31))));
+            Assert.Equal(new[] { "d-summary.pdf", "b-notes.txt", "e-report.rtf", "a-report.txt", "c-plan.doc" },
+                Names(Find("*", "Documents", 20, orderBy: SEARCHORDERBY.FILESIZE, ascending: false)));
         }
     }
 }
