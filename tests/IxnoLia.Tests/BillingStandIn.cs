@@ -20,13 +20,7 @@ namespace IxnoLia.Tests
         {
             DataFolder = Repo.TempFolder();
             Url = "http://127.0.0.1:" + Repo.FreePort() + "/AssignmentService.svc/";
-            _process = Process.Start(new ProcessStartInfo(Path.Combine(Repo.Root, "bin", "stubs", "BillingService", "BillingService"))
-            {
-                ArgumentList = { "--data", DataFolder, "--url", Url },
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            });
-            _process.StandardOutput.ReadLine();
+            _process = Repo.StartStandIn("BillingService", "--data", DataFolder, "--url", Url);
             BillingServiceSettings.Default["AssignmentServiceMachineName"] = Url;
             BillingServiceSettings.Default["UnitTestAssignmentServiceUrl"] = Url;
         }
@@ -39,10 +33,6 @@ namespace IxnoLia.Tests
         /// </summary>
         public void SetPaid(string email) => File.AppendAllText(Path.Combine(DataFolder, "paid-accounts.txt"), email + Environment.NewLine);
 
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
-        }
+        public void Dispose() => Repo.Stop(_process);
     }
 }

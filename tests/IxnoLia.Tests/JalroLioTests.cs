@@ -24,21 +24,11 @@ namespace IxnoLia.Tests
             Installer = Path.Combine(Repo.TempFolder(), "Setup.exe");
             File.WriteAllBytes(Installer, new byte[] { 0x4D, 0x5A, 1, 2, 3 });
             Url = "http://127.0.0.1:" + Repo.FreePort() + "/UpdateService/";
-            _process = Process.Start(new ProcessStartInfo(Path.Combine(Repo.Root, "bin", "stubs", "UpdateServer", "UpdateServer"))
-            {
-                ArgumentList = { "--installer", Installer, "--version", version, "--url", Url },
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            });
-            _process.StandardOutput.ReadLine();
+            _process = Repo.StartStandIn("UpdateServer", "--installer", Installer, "--version", version, "--url", Url);
             UI.Source.Properties.Settings.Default["UpdateServiceUrl"] = Url;
         }
 
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
-        }
+        public void Dispose() => Repo.Stop(_process);
     }
 
     /// <summary>U2 and U3's download: the update check of the update helper (MainWindow.worker_CheckForUpdate).</summary>

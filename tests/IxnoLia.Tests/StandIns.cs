@@ -41,6 +41,26 @@ namespace IxnoLia.Tests
             return port;
         }
 
+        /// <summary>
+        /// Starts the stand-in bin/stubs/{name}/{name} with the arguments and returns once it answers
+        /// (its first line says where).
+        /// </summary>
+        public static Process StartStandIn(string name, params string[] args)
+        {
+            var info = new ProcessStartInfo(Path.Combine(Root, "bin", "stubs", name, name)) { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in args) info.ArgumentList.Add(arg);
+            Process process = Process.Start(info);
+            process.StandardOutput.ReadLine();
+            return process;
+        }
+
+        /// <summary>Ends a stand-in started by StartStandIn.</summary>
+        public static void Stop(Process process)
+        {
+            process.Kill();
+            process.WaitForExit();
+        }
+
         /// <summary>Runs a program and returns its exit code and its output.</summary>
         public static (int ExitCode, string Output) Run(ProcessStartInfo info)
         {
@@ -70,13 +90,7 @@ namespace IxnoLia.Tests
         {
             DataFolder = Repo.TempFolder();
             Url = "http://127.0.0.1:" + Repo.FreePort() + "/AgentService/";
-            _process = Process.Start(new ProcessStartInfo(Path.Combine(Repo.Root, "bin", "stubs", "AgentService", "AgentService"))
-            {
-                ArgumentList = { "--data", DataFolder, "--url", Url },
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            });
-            _process.StandardOutput.ReadLine();
+            _process = Repo.StartStandIn("AgentService", "--data", DataFolder, "--url", Url);
             UI.Source.Properties.Settings.Default["AgentServiceUrl"] = Url;
             UI.Source.Properties.Settings.Default["ApplicationDataPath"] = DataFolder;
             SoapAgentServiceApi.DestroyInstance();
@@ -138,8 +152,7 @@ namespace IxnoLia.Tests
         public void Dispose()
         {
             SoapAgentServiceApi.DestroyInstance();
-            _process.Kill();
-            _process.WaitForExit();
+            Repo.Stop(_process);
         }
     }
 }
