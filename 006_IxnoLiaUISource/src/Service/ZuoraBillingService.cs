@@ -8,8 +8,9 @@ using IxnoLia.UI.Source.SoapAgentServiceWebReference;
 namespace IxnoLia.UI.Source.Service
 {
     /// <summary>
-    /// The billing / cluster-assignment / sign-in client over SOAP. One instance is shared; its
-    /// address is the setting AssignmentServiceMachineName, read at each call.
+    /// The billing / cluster-assignment / sign-in client over SOAP, through the agent service's
+    /// proxy (the same envelopes). One instance is shared; its address is the setting
+    /// AssignmentServiceMachineName, read at each call.
     /// </summary>
     public class ZuoraBillingService : IBillingServiceApi
     {
@@ -37,7 +38,7 @@ namespace IxnoLia.UI.Source.Service
         private static T Invoke<T>(string operation, params object[] namesAndValues)
         {
             BillingServiceSettings settings = BillingServiceSettings.Default;
-            var service = new AssignmentService(_unitTestMode ? settings.UnitTestAssignmentServiceUrl : settings.AssignmentServiceMachineName);
+            var service = new AgentService(_unitTestMode ? settings.UnitTestAssignmentServiceUrl : settings.AssignmentServiceMachineName);
             return service.Invoke<T>(operation, namesAndValues);
         }
 
