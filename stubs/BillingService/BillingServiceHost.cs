@@ -90,13 +90,11 @@ namespace BillingServiceStandIn
             return account == null ? null : new UserAccountID { ID = account.Id };
         });
 
-        public bool EmailExists(string email) =>
-            Use(s => s.Accounts.Any(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase)));
+        public bool EmailExists(string email) => Use(s => s.AccountOf(email) != null);
 
         public bool CreateAccount(string email, string password, string firstName, string lastName) => Use(s =>
         {
-            if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password)
-                || s.Accounts.Any(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase)))
+            if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password) || s.AccountOf(email) != null)
             {
                 return false;
             }
@@ -117,7 +115,7 @@ namespace BillingServiceStandIn
         /// <summary>Mails the account a reset code: the mail is outbox/&lt;email&gt;.txt of the data folder.</summary>
         public bool RequestPasswordReset(string email) => Use(s =>
         {
-            Account account = s.Accounts.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+            Account account = s.AccountOf(email);
             if (account == null)
             {
                 return false;
@@ -131,7 +129,7 @@ namespace BillingServiceStandIn
 
         public bool ResetPassword(string email, string resetCode, string newPassword) => Use(s =>
         {
-            Account account = s.Accounts.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+            Account account = s.AccountOf(email);
             if (account?.ResetCode == null || account.ResetCode != resetCode?.Trim() || string.IsNullOrEmpty(newPassword))
             {
                 return false;
@@ -154,7 +152,7 @@ namespace BillingServiceStandIn
         public bool CreateDCAccount(string deviceId, string machineName, string email, string firstName, string lastName,
             int communityId, int configurationId, string primaryServer, string secondaryServer) => Use(s =>
         {
-            Account account = s.Accounts.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+            Account account = s.AccountOf(email);
             Cluster cluster = s.Clusters.FirstOrDefault(c => c.Configuration.CommunityID == communityId && c.Configuration.ConfigurationID == configurationId);
             if (account == null || cluster == null || string.IsNullOrEmpty(deviceId))
             {

@@ -23,9 +23,15 @@ namespace BillingServiceStandIn
 
         public long Next() => ++LastNumber;
 
+        /// <summary>The billing account of the email (in any case), or null.</summary>
+        public Account AccountOf(string email) => Accounts.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase));
+
         /// <summary>The billing account of the email whose password hashes to passwordHash, or null.</summary>
-        public Account SignInHashed(string email, string passwordHash) =>
-            Accounts.FirstOrDefault(a => string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase) && a.PasswordHash == passwordHash);
+        public Account SignInHashed(string email, string passwordHash)
+        {
+            Account account = AccountOf(email);
+            return account?.PasswordHash == passwordHash ? account : null;
+        }
 
         public Account SignIn(string email, string password) => SignInHashed(email, PreRegistrationHelper.GetPasswordHash(password));
 
