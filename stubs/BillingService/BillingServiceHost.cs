@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Connected.ClusterAssignmentService.Datacontracts;
+using IxnoLia.UI.Source.CreditCard;
 
 namespace BillingServiceStandIn
 {
@@ -50,7 +51,7 @@ namespace BillingServiceStandIn
         /// <summary>Keeps the card on file, its number masked; false for a card that cannot pay.</summary>
         private static bool KeepCard(Account account, PaymentInfo card)
         {
-            string digits = new string((card.CreditCardNumber ?? "").Where(char.IsDigit).ToArray());
+            string digits = CreditCardType.Digits(card.CreditCardNumber);
             if (digits.Length < 12 || new DateTime(Math.Max(card.CreditCardExpirationYear, 1), Math.Clamp(card.CreditCardExpirationMonth, 1, 12), 1).AddMonths(1) <= DateTime.Now)
             {
                 return false;
