@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Connected.ClusterAssignmentService.Datacontracts;
 using IxnoLia.UI.Source.Service;
+using Xunit;
 
 namespace IxnoLia.Tests
 {
@@ -26,6 +28,18 @@ namespace IxnoLia.Tests
         }
 
         public IBillingServiceApi Api => ZuoraBillingService.GetInstance();
+
+        /// <summary>A new user whose backup account is on the device, on its free trial, as registration leaves it.</summary>
+        public string NewUserOn(string deviceId, string password)
+        {
+            string email = Guid.NewGuid().ToString("N") + "@example.com";
+            Assert.True(Api.CreateAccount(email, password, "Ann", "Smith"));
+            AgentConfiguration cluster = Api.AssignToCluster(null);
+            Assert.True(Api.CreateDCAccount(deviceId, "HOME", email, "Ann", "Smith", cluster.CommunityID, cluster.ConfigurationID,
+                cluster.PrimaryIPaddress, cluster.SecondaryIPaddress));
+            Assert.True(Api.SubscribeUserToFreePlan(email, password, deviceId));
+            return email;
+        }
 
         /// <summary>
         /// Lets the account's payments clear, by listing its email in the stand-in's

@@ -25,18 +25,6 @@ namespace IxnoLia.Tests
 
         public PaymentTests(BillingStandIn billing) => _billing = billing;
 
-        /// <summary>A user whose backup account is on this computer, on its free trial, as registration leaves it.</summary>
-        private string NewUserOnThisComputer()
-        {
-            string email = Guid.NewGuid().ToString("N") + "@example.com";
-            Assert.True(Api.CreateAccount(email, Password, "Ann", "Smith"));
-            AgentConfiguration cluster = Api.AssignToCluster(null);
-            Assert.True(Api.CreateDCAccount(ThisComputer, "PC", email, "Ann", "Smith", cluster.CommunityID, cluster.ConfigurationID,
-                cluster.PrimaryIPaddress, cluster.SecondaryIPaddress));
-            Assert.True(Api.SubscribeUserToFreePlan(email, Password, ThisComputer));
-            return email;
-        }
-
         /// <summary>What the user types into the payment form.</summary>
         private static void TypeCard(PaymentInfoVM vm, string number = "4111 1111 1111 1111", string state = "CA")
         {
@@ -55,7 +43,7 @@ namespace IxnoLia.Tests
         [Fact]
         public void PaymentTabShowsTheTrialAndChangesTheCardOnFile()
         {
-            string email = NewUserOnThisComputer();
+            string email = _billing.NewUserOn(ThisComputer, Password);
 
             var vm = new PaymentInfoVM(email, Password);
 
@@ -83,7 +71,7 @@ namespace IxnoLia.Tests
         [Fact]
         public void PaymentTabSavesAutoRenewRenewsAndCancelsTheSubscription()
         {
-            string email = NewUserOnThisComputer();
+            string email = _billing.NewUserOn(ThisComputer, Password);
             var vm = new PaymentInfoVM(email, Password);
             Assert.False(vm.RenewUserSubscription());
             TypeCard(vm);
@@ -189,7 +177,7 @@ namespace IxnoLia.Tests
         [Fact]
         public void OfferHeaderCountsDownTheDaysOfTheTrial()
         {
-            string email = NewUserOnThisComputer();
+            string email = _billing.NewUserOn(ThisComputer, Password);
             PaymentPlan trial = new PaymentInfoVM(email, Password).PlanVM.SelectedPlan;
 
             int days = FreeTrialOfferViewModel.CalculateDaysRemaining(trial.SubscriptionStartDate.Value, trial.SubscriptionEndDate.Value);

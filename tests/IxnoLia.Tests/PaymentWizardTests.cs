@@ -31,12 +31,7 @@ namespace IxnoLia.Tests
         /// </summary>
         private PaymentInformationViewModel WizardOfNewUser(string plan, string state, out string email)
         {
-            email = Guid.NewGuid().ToString("N") + "@example.com";
-            Assert.True(Api.CreateAccount(email, Password, "Ann", "Smith"));
-            AgentConfiguration cluster = Api.AssignToCluster(null);
-            Assert.True(Api.CreateDCAccount(ThisComputer, "PC", email, "Ann", "Smith", cluster.CommunityID, cluster.ConfigurationID,
-                cluster.PrimaryIPaddress, cluster.SecondaryIPaddress));
-            Assert.True(Api.SubscribeUserToFreePlan(email, Password, ThisComputer));
+            email = _billing.NewUserOn(ThisComputer, Password);
             ApplicationContext.Instance.CacheCredentials(new Credentials { ID = email, Password = Password, DeviceId = ThisComputer });
 
             PaymentPlanVM plans = PaymentPlanVM.FetchAvailablePlans(null, true, false);

@@ -50,18 +50,6 @@ namespace IxnoLia.Tests
 
         private XElement ConnectionInfo => XDocument.Load(Path.Combine(_agent.DataFolder, "ConnectionInfo.xml")).Root;
 
-        /// <summary>A user with an account on another computer, with its free trial.</summary>
-        private string UserWithComputer(string deviceId)
-        {
-            string email = Guid.NewGuid().ToString("N") + "@example.com";
-            Assert.True(Billing.CreateAccount(email, Password, "Ann", "Smith"));
-            AgentConfiguration config = Billing.AssignToCluster(null);
-            Assert.True(Billing.CreateDCAccount(deviceId, "HOME", email, "Ann", "Smith", config.CommunityID, config.ConfigurationID,
-                config.PrimaryIPaddress, config.SecondaryIPaddress));
-            Assert.True(Billing.SubscribeUserToFreePlan(email, Password, deviceId));
-            return email;
-        }
-
         /// <summary>The progress a page's worker is given, as the percentages reported.</summary>
         private static (BackgroundWorker Worker, ConcurrentBag<int> Percentages) Worker()
         {
@@ -189,7 +177,7 @@ namespace IxnoLia.Tests
         [InlineData(AuthenticationMode.Local, "this computer", true)]
         public void SignInIsAuthenticWhenTheModeAcceptsTheDevicesStatus(AuthenticationMode mode, string state, bool authentic)
         {
-            string email = UserWithComputer(state == "other computer" ? "other-device" : _device);
+            string email = _billing.NewUserOn(state == "other computer" ? "other-device" : _device, Password);
             if (state == "unfinished here")
             {
                 Assert.True(Billing.UpdateAccount(_device, null, null, "ActivationFailed"));
@@ -219,7 +207,7 @@ namespace IxnoLia.Tests
             RegistrationViewModel.SignUpVM signUp;
             if (existingAccount)
             {
-                string existing = UserWithComputer("other-device");
+                string existing = _billing.NewUserOn("other-device", Password);
                 var credentials = new Credentials { ID = existing, Password = Password, DeviceId = _device };
                 signUp = new RegistrationViewModel.SignUpVM(Billing.GetUserAccountID(existing, Password).ID, "LAPTOP", credentials);
             }
@@ -258,7 +246,7 @@ namespace IxnoLia.Tests
         [Fact]
         public void MigrationMovesTheAccountHereAndTheAgentRecoversIt()
         {
-            string email = UserWithComputer("other-device");
+            string email = _billing.NewUserOn("other-device", Password);
             var migration = new RegistrationViewModel.MigrateAccountVM { ComputerName = "LAPTOP" };
             migration.UpdateFromUserAccount(Billing.FindExistingAccounts(email, Password).Single(a => a.DeviceSerialNumber != ""));
             ApplicationContext.Instance.CacheCredentials(new Credentials { ID = email, Password = Password, DeviceId = _device }, true);
@@ -298,7 +286,7 @@ namespace IxnoLia.Tests
         [Fact]
         public void ReactivationMovesTheDeviceToANewAccountOnAPaidCluster()
         {
-            string email = UserWithComputer(_device);
+            string email = _billing.NewUserOn(_device, Password);
             var paid = Billing.AssignToCluster(new PreregistrationInfo { SubscriptionPlanType = PlanType.Standard });
             Assert.True(Billing.CreateDCAccount(_device, "HOME", email, "Ann", "Smith", paid.CommunityID, paid.ConfigurationID,
                 paid.PrimaryIPaddress, paid.SecondaryIPaddress));
