@@ -26,7 +26,7 @@ namespace IxnoLia.Tests
         public PaymentTests(BillingStandIn billing) => _billing = billing;
 
         /// <summary>What the user types into the payment form.</summary>
-        private static void TypeCard(PaymentInfoVM vm, string number = "4111 1111 1111 1111", string state = "CA")
+        internal static void TypeCard(PaymentInfoVM vm, string number = "4111 1111 1111 1111", string state = "CA")
         {
             vm.CreditCardInfo.NameOnCreditCard = "Ann Smith";
             vm.CreditCardInfo.CreditCardNumber = number;

@@ -37,18 +37,7 @@ namespace IxnoLia.Tests
             PaymentPlanVM plans = PaymentPlanVM.FetchAvailablePlans(null, true, false);
             plans.SelectedPlan = plans.AvailablePlans.Single(p => p.ProductRatePlanId == plan);
             var wizard = new PaymentInformationViewModel { PaymentInfoViewModel = new PaymentInfoVM(email, Password, isOnlinePurchase: true, plan: plans) };
-            CreditCardVM card = wizard.PaymentInfoViewModel.CreditCardInfo;
-            card.NameOnCreditCard = "Ann Smith";
-            card.CreditCardNumber = "4111 1111 1111 1111";
-            card.ExpirationDateMonth = "12";
-            card.ExpirationDateYear = "2099";
-            card.SecurityCode = "123";
-            BillingInfoVM address = wizard.PaymentInfoViewModel.BillingInfo;
-            address.BillingAddress1 = "1 Main St";
-            address.City = "Town";
-            address.State = state;
-            address.Zip = "90001";
-            address.Country = "United States";
+            PaymentTests.TypeCard(wizard.PaymentInfoViewModel, state: state);
             return wizard;
         }
 
