@@ -30,7 +30,7 @@ namespace IxnoLia.Tests
             Assert.True(api.StartBackup());
             _agent.WaitForTransfer();
 
-            LogEvent last = UserLogsFactory.DeserializeUserLogs(api.GetLogs()).FindLast(logEvent => logEvent.EventName == "Backup");
+            LogEvent last = _agent.LastEvent("Backup");
             LogEventDetails details = UserLogsFactory.DeserializeAdvLogs(api.GetLogEventDetails(UInt64.Parse(last.TrueName)));
             var record = new HistoryRecord(HistoryWindow.HistoryMode.LastBackup, last, details);
             var export = new StringWriter();
