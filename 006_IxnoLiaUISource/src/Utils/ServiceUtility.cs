@@ -33,7 +33,7 @@ namespace IxnoLia.UI.Source.Utils
         {
             if (!HasServiceControlManager)
             {
-                return Process.GetProcessesByName(AgentServiceName).Length > 0;
+                return IsSpecifiedAppRunning(AgentServiceName);
             }
             using (var service = new ServiceController(AgentServiceName))
             {
