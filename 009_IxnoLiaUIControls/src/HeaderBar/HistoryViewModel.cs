@@ -1,6 +1,6 @@
 using System;
-using System.ComponentModel;
 using System.Linq;
+using IxnoLia.UI.Controls.Explorer.ViewModel;
 using IxnoLia.UI.Source;
 using IxnoLia.UI.Source.SOAP.Protocol;
 
@@ -10,10 +10,8 @@ namespace IxnoLia.UI.Controls.HeaderBar
     /// The last and the next backup as the upload panel's header shows them, from the agent's
     /// backup dates and schedule (ReCalculateBackupDateString reads them again).
     /// </summary>
-    public class HistoryViewModel : INotifyPropertyChanged
+    public class HistoryViewModel : ViewModelBase
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public HistoryViewModel()
         {
             ReCalculateBackupDateString();
@@ -43,11 +41,7 @@ namespace IxnoLia.UI.Controls.HeaderBar
             uint next = agent.GetNextBackupTime();
             LastBackup = last == null ? IxnoLia.UI.Resources.Resources.History_Never : Format(last.date);
             NextBackup = next == 0 ? IxnoLia.UI.Resources.Resources.History_NotScheduled : Format(next);
-            PropertyChangedEventHandler handler = PropertyChanged;
-            if (handler != null)
-            {
-                handler(this, new PropertyChangedEventArgs(null));
-            }
+            OnPropertyChanged(null);
         }
 
         private static string Format(uint tdate)

@@ -1,6 +1,6 @@
 using System;
-using System.ComponentModel;
 using Connected.ClusterAssignmentService.Datacontracts;
+using IxnoLia.UI.Controls.Explorer.ViewModel;
 using IxnoLia.UI.Source.AsyncHelpers;
 using IxnoLia.UI.Source.Model;
 using IxnoLia.UI.Source.Service;
@@ -13,7 +13,7 @@ namespace IxnoLia.UI.Controls.CredentialControls.ViewModel
     /// What the user types into a login window, and the service's answer to it: the sign-in is
     /// authentic when the billing service's status for this device is one the mode accepts.
     /// </summary>
-    public class CredentialsLoginViewModel : INotifyPropertyChanged
+    public class CredentialsLoginViewModel : ViewModelBase
     {
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(CredentialsLoginViewModel));
 
@@ -27,8 +27,6 @@ namespace IxnoLia.UI.Controls.CredentialControls.ViewModel
         {
             _mode = mode;
         }
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public string ID
         {
@@ -120,15 +118,6 @@ namespace IxnoLia.UI.Controls.CredentialControls.ViewModel
                 default:
                     ErrorMessage = Resource.InvalidCredentialsMessage;
                     break;
-            }
-        }
-
-        private void OnPropertyChanged(string property)
-        {
-            PropertyChangedEventHandler handler = PropertyChanged;
-            if (handler != null)
-            {
-                handler(this, new PropertyChangedEventArgs(property));
             }
         }
     }

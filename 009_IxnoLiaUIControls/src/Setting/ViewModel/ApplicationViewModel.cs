@@ -1,5 +1,5 @@
-using System.ComponentModel;
 using System.Reflection;
+using IxnoLia.UI.Controls.Explorer.ViewModel;
 using IxnoLia.UI.Source.Utils;
 
 namespace IxnoLia.UI.Controls.Setting.ViewModel
@@ -8,10 +8,8 @@ namespace IxnoLia.UI.Controls.Setting.ViewModel
     /// The program and agent summary (About): the program's version, the agent's version and the
     /// account number, read by Initialize from the agent's settings files.
     /// </summary>
-    public class ApplicationViewModel : INotifyPropertyChanged
+    public class ApplicationViewModel : ViewModelBase
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public string ApplicationVersion { get; private set; }
 
         public string AgentVersion { get; private set; }
@@ -26,15 +24,6 @@ namespace IxnoLia.UI.Controls.Setting.ViewModel
                 XmlSettingsUtil.GetVersion() ?? IxnoLia.UI.Resources.Resources.About_Unknown);
             AccountNumber = string.Format(IxnoLia.UI.Resources.Resources.About_AccountNumber, XmlSettingsUtil.GetAccountNumber());
             OnPropertyChanged(null);
-        }
-
-        private void OnPropertyChanged(string name)
-        {
-            PropertyChangedEventHandler handler = PropertyChanged;
-            if (handler != null)
-            {
-                handler(this, new PropertyChangedEventArgs(name));
-            }
         }
     }
 }

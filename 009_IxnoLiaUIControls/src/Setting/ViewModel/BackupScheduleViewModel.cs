@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using IxnoLia.UI.Controls.Explorer.ViewModel;
 using IxnoLia.UI.Source;
 
 namespace IxnoLia.UI.Controls.Setting.ViewModel
@@ -12,10 +12,8 @@ namespace IxnoLia.UI.Controls.Setting.ViewModel
     /// time. Initialize reads it, Save writes it back (false when the agent refuses it: a time out
     /// of range, or no day while on).
     /// </summary>
-    public class BackupScheduleViewModel : INotifyPropertyChanged
+    public class BackupScheduleViewModel : ViewModelBase
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public BackupScheduleViewModel()
         {
             Days = Enumerable.Range(0, 7).Select(day => new ScheduleDay(CultureInfo.CurrentCulture.DateTimeFormat.GetDayName((DayOfWeek)day))).ToList();
@@ -46,11 +44,7 @@ namespace IxnoLia.UI.Controls.Setting.ViewModel
             }
             Hour = schedule.hour;
             Minute = schedule.minute;
-            PropertyChangedEventHandler handler = PropertyChanged;
-            if (handler != null)
-            {
-                handler(this, new PropertyChangedEventArgs(null));
-            }
+            OnPropertyChanged(null);
         }
 
         public bool Save()

@@ -1,4 +1,4 @@
-using System.ComponentModel;
+using IxnoLia.UI.Controls.Explorer.ViewModel;
 using IxnoLia.UI.Source;
 
 namespace IxnoLia.UI.Controls.Setting.ViewModel
@@ -7,10 +7,8 @@ namespace IxnoLia.UI.Controls.Setting.ViewModel
     /// Which notifications the client shows, as the agent keeps them: Initialize reads them, Save
     /// writes them back.
     /// </summary>
-    public class NotificationViewModel : INotifyPropertyChanged
+    public class NotificationViewModel : ViewModelBase
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-
         public bool EnableUploadInProgressPopup { get; set; }
 
         public bool EnableUploadCompletePopup { get; set; }
@@ -26,11 +24,7 @@ namespace IxnoLia.UI.Controls.Setting.ViewModel
             EnableUploadCompletePopup = settings.bUploadCompletePopup;
             EnableUploadFailedPopup = settings.bUploadFailedPopup;
             EnableWarnOnNoBackupFor7Days = settings.bWarnOnNoBackupFor7Days;
-            PropertyChangedEventHandler handler = PropertyChanged;
-            if (handler != null)
-            {
-                handler(this, new PropertyChangedEventArgs(null));
-            }
+            OnPropertyChanged(null);
         }
 
         public void Save()
