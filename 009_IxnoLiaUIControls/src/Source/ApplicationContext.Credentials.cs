@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Caching;
-using System.Threading;
 using IxnoLia.UI.Source.Model;
 
 namespace IxnoLia.UI.Source
@@ -20,9 +19,6 @@ namespace IxnoLia.UI.Source
 
         /// <summary>The entry now cached: an entry replaced by a newer one is removed unnoticed.</summary>
         private CachedCredentials _cachedCredentials;
-
-        /// <summary>Set once the program's first login attempt is over (IndicateInitialLoginCompleted).</summary>
-        private readonly ManualResetEvent _initialLoginCompleted = new ManualResetEvent(false);
 
         public delegate void RetrieveCredentialsEventHandler(CredentialEventArgs e);
 
@@ -110,16 +106,6 @@ namespace IxnoLia.UI.Source
         {
             _credentialCache.Remove(CredentialsCacheKey);
         }
-
-        /// <summary>The program's first login attempt is over (its window shows who is logged in).</summary>
-        public void IndicateInitialLoginCompleted()
-        {
-            _initialLoginCompleted.Set();
-            InitialLoginCompleted();
-        }
-
-        /// <summary>Where the program's login state follows the end of the first login attempt.</summary>
-        partial void InitialLoginCompleted();
 
         private void CredentialsRemovedFromCache(CacheEntryRemovedArguments arguments)
         {

@@ -31,6 +31,7 @@ namespace IxnoLia.UI.Source
     public partial class ApplicationContext
     {
         private readonly AutoResetEvent _loginWindowAllowed = new AutoResetEvent(true);
+        private readonly ManualResetEvent _initialLoginCompleted = new ManualResetEvent(false);
         private volatile InitialLoginState _initialLoginState = InitialLoginState.Unknown;
 
         /// <summary>
@@ -43,8 +44,10 @@ namespace IxnoLia.UI.Source
             protected set { _initialLoginState = value; }
         }
 
-        partial void InitialLoginCompleted()
+        /// <summary>The program's first login attempt is over (its window shows who is logged in).</summary>
+        public void IndicateInitialLoginCompleted()
         {
+            _initialLoginCompleted.Set();
             InitialLoginAttemptCurrentStatus = InitialLoginState.Completed;
         }
 
