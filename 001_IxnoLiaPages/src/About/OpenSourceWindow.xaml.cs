@@ -1,7 +1,7 @@
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Navigation;
 using IxnoLia.Pages.About.ViewModel;
+using IxnoLia.UI.Source.Utils;
 
 namespace IxnoLia.Pages.About
 {
@@ -18,9 +18,7 @@ namespace IxnoLia.Pages.About
 
         private void LinkRequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            using (Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }))
-            {
-            }
+            BrowserUtils.LaunchUrl(e.Uri.AbsoluteUri);
             e.Handled = true;
         }
 
