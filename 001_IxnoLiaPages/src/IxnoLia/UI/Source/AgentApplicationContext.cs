@@ -481,11 +481,11 @@ namespace IxnoLia.UI.Source
         }
 
         /// <summary>
-        /// A subscription was bought: the account is active again.
+        /// A subscription was bought (its caller has cleared the agent's expired flag): the account
+        /// is active again.
         /// </summary>
         public void ActivateAccount()
         {
-            SoapAgentServiceApi.GetInstance().SetAccountExpired(false);
             if (CurrentState == ApplicationState.AccountExpired)
             {
                 CurrentState = ApplicationState.Idle;
