@@ -13,7 +13,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Connected.ClusterAssignmentService.Datacontracts;
@@ -159,7 +158,7 @@ namespace IxnoLia.UI
         protected virtual string GetRegistrationCmdLine(UserProfile profile, string password, string accountNumber)
         {
             string account = string.IsNullOrEmpty(accountNumber) ? string.Empty : "-account " + accountNumber + " ";
-            return account + "-techid " + Quote(profile.Email) + " -password " + Quote(password);
+            return account + "-techid " + StartupParameters.Quote(profile.Email) + " -password " + StartupParameters.Quote(password);
         }
 
         protected virtual ProcessStartInfo GetProcessStartInfo(string workingDirectory, string fileName, string arguments)
@@ -237,26 +236,6 @@ namespace IxnoLia.UI
                 settings.Root.SetElementValue(namesAndValues[i], namesAndValues[i + 1]);
             }
             settings.Save(path);
-        }
-
-        /// <summary>Quotes an argument by the Windows command-line rules (as AccountMigrator does).</summary>
-        private static string Quote(string value)
-        {
-            var sb = new StringBuilder("\"");
-            int backslashes = 0;
-            foreach (char c in value ?? string.Empty)
-            {
-                if (c == '\\')
-                {
-                    backslashes++;
-                    continue;
-                }
-                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
-                sb.Append(c);
-                backslashes = 0;
-            }
-            sb.Append('\\', backslashes * 2);
-            return sb.Append('"').ToString();
         }
     }
 }

@@ -164,11 +164,11 @@ namespace IxnoLia.UI
         }
 
         /// <summary>
-        /// The value in quotes, so that CommandLineToArgvW gives it back whole.
+        /// The value in quotes, so that CommandLineToArgvW gives it back whole; null gives "".
         /// </summary>
-        private static string Quote(string value)
+        public static string Quote(string value)
         {
-            return "\"" + Escape(value) + "\"";
+            return "\"" + Escape(value ?? string.Empty) + "\"";
         }
 
         /// <summary>
