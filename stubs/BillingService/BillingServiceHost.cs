@@ -220,7 +220,11 @@ namespace BillingServiceStandIn
             device.Account.PrimaryClusterServer = primaryServer ?? device.Account.PrimaryClusterServer;
             device.Account.SecondaryClusterServer = secondaryServer ?? device.Account.SecondaryClusterServer;
             device.Updated = DateTime.Now;
-            return new ConnectedAccountNumStatus { Success = true, Status = device.Status, AccountNumber = device.AccountNumber };
+            // The reply gives the status the device had (T: its activation never finished, so the wizard
+            // activates it afresh); moved here and activated by the wizard, it is registered.
+            var moved = new ConnectedAccountNumStatus { Success = true, Status = device.Status, AccountNumber = device.AccountNumber };
+            device.Status = 'A';
+            return moved;
         });
 
         public bool SubscribeUserToFreePlan(string email, string password, string deviceId) => Use(s =>

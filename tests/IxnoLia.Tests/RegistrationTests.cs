@@ -182,16 +182,21 @@ namespace IxnoLia.Tests
             {
                 Assert.True(Billing.UpdateAccount(_device, null, null, "ActivationFailed"));
             }
-            var login = new CredentialsLoginViewModel(mode) { ID = email, Password = state == "wrong password" ? "wrong" : Password };
-            var done = new ManualResetEventSlim();
+            CredentialsLoginViewModel login = SignIn(mode, email, state == "wrong password" ? "wrong" : Password);
 
-            login.Authenticate(null, done.Set);
-
-            Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
             Assert.Equal(authentic, login.IsUserAuthentic);
             Assert.Equal(authentic, string.IsNullOrEmpty(login.ErrorMessage));
             Assert.Equal(_device, login.ToCredentials().DeviceId);
             Assert.Equal(login.Status, login.ToCredentials().UserDeviceAssociationStatus);
+        }
+
+        private static CredentialsLoginViewModel SignIn(AuthenticationMode mode, string email, string password)
+        {
+            var login = new CredentialsLoginViewModel(mode) { ID = email, Password = password };
+            var done = new ManualResetEventSlim();
+            login.Authenticate(null, done.Set);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+            return login;
         }
 
         /// <summary>
@@ -255,13 +260,8 @@ namespace IxnoLia.Tests
             ConnectedAccountNumStatus moved = migration.MigrateAccount(Billing);
             Assert.True(moved.Success);
             Assert.True(migration.RegisterForFreeTrial(Billing));
-            var config = new AgentConfiguration
-            {
-                PrimaryIPaddress = migration.PrimaryClusterServer, PrimaryPorts = new[] { 16384 }, SecondaryIPaddress = migration.SecondaryClusterServer,
-                SecondaryPorts = new[] { 16384 }, CommunityID = migration.CommunityID, ConfigurationID = migration.ConfigurationID, Certificate = migration.Certificate
-            };
             var profile = new AltUserProfile { Email = email, FirstName = "Ann", LastName = "Smith" };
-            Assert.True(new Registration.AccountMigrator(config).ActivateAccount(profile, Password, worker, moved.AccountNumber.ToString()));
+            Assert.True(new Registration.AccountMigrator(ClusterOf(migration)).ActivateAccount(profile, Password, worker, moved.AccountNumber.ToString()));
             // MigrationProgressPage.StartDataMigration
             _agent.Api.SetTechIdAndPassword("", Password);
             _agent.Api.RecoverAccount(moved.AccountNumber.ToString());
@@ -276,6 +276,33 @@ namespace IxnoLia.Tests
             Assert.Null(ConnectionInfo.Element("Email"));
             Assert.Equal(new[] { 60, 75, 90, 95 }, Reported(percentages, 4));
             Assert.False(Purchased(email));
+        }
+
+        /// <summary>The cluster MigrationProgressPage activates the agent on, from the migration selections.</summary>
+        private static AgentConfiguration ClusterOf(RegistrationViewModel.MigrateAccountVM migration) => new AgentConfiguration
+        {
+            PrimaryIPaddress = migration.PrimaryClusterServer, PrimaryPorts = new[] { 16384 }, SecondaryIPaddress = migration.SecondaryClusterServer,
+            SecondaryPorts = new[] { 16384 }, CommunityID = migration.CommunityID, ConfigurationID = migration.ConfigurationID, Certificate = migration.Certificate
+        };
+
+        /// <summary>
+        /// R6: this computer's device whose activation failed earlier (status T), recovered as
+        /// MigrationProgressPage runs it: moved, then activated afresh; the sign-in then accepts it.
+        /// </summary>
+        [Fact]
+        public void RecoveryOfAFailedActivationLeavesTheDeviceRegistered()
+        {
+            string email = _billing.NewUserOn(_device, Password);
+            Assert.True(Billing.UpdateAccount(_device, null, null, "ActivationFailed"));
+            var migration = new RegistrationViewModel.MigrateAccountVM();
+            migration.UpdateFromUserAccount(Billing.FindExistingAccounts(email, Password).Single(a => a.DeviceSerialNumber != ""));
+
+            ConnectedAccountNumStatus moved = migration.MigrateAccount(Billing);
+            Assert.Equal('T', moved.Status);
+            Assert.True(new Registration.AccountActivator(ClusterOf(migration)).ActivateAccount(new AltUserProfile { Email = email }, Password));
+
+            Assert.True(SignIn(AuthenticationMode.HttpBasic, email, Password).IsUserAuthentic);
+            Assert.True(_agent.Api.IsRegistered());
         }
 
         /// <summary>
