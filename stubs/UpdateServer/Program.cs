@@ -1,7 +1,8 @@
 // STAND-IN for the update server, which no registry serves: a SOAP server on this machine that
 // holds one installer file and the software version it installs. GetLatestSoftware answers that
-// version and the installer's address (UpdateSoftwareService.IsUpdateNeeded compares it with the
-// installed version); a GET of that address downloads the file (the update helper's DownloadInstaller).
+// version, in the four parts of a file version, and the installer's address
+// (UpdateSoftwareService.IsUpdateNeeded compares it with the installed version); a GET of that
+// address downloads the file (the update helper's DownloadInstaller).
 //   UpdateServer --installer file --version 2.0.1 [--url http://127.0.0.1:port/UpdateService/]
 // The default address is the client's own setting UpdateServiceUrl.
 using System;
@@ -55,7 +56,7 @@ namespace UpdateServerStandIn
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--installer") installer = Path.GetFullPath(args[i + 1]);
-                else if (args[i] == "--version") version = new Version(args[i + 1]).ToString();
+                else if (args[i] == "--version") version = FileVersion(new Version(args[i + 1]));
                 else if (args[i] == "--url") url = args[i + 1];
             }
             if (installer == null || version == null || !File.Exists(installer))
@@ -66,5 +67,9 @@ namespace UpdateServerStandIn
             var host = new UpdateServerHost(installer, version, url);
             SoapHost.Serve(host, url, host.Download);
         }
+
+        /// <summary>The version in the four parts of a file version (2.0.1 is 2.0.1.0), as the update helper reads the installed one.</summary>
+        private static string FileVersion(Version version) =>
+            new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0)).ToString();
     }
 }

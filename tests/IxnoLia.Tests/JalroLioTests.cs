@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using IxnoLia.UI.Source.Service;
@@ -42,20 +43,27 @@ namespace IxnoLia.Tests
             bool needed = UpdateSoftwareService.IsUpdateNeeded(new Version(10, 1, 5, 0), out string url, out string latest);
 
             Assert.True(needed);
-            Assert.Equal("10.2.7", latest);
+            Assert.Equal("10.2.7.0", latest);
             using var client = new HttpClient();
             Assert.Equal(File.ReadAllBytes(server.Installer), await client.GetByteArrayAsync(url));
         }
 
+        /// <summary>
+        /// The version compared is the program's file version (ConnectedRegistration's App), which the
+        /// build gives every program alike; the server's, typed in three parts, is answered in four.
+        /// </summary>
         [Fact]
         public void NoUpdateWhenTheInstalledVersionIsTheServers()
         {
-            using var server = new UpdateStandIn("10.2.7");
+            Version version = Assert.Single(new[] { "IxnoLia.exe", "ConnectedRegistration.exe", "RootAutoUpdate/JalroLio.exe", "GetLogs.exe", "ZipAgent.exe" }
+                .Select(program => new Version(FileVersionInfo.GetVersionInfo(Path.Combine(Repo.Root, "bin", "Agent", program)).FileVersion)).Distinct());
+            Assert.NotEqual(new Version(0, 0, 0, 0), version);
+            using var server = new UpdateStandIn(version.ToString(3));
 
-            bool needed = UpdateSoftwareService.IsUpdateNeeded(new Version(10, 2, 7), out string url, out string latest);
+            bool needed = UpdateSoftwareService.IsUpdateNeeded(version, out string url, out string latest);
 
             Assert.False(needed);
-            Assert.Equal("10.2.7", latest);
+            Assert.Equal(version.ToString(), latest);
         }
 
         [Fact]
