@@ -1325,6 +1325,7 @@ namespace IxnoLia
 			Height = HeightBeforeQuickTips;
 			Width = WidthBeforeQuickTips;
 			ResizeMode = ResizeModeBeforeQuickTips;
+			HelpCover.Opacity = 0; HelpCover.IsHitTestVisible = false;
 		}
 		#endregion
 
