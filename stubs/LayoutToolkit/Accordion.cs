@@ -47,7 +47,7 @@ namespace System.Windows.Controls
         }
 
         /// <summary>
-        /// Keeps the selection within the mode: with One, selecting an item unselects the others,
+        /// Keeps the selection within the mode: with One, an item once selected unselects the others,
         /// and the last selected item cannot be unselected.
         /// </summary>
         internal bool ChangeSelection(AccordionItem item, bool selected)
@@ -98,14 +98,20 @@ namespace System.Windows.Controls
         {
             var item = (AccordionItem)d;
             Accordion accordion = item.ParentAccordion;
-            return accordion == null || accordion.ChangeSelection(item, (bool)value) ? value : true;
+            return accordion == null || (bool)value || accordion.ChangeSelection(item, false) ? value : true;
         }
 
         private static void OnIsSelectedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if ((bool)e.NewValue)
             {
-                ((AccordionItem)d).RaiseEvent(new RoutedEventArgs(SelectedEvent, d));
+                var item = (AccordionItem)d;
+                Accordion accordion = item.ParentAccordion;
+                if (accordion != null)
+                {
+                    accordion.ChangeSelection(item, true);
+                }
+                item.RaiseEvent(new RoutedEventArgs(SelectedEvent, d));
             }
         }
     }
