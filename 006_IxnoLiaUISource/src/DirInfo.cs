@@ -26,6 +26,9 @@ namespace IxnoLia.UI.Source
         /// <summary>The tdate of the backup of this version; 0 for a file on this computer.</summary>
         public uint TDate { get; set; }
 
+        /// <summary>Whether the same listing holds a newer version of this file (restore).</summary>
+        public bool IsOlderVersion { get; set; }
+
         public bool IsFile
         {
             get { return DirType == File; }

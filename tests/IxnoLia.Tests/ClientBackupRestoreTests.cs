@@ -60,6 +60,15 @@ namespace IxnoLia.Tests
             selections.FolderRemoved += path => _agent.Api.ExcludeRestoreFolder(path);
         }
 
+        /// <summary>A restore explorer joined as RestoreTreeControl joins it, on a retrieve just prepared.</summary>
+        private ExplorerWindowViewModel RestoreExplorer()
+        {
+            RetrieveService.Instance.InitializeRetrieve();
+            ExplorerWindowViewModel restore = Explorer(TreeViewModelMode.Restore);
+            JoinRestore(restore.CurrentSelections);
+            return restore;
+        }
+
         /// <summary>Follows the transfer as the confirmation windows do; true on OnProgressSuccess.</summary>
         private static bool Follow(ProgressMode mode)
         {
@@ -130,10 +139,7 @@ namespace IxnoLia.Tests
             Write(Path.Combine("sub", "c.jpg"), "seven77");
             _agent.Api.IncludeBackupFolder(Data);
             BackUp();
-            RetrieveService retrieve = RetrieveService.Instance;
-            retrieve.InitializeRetrieve();
-            ExplorerWindowViewModel restore = Explorer(TreeViewModelMode.Restore);
-            JoinRestore(restore.CurrentSelections);
+            ExplorerWindowViewModel restore = RestoreExplorer();
 
             restore.NavigateAndAddToHistory("data", Data);
             Item(restore, "a.txt").IsChecked = true;
@@ -146,7 +152,7 @@ namespace IxnoLia.Tests
             Assert.True(_agent.Api.StartRetrieve());
 
             Assert.True(Follow(ProgressMode.Retrieve));
-            Assert.Equal(2UL, retrieve.SelectionCount);
+            Assert.Equal(2UL, RetrieveService.Instance.SelectionCount);
             Assert.Equal((2UL, 6UL), (summary.nFilesSelected, summary.nSizeSelected));
             Assert.Equal("6 bytes", FileSizeFormatter.Format(summary.nSizeSelected));
             Assert.True(FileUtil.DriveExist(a, FileUtil.GetDrives()));
@@ -167,9 +173,7 @@ namespace IxnoLia.Tests
             BackUp();
             File.WriteAllText(a, "second");
             BackUp();
-            RetrieveService.Instance.PrepareRetrieve();
-            ExplorerWindowViewModel restore = Explorer(TreeViewModelMode.Restore);
-            JoinRestore(restore.CurrentSelections);
+            ExplorerWindowViewModel restore = RestoreExplorer();
 
             restore.NavigateAndAddToHistory("data", Data);
             Item(restore, "a.txt", version: 1).IsChecked = true;
@@ -181,6 +185,35 @@ namespace IxnoLia.Tests
             Assert.Equal(expected, File.ReadAllText(a));
             string copy = Path.Combine(Data, "a (1).txt");
             Assert.Equal(duplicate, File.Exists(copy) ? File.ReadAllText(copy) : null);
+        }
+
+        [Fact]
+        public void AFolderTicksTheNewestVersionOnlyAndTheTicksFollowTheAgentOnceASearchIsCleared()
+        {
+            string a = Write("a.txt", "first");
+            _agent.Api.IncludeBackupFile(a);
+            BackUp();
+            File.WriteAllText(a, "second");
+            BackUp();
+            RetrieveService retrieve = RetrieveService.Instance;
+            ExplorerWindowViewModel restore = RestoreExplorer();
+
+            restore.NavigateAndAddToHistory("root", _root);
+            Item(restore, "data").IsChecked = true;
+            restore.NavigateAndAddToHistory("data", Data);
+            ExplorerItemViewModel folder = restore.ExpandTo(Data);
+            bool[] ticked = restore.CurrentItems.Select(item => item.IsChecked).Append(folder.IsChecked).ToArray();
+            ulong tickedCount = retrieve.SelectionCount;
+            retrieve.ClearRetrieveRules(); // a search started or cleared (SearchResultsControl.ClearSelections)
+            restore.ReloadSelections(); // the tree shown again (RestoreTreeControl.RefreshCurrentDirectory)
+            bool[] cleared = restore.CurrentItems.Select(item => item.IsChecked).Append(folder.IsChecked).ToArray();
+            ulong clearedCount = retrieve.SelectionCount;
+            Item(restore, "a.txt").IsChecked = true;
+
+            // the newest version, the older one, the folder in the tree
+            Assert.Equal(new[] { true, false, true }, ticked);
+            Assert.Equal(new[] { false, false, false }, cleared);
+            Assert.Equal((1UL, 0UL, 1UL), (tickedCount, clearedCount, retrieve.SelectionCount));
         }
 
         [Fact]

@@ -212,6 +212,7 @@ namespace IxnoLia.Pages.Restore
 
         public void RefreshCurrentDirectory()
         {
+            _viewModel.ReloadSelections();
             _viewModel.RefreshCurrentItems();
         }
 

@@ -85,7 +85,7 @@ namespace IxnoLia.UI.Source.Selection
             _folders.Clear();
         }
 
-        /// <summary>Whether an entry is selected: its own file rule, else the nearest folder rule at or above it.</summary>
+        /// <summary>Whether an entry is selected: its own file rule, else the nearest folder rule at or above it (a file's newest version only).</summary>
         public bool IsSelected(DirInfo entry)
         {
             bool include;
@@ -93,7 +93,7 @@ namespace IxnoLia.UI.Source.Selection
             {
                 return include;
             }
-            return _folders.Where(rule => FileUtil.IsSameOrBelow(entry.Path, rule.Key))
+            return !entry.IsOlderVersion && _folders.Where(rule => FileUtil.IsSameOrBelow(entry.Path, rule.Key))
                 .OrderByDescending(rule => rule.Key.Length).Select(rule => rule.Value).FirstOrDefault();
         }
 

@@ -19,7 +19,8 @@ namespace IxnoLia.UI.Source.Service
                 DirType = entry.dirType == CNSDirEntry.File ? DirInfo.File : ExplorerServiceHelper.FolderType(entry.path),
                 Size = entry.size,
                 MDate = entry.mDate,
-                TDate = entry.tDate
+                TDate = entry.tDate,
+                IsOlderVersion = entries.Any(other => other.path == entry.path && other.tDate > entry.tDate)
             }).ToList();
         }
 

@@ -85,8 +85,7 @@ namespace IxnoLia.UI.Controls.Explorer.ViewModel
         /// <summary>Back to the roots, with the selections the agent holds.</summary>
         public void RefreshToBaseView()
         {
-            CurrentSelections.Clear();
-            _service.LoadSelections(CurrentSelections);
+            ReloadSelections();
             History.Clear();
             RootItems.Clear();
             foreach (ExplorerItemViewModel root in LoadItems(string.Empty, true))
@@ -94,6 +93,14 @@ namespace IxnoLia.UI.Controls.Explorer.ViewModel
                 RootItems.Add(root);
             }
             Navigate(new DirInfo { Path = string.Empty, Name = string.Empty, DirType = DirInfo.Folder });
+        }
+
+        /// <summary>Takes again the selections the agent holds, and shows them on every entry shown.</summary>
+        public void ReloadSelections()
+        {
+            CurrentSelections.Clear();
+            _service.LoadSelections(CurrentSelections);
+            ShowSelections();
         }
 
         /// <summary>Reloads the entries of the current folder.</summary>
@@ -151,6 +158,11 @@ namespace IxnoLia.UI.Controls.Explorer.ViewModel
                     if (select) CurrentSelections.AddFolder(info.Path); else CurrentSelections.RemoveFolder(info.Path);
                     break;
             }
+            ShowSelections();
+        }
+
+        private void ShowSelections()
+        {
             foreach (ExplorerItemViewModel item in CurrentItems.Concat(Shown(RootItems)))
             {
                 item.ShowChecked(CurrentSelections.IsSelected(item.Info));
