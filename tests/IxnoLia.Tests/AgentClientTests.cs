@@ -93,12 +93,16 @@ namespace IxnoLia.Tests
             context.OnBackupSuccess += () => events.Add("success");
             context.OnBackupFailed += () => events.Add("failed");
             context.OnUiFileCacheUpdated += path => events.Add("refresh " + path);
+            var header = new HistoryViewModel();
+            context.OnBackupSuccess += header.ReCalculateBackupDateString; // as MainWindow.OnBackupCompleted
 
             Assert.True(_agent.Api.StartBackup());
             Assert.False(context.CanBackup());
             Assert.Equal(ApplicationState.Backup, context.CurrentState);
             _agent.WaitForTransfer();
             Assert.True(context.CanBackup());
+            DateTime last = TdateConverter.FromTdate(Assert.Single(_agent.Api.GetBackupDates().dateArray).date).ToLocalTime();
+            Assert.Contains(last.ToShortDateString() + " " + last.ToShortTimeString(), header.LastBackupText);
 
             _agent.Api.SetAccountExpired(true);
             Assert.True(context.Backup());

@@ -722,6 +722,7 @@ namespace IxnoLia
 		{
 			if (!InTray)
 			{
+				RefreshBackupDates();
 				restoreExplorer.ForcePrepareRetrieve();
 				if (!restoreExpander.IsSelected)
 				{
