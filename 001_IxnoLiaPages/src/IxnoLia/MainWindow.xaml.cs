@@ -722,6 +722,7 @@ namespace IxnoLia
 		{
 			if (!InTray)
 			{
+				RefreshBackupDates();
 				restoreExplorer.ForcePrepareRetrieve();
 				if (!restoreExpander.IsSelected)
 				{
@@ -1325,6 +1326,7 @@ namespace IxnoLia
 			Height = HeightBeforeQuickTips;
 			Width = WidthBeforeQuickTips;
 			ResizeMode = ResizeModeBeforeQuickTips;
+			HelpCover.Opacity = 0; HelpCover.IsHitTestVisible = false;
 		}
 		#endregion
 
