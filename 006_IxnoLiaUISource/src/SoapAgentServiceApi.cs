@@ -4,7 +4,7 @@ namespace IxnoLia.UI.Source
 {
     /// <summary>
     /// The agent service client over SOAP. One instance is shared; its address is the setting
-    /// AgentServiceUrl.
+    /// AgentServiceUrl (UnitTestAgentServiceUrl in mock mode).
     /// </summary>
     public class SoapAgentServiceApi : IAgentServiceApi
     {
@@ -16,7 +16,8 @@ namespace IxnoLia.UI.Source
 
         protected SoapAgentServiceApi()
         {
-            _service = new AgentService(Properties.Settings.Default.AgentServiceUrl);
+            Properties.Settings settings = Properties.Settings.Default;
+            _service = new AgentService(_unitTestMode ? settings.UnitTestAgentServiceUrl : settings.AgentServiceUrl);
         }
 
         /// <summary>
@@ -48,17 +49,18 @@ namespace IxnoLia.UI.Source
         }
 
         /// <summary>
-        /// The programs' mock-UI mode: from now on no operation reaches the service, and each
-        /// answers its type's default value.
+        /// The programs' mock-UI mode: from now on the calls go to the service's stand-in on this
+        /// machine (setting UnitTestAgentServiceUrl), which answers from its own state.
         /// </summary>
         public static void SetUnitTestMode()
         {
             _unitTestMode = true;
+            DestroyInstance();
         }
 
         private T Invoke<T>(string operation, params object[] namesAndValues)
         {
-            return _unitTestMode ? default(T) : _service.Invoke<T>(operation, namesAndValues);
+            return _service.Invoke<T>(operation, namesAndValues);
         }
 
         public void KeepAlive()

@@ -1,11 +1,16 @@
-// STAND-IN for AgentService.exe: the account (Account.xml; the account number in ConnectionInfo.xml),
-// migration (recover) mode, and the backup schedule (Schedule.xml, on which it starts backups by
-// itself) and notification settings (Notifications.xml).
+// STAND-IN for AgentService.exe: the account (Account.xml; the account number in ConnectionInfo.xml)
+// and its expiry (learnt from the billing service stand-in), migration (recover) mode, and the
+// backup schedule (Schedule.xml, on which it starts backups by itself) and notification settings
+// (Notifications.xml).
 using System;
 using System.IO;
+using System.Net;
 using System.Threading;
 using System.Xml.Linq;
+using Connected.ClusterAssignmentService.Datacontracts;
 using IxnoLia.UI.Source;
+using IxnoLia.UI.Source.Service;
+using IxnoLia.UI.Source.SoapAgentServiceWebReference;
 using IxnoLia.UI.Source.SOAP.Protocol;
 using IxnoLia.UI.Source.Utils;
 
@@ -33,7 +38,31 @@ namespace AgentServiceStandIn
 
         public bool IsRegistered() => XmlSettingsUtil.GetAccountNumber() != XmlSettingsUtil.UnknownAccountNumber;
 
-        public bool IsAccountExpired() => Account().Expired;
+        /// <summary>
+        /// Expired by the flag the client sets (Cancel subscription), or once the subscription of the
+        /// account the agent was activated with (its tech id, on this computer) has ended in the
+        /// billing service's state: its end date has passed (cancelling sets it to that moment), or
+        /// the account holds none here. The billing service is its stand-in at the client's setting
+        /// UnitTestAssignmentServiceUrl; while that cannot be asked, the account reads expired.
+        /// </summary>
+        public bool IsAccountExpired()
+        {
+            AccountState account = Account();
+            if (account.Expired || string.IsNullOrEmpty(account.TechId))
+            {
+                return account.Expired;
+            }
+            try
+            {
+                SubscriptionPlan subscription = new AgentService(BillingServiceSettings.Default.UnitTestAssignmentServiceUrl)
+                    .Invoke<SubscriptionPlan>("GetDeviceSubscription", "email", account.TechId, "deviceId", HardwareIdentifier.ReadLocal().Id);
+                return !(subscription?.SubscriptionEndDate > DateTime.Now);
+            }
+            catch (Exception e) when (e is WebException || e is SoapFaultException)
+            {
+                return true;
+            }
+        }
 
         public void SetAccountExpired(bool expired) => Update<AccountState>(AccountFile, account => account.Expired = expired);
 

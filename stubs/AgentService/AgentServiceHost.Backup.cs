@@ -108,22 +108,21 @@ namespace AgentServiceStandIn
 
         /// <summary>
         /// Copies each file of the set that is new or changed since its last version into the
-        /// catalog as a version of this backup's tdate, then logs a Backup event.
+        /// catalog as a version of this backup's tdate, then logs a Backup event (a failed one when
+        /// the account has expired).
         /// </summary>
         private void Backup()
         {
             DateTime start = DateTime.Now;
             LogEventDetails details = NewDetails();
+            if (RefusedAsExpired("Backup", start, details))
+            {
+                return;
+            }
             List<CNSBackupRule> rules;
             Catalog catalog;
             lock (_lock)
             {
-                if (Load<AccountState>(AccountFile).Expired)
-                {
-                    details.Errors.Errors.Add(new LogEventErrorTag { ErrorDate = start, Description = "The account has expired." });
-                    LogTransfer("Backup", start, "Backup failed: the account has expired.", LogEvent.OutcomeImageType.Fail, details);
-                    return;
-                }
                 rules = Load<List<CNSBackupRule>>(BackupSetFile);
                 catalog = Load<Catalog>(CatalogFileName);
             }

@@ -197,12 +197,17 @@ namespace AgentServiceStandIn
 
         /// <summary>
         /// Copies each selected version from the catalog to its target, overwriting an existing file
-        /// or restoring beside it under a new name, with its modified time; then logs a Retrieve event.
+        /// or restoring beside it under a new name, with its modified time; then logs a Retrieve event
+        /// (a failed one when the account has expired).
         /// </summary>
         private void Retrieve()
         {
             DateTime start = DateTime.Now;
             LogEventDetails details = NewDetails();
+            if (RefusedAsExpired("Retrieve", start, details))
+            {
+                return;
+            }
             RestoreState state;
             List<(CatalogFile File, CatalogVersion Version)> selected;
             lock (_lock)

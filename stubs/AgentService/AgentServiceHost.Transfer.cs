@@ -192,6 +192,18 @@ namespace AgentServiceStandIn
             }
         }
 
+        /// <summary>Logs the transfer as failed when the account has expired; false when it has not.</summary>
+        private bool RefusedAsExpired(string eventName, DateTime start, LogEventDetails details)
+        {
+            if (!IsAccountExpired())
+            {
+                return false;
+            }
+            details.Errors.Errors.Add(new LogEventErrorTag { ErrorDate = start, Description = "The account has expired." });
+            LogTransfer(eventName, start, eventName + " failed: the account has expired.", LogEvent.OutcomeImageType.Fail, details);
+            return true;
+        }
+
         private static LogEventDetails NewDetails()
         {
             return new LogEventDetails

@@ -237,6 +237,12 @@ namespace BillingServiceStandIn
         public SubscriptionPlan GetUserSubscriptionPlan(string email, string password, string deviceId) =>
             Use(s => s.DeviceOf(s.SignIn(email, password), deviceId)?.Subscription);
 
+        /// <summary>
+        /// Asked by the agent service stand-in, not the client: the subscription of the account of
+        /// that email on the device, as GetUserSubscriptionPlan gives it (the agent keeps no password).
+        /// </summary>
+        public SubscriptionPlan GetDeviceSubscription(string email, string deviceId) => Use(s => s.DeviceOf(s.AccountOf(email), deviceId)?.Subscription);
+
         public List<SubscriptionPlan> GetAvailablePlans() => Use(s => s.Plans.Where(p => p.ListPrice > 0).OrderBy(p => p.ListPrice).ToList());
 
         public PaymentInfo GetPaymentInfo(string email, string password, string deviceId) => Use(s => s.SignIn(email, password)?.Card);

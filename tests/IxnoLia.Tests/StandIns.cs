@@ -77,7 +77,8 @@ namespace IxnoLia.Tests
 
     /// <summary>
     /// The agent service stand-in, started on a free port of this machine with a data folder of its
-    /// own; the client library in this process is pointed at it.
+    /// own, asking the billing stand-in that the client is pointed at (a BillingStandIn made before
+    /// it); the client library in this process is pointed at it, also in mock mode.
     /// </summary>
     public sealed class AgentStandIn : IDisposable
     {
@@ -90,8 +91,10 @@ namespace IxnoLia.Tests
         {
             DataFolder = Repo.TempFolder();
             Url = "http://127.0.0.1:" + Repo.FreePort() + "/AgentService/";
-            _process = Repo.StartStandIn("AgentService", "--data", DataFolder, "--url", Url);
+            _process = Repo.StartStandIn("AgentService", "--data", DataFolder, "--url", Url,
+                "--billing", UI.Source.Service.BillingServiceSettings.Default.UnitTestAssignmentServiceUrl);
             UI.Source.Properties.Settings.Default["AgentServiceUrl"] = Url;
+            UI.Source.Properties.Settings.Default["UnitTestAgentServiceUrl"] = Url;
             UI.Source.Properties.Settings.Default["ApplicationDataPath"] = DataFolder;
             SoapAgentServiceApi.DestroyInstance();
         }

@@ -23,6 +23,15 @@ namespace IxnoLia.UI.Source.Properties {
             }
         }
         
+        /// <summary>Address of the agent service's stand-in on this machine, used in unit test (mock) mode.</summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8731/AgentService/")]
+        public string UnitTestAgentServiceUrl {
+            get {
+                return ((string)(this["UnitTestAgentServiceUrl"]));
+            }
+        }
+        
         /// <summary>The agent's data folder; empty means the common application data folder's Autonomy\Connected Backup.</summary>
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
