@@ -98,7 +98,7 @@ namespace System.Windows.Controls
         {
             var item = (AccordionItem)d;
             Accordion accordion = item.ParentAccordion;
-            return accordion == null || (bool)value || accordion.ChangeSelection(item, false) ? value : true;
+            return accordion == null || (bool)value || !item.IsSelected || accordion.ChangeSelection(item, false) ? value : true;
         }
 
         private static void OnIsSelectedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
