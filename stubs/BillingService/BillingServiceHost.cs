@@ -230,11 +230,15 @@ namespace BillingServiceStandIn
         public bool SubscribeUserToFreePlan(string email, string password, string deviceId) => Use(s =>
         {
             Device device = s.DeviceOf(s.SignIn(email, password), deviceId);
-            if (device == null)
+            if (device == null || device.Subscription == null && s.TrialDevices.Contains(deviceId))
             {
                 return false;
             }
-            device.Subscription = device.Subscription ?? s.Subscribe(s.Plans.First(p => p.ListPrice == 0), DateTime.Now, false);
+            if (device.Subscription == null)
+            {
+                s.TrialDevices.Add(deviceId);
+                device.Subscription = s.Subscribe(s.Plans.First(p => p.ListPrice == 0), DateTime.Now, false);
+            }
             return true;
         });
 

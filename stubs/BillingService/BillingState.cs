@@ -20,6 +20,8 @@ namespace BillingServiceStandIn
         public List<Cluster> Clusters = new List<Cluster>();
         /// <summary>Tax in percent by "country-state", or by country.</summary>
         public Dictionary<string, decimal> TaxRates = new Dictionary<string, decimal>();
+        /// <summary>The computers (device IDs) that have had the free trial: each has it once.</summary>
+        public List<string> TrialDevices = new List<string>();
 
         public long Next() => ++LastNumber;
 

@@ -1,7 +1,4 @@
 using System;
-using System.IO;
-using System.Linq;
-using System.Text.Json.Nodes;
 using IxnoLia.UI.Source;
 using IxnoLia.UI.Source.Utils;
 using Xunit;
@@ -39,11 +36,7 @@ namespace IxnoLia.Tests
             _agent.Api.SetTechIdAndPassword(email, Password);
             Assert.False(SoapAgentServiceApi.GetInstance().IsAccountExpired());
 
-            string path = Path.Combine(_billing.DataFolder, "billing.json");
-            JsonNode state = JsonNode.Parse(File.ReadAllText(path));
-            JsonNode device = state["Devices"].AsArray().Single(d => (string)d["Account"]["DeviceSerialNumber"] == ThisComputer);
-            device["Subscription"]["SubscriptionEndDate"] = DateTime.Now.AddDays(-1);
-            File.WriteAllText(path, state.ToJsonString());
+            _billing.EndSubscriptionOn(ThisComputer);
 
             Assert.True(SoapAgentServiceApi.GetInstance().IsAccountExpired());
             Assert.True(new ClientContext("-mock").IsMockUI);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
 using Connected.ClusterAssignmentService.Datacontracts;
 using IxnoLia.UI.Source.Service;
 using Xunit;
@@ -39,6 +41,16 @@ namespace IxnoLia.Tests
                 cluster.PrimaryIPaddress, cluster.SecondaryIPaddress));
             Assert.True(Api.SubscribeUserToFreePlan(email, password, deviceId));
             return email;
+        }
+
+        /// <summary>Ends the subscription of the account on the device yesterday, in the stand-in's saved state.</summary>
+        public void EndSubscriptionOn(string deviceId)
+        {
+            string path = Path.Combine(DataFolder, "billing.json");
+            JsonNode state = JsonNode.Parse(File.ReadAllText(path));
+            JsonNode device = state["Devices"].AsArray().Single(d => (string)d["Account"]["DeviceSerialNumber"] == deviceId);
+            device["Subscription"]["SubscriptionEndDate"] = DateTime.Now.AddDays(-1);
+            File.WriteAllText(path, state.ToJsonString());
         }
 
         /// <summary>

@@ -16,14 +16,14 @@ namespace IxnoLia.Tests
     /// A8 (payment tab) and A9 (purchase wizard, offer header): the client's payment view models
     /// for the user of this computer, against the billing stand-in (which answers unpaid).
     /// </summary>
-    public class PaymentTests : IClassFixture<BillingStandIn>
+    public class PaymentTests : IDisposable
     {
         private const string Password = "pa ss 1";
         private static readonly string ThisComputer = HardwareIdentifier.ReadLocal().Id;
-        private readonly BillingStandIn _billing;
+        private readonly BillingStandIn _billing = new BillingStandIn();
         private IBillingServiceApi Api => ZuoraBillingService.GetInstance();
 
-        public PaymentTests(BillingStandIn billing) => _billing = billing;
+        public void Dispose() => _billing.Dispose();
 
         /// <summary>What the user types into the payment form.</summary>
         internal static void TypeCard(PaymentInfoVM vm, string number = "4111 1111 1111 1111", string state = "CA")

@@ -16,14 +16,14 @@ namespace IxnoLia.Tests
     /// the client's own PaymentInformationViewModel and PaymentInfoWindowValidator (IxnoLia.exe),
     /// for the signed-in user of this computer, against the billing stand-in (which answers unpaid).
     /// </summary>
-    public class PaymentWizardTests : IClassFixture<BillingStandIn>
+    public class PaymentWizardTests : IDisposable
     {
         private const string Password = "pa ss 2";
         private static readonly string ThisComputer = HardwareIdentifier.ReadLocal().Id;
-        private readonly BillingStandIn _billing;
+        private readonly BillingStandIn _billing = new BillingStandIn();
         private IBillingServiceApi Api => ZuoraBillingService.GetInstance();
 
-        public PaymentWizardTests(BillingStandIn billing) => _billing = billing;
+        public void Dispose() => _billing.Dispose();
 
         /// <summary>
         /// A user on the free trial of this computer, signed in, at the wizard's payment step with

@@ -202,7 +202,8 @@ namespace IxnoLia.Tests
         /// <summary>
         /// R5: a new account, or this computer added to the account the user logged in to, as
         /// RegistrationProgressPage runs it: created, on a trial cluster with its free trial,
-        /// the agent activated for it, and unpaid.
+        /// the agent activated for it, and unpaid. Added again once its trial has ended, this
+        /// computer gets no new trial and its account stays expired.
         /// </summary>
         [Theory]
         [InlineData(false)]
@@ -242,6 +243,12 @@ namespace IxnoLia.Tests
             Assert.Equal(existingAccount ? "Smith" : "Lee", ConnectionInfo.Element("LastName").Value);
             Assert.Equal(new[] { 60, 70, 90 }, Reported(percentages, 3));
             Assert.False(Purchased(signUp.Email));
+
+            _billing.EndSubscriptionOn(_device);
+            var again = new RegistrationViewModel.SignUpVM(null, "LAPTOP", new Credentials { ID = signUp.Email, Password = Password });
+            Assert.True(again.CreateAccount(Billing.AssignToCluster(null)));
+            Assert.False(again.RegisterForFreeTrial());
+            Assert.True(_agent.Api.IsAccountExpired());
         }
 
         /// <summary>
