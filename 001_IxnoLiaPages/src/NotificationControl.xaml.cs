@@ -239,10 +239,9 @@ namespace IxnoLia.Pages
 
         private void StartBackupProgress()
         {
+            // The progress start (ShowProgressBalloon) shows the started toast, as the user's
+            // settings allow.
             _pController.StartProgress(ProgressMode.Backup);
-            this.ShowBackupOrRestoreActionToast(UI.Resources.Resources.Backup
-                ,UI.Resources.Resources.Backup + " " + UI.Resources.Resources.Notification_Started,
-                false);
         }
 
         private void ShowMainWindowBackupProgress(MainWindow win)
@@ -564,7 +563,7 @@ namespace IxnoLia.Pages
 
         private void CreateAndShowMissedBackupNotification()
         {
-            Balloon b = new Balloon { ImageType = IconType.Alert };
+            Balloon b = new Balloon(UI.Resources.Resources.Notification_MissedBackup, UI.Resources.Resources.Notification_MissedBackupDetail, IconType.Alert);
             b.HasSecondaryButton = b.HasPrimaryButton = true;
             b.SecondaryButtonText = UI.Resources.Resources.Dismiss;
             b.PrimaryButtonText = UI.Resources.Resources.Notification_BackupNow;

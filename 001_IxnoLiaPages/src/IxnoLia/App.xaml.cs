@@ -219,6 +219,7 @@ namespace IxnoLia
                         MessageUtil.ShowError(null, AgentResources.App_OnStartup_PortraitOrientation_Title,
                                               AgentResources.App_OnStartup_PortraitOrientation_Instruction);
                         Shutdown(6);
+                        return;
                     }
                     _main.Show();
                 }

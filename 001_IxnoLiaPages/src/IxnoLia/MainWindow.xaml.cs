@@ -757,6 +757,7 @@ namespace IxnoLia
 			{
 				_lastWindowState = WindowState;
 			}
+			base.OnStateChanged(e);
 		}
 
 		protected override void OnClosing(CancelEventArgs e)
@@ -856,12 +857,13 @@ namespace IxnoLia
 
 					// Refresh by minor height changes...
 					var newMinHeight = MinHeight - 1;
+					var height = Height;
 					MinHeight = newMinHeight;
-					Height = newMinHeight;
+					Height = height - 1;
 
 					newMinHeight += 1;
 					MinHeight = newMinHeight;
-					Height = newMinHeight;
+					Height = height;
 					dispatcherTimer.Stop();
 				};
 			dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);
@@ -1256,6 +1258,8 @@ namespace IxnoLia
 
 		private void QuickTipsControl_QuickTipsClosed()
 		{
+			QuickTipsControl.FirstQuickTipOpened -= QuickTipsControl_FirstQuickTipOpened;
+			QuickTipsControl.QuickTipsClosed -= QuickTipsControl_QuickTipsClosed;
 			RestoreUIAfterQuickTips();
 			this.Dispatcher.BeginInvoke(new Action(() =>
 			{
