@@ -54,8 +54,8 @@ namespace IxnoLia.Pages.History
         private const string EventSummarySizeOfTransmittedExpanded = "1195514514";
 
         /// <summary>
-        /// The Show and NoErrors getters read this field, and so do the background loaders when
-        /// their jobs start on worker threads.
+        /// The Show and NoErrors getters read this field. The background loaders are handed the
+        /// record in their job state when the jobs are queued.
         /// </summary>
         private HistoryRecord _record;
         private bool _isLoading;
@@ -86,8 +86,8 @@ namespace IxnoLia.Pages.History
         private int _totalCount;
         private int _resultCount;
         /// <summary>
-        /// The loaders add into whichever collection ErrorData and FileData return when each job
-        /// starts.
+        /// Each record gets new collections, and its loaders add into those, handed to them in
+        /// their job state.
         /// </summary>
         private ObservableCollection<ErrorRecord> _errorData = new ObservableCollection<ErrorRecord>();
         private ObservableCollection<FileRecord> _fileData = new ObservableCollection<FileRecord>();
@@ -416,8 +416,14 @@ namespace IxnoLia.Pages.History
             // rows.
             this.ResultCount = _record.Errors.Count + _record.Files.Count;
 
-            // Modes other than LastBackup and LastRestore leave Type and both summary sections as
-            // they were.
+            // A line item that this record lacks shows its default, not the previous record's value.
+            this.TotalCount = 0;
+            this.BackupSummaryTotalTime = this.BackupSummaryTotalSizeOfSet = this.BackupSummaryFilesNeededBackup = this.BackupSummaryFilesBackedUp =
+                this.BackupSummaryFilesNotBackedUp = this.BackupSummarySizeOfFilesBackedUp = this.BackupSummarySizeAfterOptimization =
+                this.BackupSummarySizeOfDataSent = this.RestoreSummaryRestoredFileCount = this.RestoreSummarySizeOfFilesTransmitted = Resources.NotApplicable;
+
+            // Modes other than LastBackup and LastRestore leave Type and both outcomes as they
+            // were.
             switch (Record.Mode)
             {
                 case HistoryWindow.HistoryMode.LastBackup:
@@ -440,9 +446,14 @@ namespace IxnoLia.Pages.History
 
             // Dispatcher.CurrentDispatcher is captured here on the thread that assigned Record and
             // is passed as the job state, so the workers can marshal each add back to that thread.
+            // The record and its new lists go with it, so a later assignment neither mixes its rows
+            // into these lists nor is loaded by these jobs in place of this record.
             // The two jobs run independently, so error rows and file rows arrive interleaved.
-            System.Threading.ThreadPool.QueueUserWorkItem(this.LoadErrorsAsync, System.Windows.Threading.Dispatcher.CurrentDispatcher);
-            System.Threading.ThreadPool.QueueUserWorkItem(this.LoadFilesAsync, System.Windows.Threading.Dispatcher.CurrentDispatcher);
+            ErrorData = new ObservableCollection<ErrorRecord>();
+            FileData = new ObservableCollection<FileRecord>();
+            var job = Tuple.Create(System.Windows.Threading.Dispatcher.CurrentDispatcher, _record, ErrorData, FileData);
+            System.Threading.ThreadPool.QueueUserWorkItem(this.LoadErrorsAsync, job);
+            System.Threading.ThreadPool.QueueUserWorkItem(this.LoadFilesAsync, job);
         }
 
         #region Record Details Population
@@ -559,16 +570,15 @@ namespace IxnoLia.Pages.History
         /// <param name="obj"></param>
         private void LoadErrorsAsync(object obj)
         {
-            // The state is the dispatcher passed by OnRecordChanged. Any other state ends the job
-            // without loading anything.
-            Dispatcher dispatcher = obj as Dispatcher;
-            if(dispatcher == null)
+            // The state is the dispatcher, record and lists passed by OnRecordChanged. Any other
+            // state ends the job without loading anything.
+            var job = obj as Tuple<Dispatcher, HistoryRecord, ObservableCollection<ErrorRecord>, ObservableCollection<FileRecord>>;
+            if(job == null)
             {
                 return;
             }
 
-            // _record is read at this point on the worker thread.
-            LoadListAsync(dispatcher, _record.Errors, ErrorData);
+            LoadListAsync(job.Item1, job.Item2.Errors, job.Item3);
         }
 
         /// <summary>
@@ -578,13 +588,13 @@ namespace IxnoLia.Pages.History
         /// <param name="obj"></param>
         private void LoadFilesAsync(object obj)
         {
-            Dispatcher dispatcher = obj as Dispatcher;
-            if(dispatcher == null)
+            var job = obj as Tuple<Dispatcher, HistoryRecord, ObservableCollection<ErrorRecord>, ObservableCollection<FileRecord>>;
+            if(job == null)
             {
                 return;
             }
 
-            LoadListAsync(dispatcher, _record.Files, FileData);
+            LoadListAsync(job.Item1, job.Item2.Files, job.Item4);
         }
 
         /// <summary>
