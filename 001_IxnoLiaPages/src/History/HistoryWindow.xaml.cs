@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows.Input;
+using IxnoLia.UI.Controls.Dialogs;
 using IxnoLia.UI.Presentation.Controls;
 using IxnoLia.UI.Source.UserLogs;
 using IxnoLia.UI.Source;
@@ -51,7 +52,19 @@ namespace IxnoLia.Pages.History
             this.DataSpinner.StartAnimation();
             _vm.IsLoading = true;
             LoadLastRecordAsyncDelegate loader = LoadLastRecordAsync;
-            loader.BeginInvoke(mode, this.Dispatcher, LoadLastRecordAsyncCompletedHandler, null, null);
+            loader.BeginInvoke(mode, this.Dispatcher, LoadLastRecordAsyncCompletedHandler, result =>
+            {
+                try
+                {
+                    loader.EndInvoke(result);
+                }
+                catch (Exception)
+                {
+                    // The agent service call or the event id failed: the window stops loading and says so.
+                    this.Dispatcher.Invoke(new Action(() => _vm.Record = null));
+                    MessageUtil.ShowError(this, IxnoLia.UI.Resources.Resources.Error, IxnoLia.UI.Resources.Resources.Error_Unhandled_Error);
+                }
+            }, null);
         }
 
         private static void LoadLastRecordAsync(HistoryMode mode, Dispatcher eventDispatcher, EventHandler<AsyncEventArgsGeneric<HistoryRecord>> lastRecordHandler)
@@ -135,6 +148,7 @@ namespace IxnoLia.Pages.History
                 catch (Exception ex)
                 {
                     Log.Error("Caught error while exporting user logs", ex);
+                    MessageUtil.ShowError(this, IxnoLia.UI.Resources.Resources.Error, string.Format(IxnoLia.UI.Resources.Resources.UploadHistory_Export_Failed, dlg.FileName));
                 }
             }
         }
