@@ -157,6 +157,7 @@ namespace IxnoLia.GetLogs
 
 
             LogEvents appEvents = new LogEvents(_logFile);
+            int exitCode = 0;
 
             try
             {
@@ -164,9 +165,14 @@ namespace IxnoLia.GetLogs
                 appEvents.ShowAccount(accountNumber);
                 LogWriter.WriteLogEntries(_api, _logFile, _numberOfEvents);
             }
+            catch (Exception e)
+            {
+                exitCode = 1;
+                _logFile.WriteLine("*** Exception writing the logs: " + e.ToString());
+            }
             finally
             {
-                AppExit(0);
+                AppExit(exitCode);
             }
         }
     }

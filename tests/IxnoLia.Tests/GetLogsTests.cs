@@ -86,5 +86,21 @@ namespace IxnoLia.Tests
             Assert.Equal(1, exitCode);
             Assert.Contains("*** Couldn't access SOAP API. Exiting.", File.ReadAllText(file));
         }
+
+        [Fact]
+        public void AnEventLogThatCannotBeReadIsReportedInTheFileAndExitsOne()
+        {
+            WriteAccount();
+            _agent.WriteFile("UserLogs.xml", "<UserLogs>" + Event(1, "Backup", 1, "backup 1").Substring(0, 60));
+            string programs = _agent.CopyAgentPrograms();
+            string file = Path.Combine(Repo.TempFolder(), "dump.txt");
+
+            var (exitCode, text) = Repo.Run(AgentStandIn.Mono(programs, "GetLogs.exe", "-l", file));
+
+            Assert.True(exitCode == 1, text);
+            string log = File.ReadAllText(file);
+            Assert.Contains("Account number: 12345-67890", log);
+            Assert.Contains("*** Exception writing the logs: ", log);
+        }
     }
 }
