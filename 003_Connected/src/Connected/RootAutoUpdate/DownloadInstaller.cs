@@ -353,9 +353,11 @@ namespace Connected.RootAutoUpdate
 			if (_setupProcess.ExitCode != 0)
 			{
 				Log.ErrorFormat("Error installing upgrade.  Status code = {0} from installer", _setupProcess.ExitCode);
+				_setupProcess.Dispose();
 				NotifyFailedHandler(ComponentStrings.Error_UpdateErrorOccurred, null);
 				return;
 			}
+			_setupProcess.Dispose();
 
 			Log.Info("Setup process completed.  Verifying installed version...");
 
