@@ -76,6 +76,27 @@ namespace IxnoLia.Tests
             Assert.False(Api.GetUserSubscriptionPlan(email, Password, ThisComputer).AutoRenew);
         }
 
+        /// <summary>
+        /// The settings' payment tab of a user whose account holds no plan on this computer: a
+        /// change of card given up puts the card on file back.
+        /// </summary>
+        [Fact]
+        public void CancelledCardChangeWithNoPlanOnThisComputerPutsTheCardBack()
+        {
+            string email = _billing.NewUserOn("ANOTHER-PC", Password);
+            var onFile = new PaymentInfoVM(email, Password);
+            PaymentTests.TypeCard(onFile);
+            Assert.True(onFile.SetPaymentInfo());
+            var tab = new PaymentInformationViewModel();
+
+            tab.RetrievePaymentInformation(email, Password);
+            Assert.Null(tab.PaymentInfoViewModel.PlanVM.SelectedPlan);
+            tab.PaymentInfoViewModel.CreditCardInfo.NameOnCreditCard = "Bob Jones";
+            tab.UpdateWithOldPaymentInfo();
+
+            Assert.Equal("Ann Smith", tab.PaymentInfoViewModel.CreditCardInfo.NameOnCreditCard);
+        }
+
         [Theory]
         [InlineData("4111 1111 1111 1111", "12", "2099", "123", "Ann", "1 Main St", "Town", "CA", "90001", "")]
         [InlineData("4111 1111 1111 1112", "12", "2099", "123", "Ann", "1 Main St", "Town", "CA", "90001", "CreditCardNumber")]

@@ -81,10 +81,10 @@ namespace IxnoLia.Pages.Payment
                 // behavior changes, or we have a larger UI (where we can can allow
                 // the user to modify the auto renew behavior in the payment info or
                 // billing info UI pages).
-                if (PaymentInfoViewModel.PlanVM != null)
+                if (PaymentInfoViewModel.PlanVM != null && PaymentInfoViewModel.PlanVM.SelectedPlan != null)
                 {
-                    // Only the auto-renew value is taken from the plan; it stays false when PlanVM
-                    // is null.
+                    // Only the auto-renew value is taken from the plan; it stays false when there
+                    // is no plan.
                     this._oldAutoRenewSetting = PaymentInfoViewModel.PlanVM.SelectedPlan.AutoRenew;
                 }
             }
@@ -100,7 +100,8 @@ namespace IxnoLia.Pages.Payment
 
         /// <summary>
         /// Copies the snapshots back into the live card and billing objects with Update instead of
-        /// replacing them, so bindings to those objects stay attached, then restores auto-renew.
+        /// replacing them, so bindings to those objects stay attached, then restores auto-renew
+        /// when there is a plan.
         /// </summary>
         public void UpdateWithOldPaymentInfo()
         {
@@ -108,7 +109,10 @@ namespace IxnoLia.Pages.Payment
             {
                 PaymentInfoViewModel.CreditCardInfo.Update(_oldCreditCardInfo);
                 PaymentInfoViewModel.BillingInfo.Update(_oldBillingInfoVM);
-                PaymentInfoViewModel.PlanVM.SelectedPlan.AutoRenew = _oldAutoRenewSetting;
+                if (PaymentInfoViewModel.PlanVM != null && PaymentInfoViewModel.PlanVM.SelectedPlan != null)
+                {
+                    PaymentInfoViewModel.PlanVM.SelectedPlan.AutoRenew = _oldAutoRenewSetting;
+                }
                 BillingInformationChanged = false;
             }
         }
