@@ -11,9 +11,11 @@ namespace IxnoLia.Pages.Payment
     using System.Windows;
     using System.Windows.Controls;
     using IxnoLia.UI.Controls.Payment.ViewModel;
+    using UI.Controls.Dialogs;
     using UI.Controls.Payment;
     using UI.Presentation.Controls;
     using System.ComponentModel;
+    using ResourceStrings = IxnoLia.UI.Resources.Resources;
     /// <summary>
     /// Interaction logic for ExistingPaymentInfoPage.xaml
     /// </summary>
@@ -83,11 +85,20 @@ namespace IxnoLia.Pages.Payment
             };
             // Runs on the thread that started the worker, here the UI thread, so it can set
             // DataContext and stop the spinner; the bindings show data only from this point on.
-            workerForGettingPaymentInfo.RunWorkerCompleted += delegate
+            // A failed load is shown and the page is left, so no one goes on without the details.
+            workerForGettingPaymentInfo.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e)
             {
                 DataContext = ViewModel;
                 spinnerPlans.Visibility = Visibility.Collapsed;
                 spinnerPlans.StopAnimation();
+                if (e.Error != null)
+                {
+                    MessageUtil.ShowError(Window.GetWindow(this), ResourceStrings.Error, ResourceStrings.Error_Unhandled_Error);
+                    if (NavigationService != null && NavigationService.CanGoBack)
+                    {
+                        NavigationService.GoBack();
+                    }
+                }
             };
             workerForGettingPaymentInfo.RunWorkerAsync();
         }
@@ -105,7 +116,7 @@ namespace IxnoLia.Pages.Payment
 
         private void NextButton_Click(object sender, RoutedEventArgs e)
         {
-            if (NavigationService != null)
+            if (NavigationService != null && ViewModel.PaymentInfoViewModel != null)
             {
                 NavigationService.Navigate(new PurchaseCompletePage(ViewModel));
             }

@@ -45,7 +45,7 @@ namespace IxnoLia.Pages.Payment
         {
             HeaderControl.StepNumber = 2;
 
-            if (ViewModel != null && ViewModel.PaymentInfoViewModel.PlanVM.ShowCancelButton)
+            if (ViewModel != null && ViewModel.PaymentInfoViewModel != null && ViewModel.PaymentInfoViewModel.PlanVM.ShowCancelButton)
             {
                 CloseButton.Visibility = Visibility.Visible;
             }

@@ -105,9 +105,9 @@ namespace IxnoLia.Pages.Payment
         {
             summarySpinner.StopAnimation();
             summarySpinner.Visibility = Visibility.Hidden;
-            // A missing result or one of another type becomes null here and takes the failure
-            // branch.
-            var invoiceInfo = e.Result as InvoiceInfo;
+            // A worker error, a missing result or one of another type becomes null here and takes
+            // the failure branch.
+            var invoiceInfo = e.Error == null ? e.Result as InvoiceInfo : null;
             if (invoiceInfo == null || !invoiceInfo.Success)
             {
                 Log.Error("Generating payment invoice failed.");
@@ -216,7 +216,16 @@ namespace IxnoLia.Pages.Payment
                 
             }           
 
-            var result = ViewModel.PayForPlan();
+            PurchaseStatus result = null;
+            try
+            {
+                result = ViewModel.PayForPlan();
+            }
+            catch (Exception ex)
+            {
+                // A payment call that throws fails the purchase like a refused one.
+                Log.Error("Payment call failed.", ex);
+            }
             if (result == null || !result.Success)
             {
                 // When payment fails after a fresh registration, the registration is cancelled so
