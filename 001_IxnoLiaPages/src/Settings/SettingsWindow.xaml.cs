@@ -150,7 +150,9 @@ namespace IxnoLia.Pages.Settings
             var worker = new BackgroundWorker();
             worker.DoWork += (sender, args) =>
             {
-                if (paymentSummaryControl.ViewModel != null && paymentSummaryControl.ViewModel.PaymentInfoViewModel != null)
+                // With no plan there is no auto-renewal to save.
+                if (paymentSummaryControl.ViewModel != null && paymentSummaryControl.ViewModel.PaymentInfoViewModel != null
+                    && paymentSummaryControl.ViewModel.PaymentInfoViewModel.PlanVM.SelectedPlan != null)
                 args.Result = paymentSummaryControl.ViewModel.PaymentInfoViewModel.SaveAutoRenewal();
                 var scheduleSeaveResult = Schedule.Save(this);
                 if (!scheduleSeaveResult)
@@ -158,17 +160,18 @@ namespace IxnoLia.Pages.Settings
                     args.Cancel = true;
                 }
                 Notification.Save();
-                args.Result = scheduleSeaveResult;
+                // The apply succeeds only when the auto-renewal save (when made) and the schedule save do.
+                args.Result = scheduleSeaveResult && (args.Result == null || (bool)args.Result);
             };
             worker.RunWorkerCompleted += (sender, args) =>
             {
                 // If the action got processed
                 if (!args.Cancelled)
                 {
-                    // If there are any errors
-                    if (args.Result != null)
+                    // If there are any errors (a save that threw counts as failed)
+                    if (args.Error != null || args.Result != null)
                     {
-                        var schedulesPageSavedSuccessfully = (bool)args.Result;
+                        var schedulesPageSavedSuccessfully = args.Error == null && (bool)args.Result;
                         if (!schedulesPageSavedSuccessfully && !args.Cancelled)
                         {
                             MessageUtil.ShowError(this, IxnoLia.UI.Resources.Resources.Error, IxnoLia.UI.Resources.Resources.Error_SettingWindow_OkApply_Failed);
@@ -352,7 +355,7 @@ namespace IxnoLia.Pages.Settings
                 worker.RunWorkerCompleted += (sender, args) =>
                                                  {
                                                      _progressDialog.Close();
-                                                     var result = (args.Result != null && (bool)args.Result);
+                                                     var result = (args.Error == null && args.Result != null && (bool)args.Result);
                                                      if (!result)
                                                      {
                                                          MessageUtil.ShowError(null, IxnoLia.UI.Resources.Resources.Error, IxnoLia.UI.Resources.Resources.Error_RenewSubscriptionFailedMessage);

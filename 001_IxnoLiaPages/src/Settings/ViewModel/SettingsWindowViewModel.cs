@@ -66,7 +66,11 @@ namespace IxnoLia.Pages.Settings.ViewModel
 
         private void worker_RunUserProfileWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            Id = _userProfile.Email;
+            // With no profile (a failed load) the ID is left for the user to type.
+            if (_userProfile != null)
+            {
+                Id = _userProfile.Email;
+            }
         }
     }
 }
