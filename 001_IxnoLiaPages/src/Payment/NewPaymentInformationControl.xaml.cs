@@ -68,13 +68,21 @@ namespace IxnoLia.Pages.Payment
         {
             try
             {
-                var ri = new RegionInfo(new CultureInfo(CultureInfo.CurrentCulture.Name, false).LCID);
+                // By name, which a culture with a custom LCID also has.
+                var ri = new RegionInfo(new CultureInfo(CultureInfo.CurrentCulture.Name, false).Name);
 
                 var regions = new List<string>();
                 foreach (var culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
                 {
-                    ri = new RegionInfo(new CultureInfo(culture.Name, false).LCID);
-                    regions.Add(ri.DisplayName);
+                    try
+                    {
+                        ri = new RegionInfo(new CultureInfo(culture.Name, false).LCID);
+                        regions.Add(ri.DisplayName);
+                    }
+                    catch (ArgumentException)
+                    {
+                        // A culture with a custom LCID has no region by that number; the others are still listed.
+                    }
                 }
                 var countries = from name in regions where name.Equals("United States", StringComparison.InvariantCultureIgnoreCase) select name;
                 this.CountryComboBox.ItemsSource = countries.Distinct();
