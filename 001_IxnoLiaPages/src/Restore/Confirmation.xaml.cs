@@ -116,6 +116,14 @@ namespace IxnoLia.Pages.Restore
         private void BackgroundWorkerRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             WaitingPanel.Visibility = Visibility.Collapsed;
+            if (e.Error != null)
+            {
+                _log.Error("Could not read the restore selections.", e.Error);
+                ErrorMessage.Text = UI.Resources.Resources.Confirmation_Retrieve_Failed;
+                ErrorMessagePanel.Visibility = Visibility.Visible;
+                btnOk.IsEnabled = false;
+                return;
+            }
             HeaderPanel.Visibility = Visibility.Visible;
             var selectionStatus = e.Result as CNSSelectionStatus;
             if (selectionStatus != null)
@@ -215,6 +223,7 @@ namespace IxnoLia.Pages.Restore
                         if (_state == RestoreState.None)
                         {
                             HideOptionPanels();
+                            SuccessPanel.Visibility = Visibility.Visible;
                             btnOk.Visibility = Visibility.Collapsed;
                             lnkViewDetailsText.Visibility = Visibility.Collapsed;
                             SetImageSourceUsingDispatcher(imgResult, LogEvent.OutcomeImageType.Fail);
@@ -412,6 +421,10 @@ namespace IxnoLia.Pages.Restore
                     Application.Current.MainWindow.Show();
                 }
             }
+            else
+            {
+                UnhookEventHandlers();
+            }
         }
 
         private void BtnClose_OnClick(object sender, RoutedEventArgs e)
@@ -475,6 +488,7 @@ namespace IxnoLia.Pages.Restore
                 {
                     ErrorMessage.Visibility = Visibility.Visible;
                     ErrorMessage.Text = UI.Resources.Resources.Restore_Confirmation_NetworkDrive_NotAllowed;
+                    btnOk.IsEnabled = false;
                 }
             }
         }
