@@ -279,6 +279,7 @@ namespace IxnoLia.Pages.Backup
 
 		private void OnClosing(object sender, CancelEventArgs e)
 		{
+			UnhookEventHandlers();
 			LockDownIfAccountExpired();
 
 			if (_state == UploadState.Started)
@@ -349,6 +350,7 @@ namespace IxnoLia.Pages.Backup
 			if (e.Error != null || e.Cancelled)
 			{
 				_log.Warn("Failed to cancel the backup.");
+				ProcessUploadCompleted(ProgressMode.Backup, false, String.Empty);
 			}
 			else
 			{
