@@ -59,6 +59,7 @@ namespace IxnoLia.Pages.Restore
 			var hyperLink = sender as Hyperlink;
 			if (hyperLink != null && _viewModel != null)
 			{
+				var pageIndex = _viewModel.CurrentPageIndex;
 				_viewModel.CurrentPageIndex = itemsControlPaginationPages.Items.IndexOf(Convert.ToInt32(hyperLink.Tag));
 				try
 				{
@@ -66,6 +67,10 @@ namespace IxnoLia.Pages.Restore
 				}
 				catch
 				{
+					// The clicked page was not loaded: the pager goes back to the page shown, and the error is reported as for Next and Prev.
+					_viewModel.CurrentPageIndex = pageIndex;
+					_viewModel.MoveToPage(_viewModel.Pages[pageIndex]);
+					throw;
 				}
 			}
 		}
