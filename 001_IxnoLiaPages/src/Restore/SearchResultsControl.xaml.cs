@@ -174,19 +174,22 @@ namespace IxnoLia.Pages.Restore
                         }
                     }
                     CheckBoxClick(sender, null);
-                    if (row != null)
-                    {
-                        row.IsSelected = wasSelected;
-                    }
-                    if (fileItem != null)
-                    {
-                        fileItem.IsExpanded = wasExpanded;
-                    }
                 }
             }
             catch (Exception ex)
             {
                 _log.Warn("Could not process Preview Mouse down event : " + ex.Message);
+            }
+            finally
+            {
+                if (row != null)
+                {
+                    row.IsSelected = wasSelected;
+                }
+                if (fileItem != null)
+                {
+                    fileItem.IsExpanded = wasExpanded;
+                }
             }
         }
 
