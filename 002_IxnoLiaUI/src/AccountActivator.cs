@@ -5,7 +5,8 @@
  * activation program (setting AgentActivateApp) with the account and credentials
  * (GetRegistrationCmdLine), starts the agent service, and waits until the agent is registered
  * (WaitUntilRegistrationProgressComplete). AccountMigrator and DeviceReactivator override these
- * hooks. LaunchAgentUI starts the agent's own window (IxnoLia.exe).
+ * hooks. LaunchAgentUI starts the agent's own window (IxnoLia.exe), handing it the password on its
+ * standard input.
  */
 using System;
 using System.Collections.Generic;
@@ -193,16 +194,28 @@ namespace IxnoLia.UI
 
         public static void LaunchAgentUI()
         {
-            LaunchAgentUI(null, string.Empty);
+            LaunchAgentUI(null, string.Empty, null);
         }
 
-        /// <summary>Starts the agent's window (IxnoLia.exe, beside this program) with the arguments.</summary>
-        public static void LaunchAgentUI(object owner, string arguments)
+        /// <summary>
+        /// Starts the agent's window (IxnoLia.exe, beside this program) with the arguments; a
+        /// password (for the arguments' -password with no value) goes on its standard input, never
+        /// on its command line.
+        /// </summary>
+        public static void LaunchAgentUI(object owner, string arguments, string password)
         {
             string program = Path.Combine(ProgramFolder, CommonSettings.Default.IxnoLiaApp);
             try
             {
-                Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = ProgramFolder });
+                using (Process process = Process.Start(new ProcessStartInfo(program, arguments)
+                    { WorkingDirectory = ProgramFolder, UseShellExecute = password == null, RedirectStandardInput = password != null }))
+                {
+                    if (password != null)
+                    {
+                        process.StandardInput.WriteLine(password);
+                        process.StandardInput.Close();
+                    }
+                }
             }
             catch (Exception e)
             {

@@ -87,9 +87,14 @@ namespace IxnoLia.Tests
             Assert.Equal(last, parameters.LastName);
         }
 
-        /// <summary>R1, R2: the flags the start gate reads, through the program's context; a refused value reads as absent.</summary>
+        /// <summary>
+        /// R1, R2: the flags the start gate reads, through the program's context; a refused value reads as
+        /// absent. A -pwd with no value is the line on standard input (as the agent client hands it over),
+        /// read once and left off the command line that hands the options on.
+        /// </summary>
         [Theory]
         [InlineData("-reactivate|-email=ann@example.com|-pwd=p w\\", "reactivate")]
+        [InlineData("-reactivate|-email=ann@example.com|-pwd", "reactivate")]
         [InlineData("-reactivate=now", "")]
         [InlineData("-relaunchedafterupgrade=TRUE", "relaunched")]
         [InlineData("-relaunchedafterupgrade=false", "")]
@@ -97,6 +102,7 @@ namespace IxnoLia.Tests
         [InlineData("-mock|/SILENT|-kill", "mock silent kill")]
         public void FlagsOfTheStartGate(string arguments, string flags)
         {
+            Console.SetIn(new StringReader("p w\\" + Environment.NewLine));
             var context = new ConnectedRegistration::IxnoLia.UI.Source.RegistrationApplicationContext(arguments.Split('|'));
 
             var set = new List<string>();
@@ -109,7 +115,8 @@ namespace IxnoLia.Tests
             if (context.ReactivatingDevice)
             {
                 Assert.Equal("ann@example.com", context.EmailAddress);
-                Assert.Equal("p w\\", context.Password);
+                Assert.Equal(("p w\\", "p w\\"), (context.Password, context.Password));
+                Assert.Equal(arguments.Contains("-pwd="), context.GetCommandArgumentsAsCallableString(false).Contains("p w"));
             }
         }
 
@@ -340,6 +347,38 @@ namespace IxnoLia.Tests
             Assert.NotEqual("11111-11111", XmlSettingsUtil.GetAccountNumber());
             Assert.Equal("PAID-CLUSTER-CERTIFICATE", File.ReadAllText(Path.Combine(_agent.DataFolder, Registration.AccountActivator.CertificateFileName)));
             Assert.Equal(email, _agent.Api.GetUserProfile().email);
+        }
+
+        /// <summary>
+        /// R7, A1: the agent's window is started with the credentials as RegistrationProgressPage starts it,
+        /// the password on its standard input and not on its command line; the client reads it there.
+        /// </summary>
+        [Fact]
+        public void TheAgentWindowGetsThePasswordOnItsStandardInput()
+        {
+            string folder = Repo.TempFolder();
+            string program = Path.Combine(folder, "IxnoLia");
+            File.WriteAllText(program, "#!/bin/sh\ncd \"$(dirname \"$0\")\"\nprintf '%s\\n' \"$@\" > arguments\ncat > input.part\nmv input.part input\n");
+            Assert.Equal(0, Repo.Run(new System.Diagnostics.ProcessStartInfo("chmod") { ArgumentList = { "+x", program } }).ExitCode);
+            var settings = ConnectedRegistration::IxnoLia.Properties.CommonSettings.Default;
+            object app = settings["IxnoLiaApp"];
+            settings["IxnoLiaApp"] = program;
+            try
+            {
+                Registration.AccountActivator.LaunchAgentUI(null, "-welcome -id=ann@example.com -password -silent", Password);
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(folder, "input")), TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                settings["IxnoLiaApp"] = app;
+            }
+
+            string[] arguments = File.ReadAllLines(Path.Combine(folder, "arguments"));
+            Assert.Equal(new[] { "-welcome", "-id=ann@example.com", "-password", "-silent" }, arguments);
+            Console.SetIn(new StringReader(File.ReadAllText(Path.Combine(folder, "input"))));
+            var parameters = new IxnoLia.UI.AgentStartupParameters(arguments);
+            Assert.True(parameters.CommandLineCredentialsProvided);
+            Assert.Equal(Password, parameters.Password);
         }
 
         /// <summary>An activation whose program refuses (no cluster, no program) fails.</summary>

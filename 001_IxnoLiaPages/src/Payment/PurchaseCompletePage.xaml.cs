@@ -281,8 +281,9 @@ namespace IxnoLia.Pages.Payment
 
         /// <summary>
         /// Looks for ConnectedRegistration.exe beside the running assembly, starts it with
-        /// reactivate arguments built from the stored credentials, and waits for it to finish. Exit
-        /// code 0 means success. A missing executable or any exception is logged and returns false.
+        /// reactivate arguments built from the stored credentials, hands it the password on its
+        /// standard input (never on its command line), and waits for it to finish. Exit code 0
+        /// means success. A missing executable or any exception is logged and returns false.
         /// </summary>
         private bool RegisterDevice()
         {
@@ -298,13 +299,17 @@ namespace IxnoLia.Pages.Payment
                 Credentials credentials = ApplicationContext.Instance.GetCredentials(false, null, null, true);
                 var startInfo = new ProcessStartInfo();
                 startInfo.FileName = exePath;
-                startInfo.Arguments = string.Format("-reactivate -email=\"{0}\" -pwd=\"{1}\"", EscapeArgumentValue(credentials.ID), EscapeArgumentValue(credentials.Password));
+                startInfo.Arguments = string.Format("-reactivate -email=\"{0}\" -pwd", EscapeArgumentValue(credentials.ID));
+                startInfo.UseShellExecute = false;
+                startInfo.RedirectStandardInput = true;
                 //any calls to soap outside the registration cli might recreate the soap instance and will have old device id
                 SoapAgentServiceApi.DestroyInstance();
                 // WaitForExit blocks this worker thread, never the UI thread, until the
                 // registration program ends.
                 using (var process = Process.Start(startInfo))
                 {
+                    process.StandardInput.WriteLine(credentials.Password);
+                    process.StandardInput.Close();
                     process.WaitForExit();
                     int result = process.ExitCode;
                     // The service instance is rebuilt only after the program exits, so it picks up

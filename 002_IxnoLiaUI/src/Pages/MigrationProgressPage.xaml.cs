@@ -255,7 +255,7 @@ namespace IxnoLia.UI.Pages {
             if(_registrationPassed) {
                 Mouse.OverrideCursor = Cursors.Wait;
                 var credentials = ApplicationContext.Instance.GetCredentials(true, null, null, true);
-                AccountActivator.LaunchAgentUI(this, String.Format("-silent -welcome -id={0} -password={1}", QuoteArgument(credentials.ID), QuoteArgument(credentials.Password)));
+                AccountActivator.LaunchAgentUI(this, String.Format("-silent -welcome -id={0} -password", QuoteArgument(credentials.ID)), credentials.Password);
             }
 
             Application.Current.Shutdown();
@@ -266,13 +266,13 @@ namespace IxnoLia.UI.Pages {
             var credentials = ApplicationContext.Instance.GetCredentials(true, null, null, true);
             // The same launch as Close but without -silent; the Continue button also calls this
             // handler.
-            AccountActivator.LaunchAgentUI(this, String.Format("-welcome -id={0} -password={1}", QuoteArgument(credentials.ID), QuoteArgument(credentials.Password)));
+            AccountActivator.LaunchAgentUI(this, String.Format("-welcome -id={0} -password", QuoteArgument(credentials.ID)), credentials.Password);
             Application.Current.Shutdown();
         }
 
         /// <summary>
         /// Uses the same Windows command-line quoting as AccountMigrator.QuoteArgument. For
-        /// example, a password ending in a backslash, such as pa\, becomes "pa\\" so the closing
+        /// example, a value ending in a backslash, such as pa\, becomes "pa\\" so the closing
         /// quote is not escaped.
         /// </summary>
         private static string QuoteArgument(string value) {

@@ -310,7 +310,7 @@ namespace IxnoLia.UI.Pages
                 if (_registrationPassed)
                 {
                     var credentials = ApplicationContext.Instance.GetCredentials(true, null, null, true);
-                    string status = string.Format("-welcome -id={0} -password={1}", credentials.ID, credentials.Password);
+                    string status = string.Format("-welcome -id={0} -password", credentials.ID);
                     status += CreateStartUpArgsFromUserOptions();
 
                     if (isSilent)
@@ -318,7 +318,7 @@ namespace IxnoLia.UI.Pages
                         status += " -silent";
                     }
 
-                    AccountActivator.LaunchAgentUI(this, status);
+                    AccountActivator.LaunchAgentUI(this, status, credentials.Password);
                 }
 
                 RegistrationApplicationContext.Instance.IsBusy = true;

@@ -2,8 +2,9 @@
  * The agent client's command line options on top of the base ones (help, culture, kill, mock,
  * silent): -welcome shows the welcome window, -backupnow starts a backup once the main window is
  * shown, -recover=<account number> puts the agent in migration (recover) mode for that account, and
- * -id=<e-mail> -password=<password> sign in without a prompt. Flags count by their presence; the
- * account number must not be empty.
+ * -id=<e-mail> -password=<password> sign in without a prompt (-password with no value: the password
+ * is the first line of standard input, as the registration program hands it over, so that it is on
+ * no command line). Flags count by their presence; the account number must not be empty.
  */
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,8 @@ namespace IxnoLia.UI
         public const string RecoverArgumentKey = "recover";
         public const string IdArgumentKey = "id";
         public const string PasswordArgumentKey = "password";
+
+        private string _passwordFromInput;
 
         public AgentStartupParameters(IEnumerable<string> args)
             : base(args)
@@ -53,7 +56,15 @@ namespace IxnoLia.UI
 
         public string Password
         {
-            get { return Value(PasswordArgumentKey); }
+            get
+            {
+                if (SettingsCollection.ContainsKey(PasswordArgumentKey) && Value(PasswordArgumentKey).Length == 0)
+                {
+                    // Read once and kept, out of SettingsCollection.
+                    return _passwordFromInput ?? (_passwordFromInput = Console.In.ReadLine() ?? string.Empty);
+                }
+                return Value(PasswordArgumentKey);
+            }
         }
 
         /// <summary>
