@@ -163,9 +163,9 @@ namespace IxnoLia.UI
                             }
                             #endregion
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            Log.Error("Error finding if agent service is registered.");
+                            Log.Error("Error finding if agent service is registered.", ex);
                         }
                         //This will close the channel to the agent service
                         SoapAgentServiceApi.DestroyInstance();

@@ -34,69 +34,84 @@ namespace IxnoLia.UI
                 _log.DebugFormat("Agent Service Stop - {0}", stopServicePass ? "Succeeded" : "Failed");
             }
 
-            // Retrieve Contact Information...
-            ContactInfo contactInfoResult = BillingService.GetContactInfo(credentials.ID, credentials.Password);
-            _log.Debug("Assigning account to cluster for a Paid community.");
-            PreregistrationInfo preReg = new PreregistrationInfo();
-            preReg.SubscriptionPlanType = PlanType.Standard;
-            AgentConfiguration myconfig = BillingService.AssignToCluster(preReg);
-            _log.Debug("Cluster assignment to Paid community complete.");
-
-            // Create Registration account and move pc to the new account
-            string MachineName = System.Environment.MachineName;
-
-            //the device already exists in the billing side DB, it just needs to be actived at the new cluster and then upate 
-            _log.DebugFormat("Creating Account in DC for DeviceId={0} CommunityId={1} ConfigId={2} PrimaryServer={3} SecondaryServer={4}",
-                                deviceId, myconfig.CommunityID, myconfig.ConfigurationID, myconfig.PrimaryIPaddress, myconfig.SecondaryIPaddress);
-
-            bool dcAccountCreationPass = BillingService.CreateDCAccount(deviceId, MachineName, credentials.ID,
-                contactInfoResult.FirstName, contactInfoResult.LastName, myconfig.CommunityID, myconfig.ConfigurationID,
-                myconfig.PrimaryIPaddress, myconfig.SecondaryIPaddress);
-
-            _log.DebugFormat("Creating Account in DC completed for DeviceId={0}", deviceId);
-            if (dcAccountCreationPass != true)
+            bool activationResult = false;
+            try
             {
-                _log.ErrorFormat("Failed to create DC Account for DeviceId={0}", deviceId);
-                _log.Debug("Agent Service was stopped, waiting for service to start...");
-                bool startServicePass = ServiceUtility.StartService();
-                _log.DebugFormat("Agent Service Start - {0}", startServicePass ? "Succeeded" : "Failed");
-                return false;
-            }
+                // Retrieve Contact Information...
+                ContactInfo contactInfoResult = BillingService.GetContactInfo(credentials.ID, credentials.Password);
+                _log.Debug("Assigning account to cluster for a Paid community.");
+                PreregistrationInfo preReg = new PreregistrationInfo();
+                preReg.SubscriptionPlanType = PlanType.Standard;
+                AgentConfiguration myconfig = BillingService.AssignToCluster(preReg);
+                _log.Debug("Cluster assignment to Paid community complete.");
 
-            // Activate Device with Loaded Cluster Information
-            AltUserProfile altUserProfile = new AltUserProfile();
-            altUserProfile.Email = credentials.ID;
-            altUserProfile.FirstName = contactInfoResult.FirstName;
-            altUserProfile.LastName = contactInfoResult.LastName;
-            DeviceReactivator activator = new DeviceReactivator(myconfig);
+                // Create Registration account and move pc to the new account
+                string MachineName = System.Environment.MachineName;
 
-            // Remove existing Agent Service configuration files
-            _log.Debug("Deleting Agent configuration files");
-            activator.RemoveAgentServiceConfigurationFiles();
-            _log.Debug("Deleting Agent configuration files completed");
+                //the device already exists in the billing side DB, it just needs to be actived at the new cluster and then upate 
+                _log.DebugFormat("Creating Account in DC for DeviceId={0} CommunityId={1} ConfigId={2} PrimaryServer={3} SecondaryServer={4}",
+                                    deviceId, myconfig.CommunityID, myconfig.ConfigurationID, myconfig.PrimaryIPaddress, myconfig.SecondaryIPaddress);
 
-            _log.DebugFormat("Activating Agent Account for DeviceId={0}", deviceId);
-            bool activationResult = activator.ActivateAccount(altUserProfile, credentials.Password);
-            _log.DebugFormat("Activating Agent Account for DeviceId={0} completed", deviceId);
+                bool dcAccountCreationPass = BillingService.CreateDCAccount(deviceId, MachineName, credentials.ID,
+                    contactInfoResult.FirstName, contactInfoResult.LastName, myconfig.CommunityID, myconfig.ConfigurationID,
+                    myconfig.PrimaryIPaddress, myconfig.SecondaryIPaddress);
 
-            // Update account in BillingService
-            if (activationResult)
-            {
-                _log.DebugFormat("Updating Billing Info for DeviceId={0}", deviceId);
-                activationResult = BillingService.UpdateAccount(deviceId, myconfig.CommunityID,
-                                        myconfig.ConfigurationID, "FALSE", myconfig.PrimaryIPaddress, myconfig.SecondaryIPaddress);
-                _log.DebugFormat("Updating Billing Info for DeviceId={0} completed", deviceId);
-            }
-            else
-            {
-                _log.ErrorFormat("Agent Activation for DeviceId={0} Failed", deviceId);
-                _log.DebugFormat("Updating Billing Info as 'ACTIVATION FAILED' for DeviceId={0}", deviceId);
-                bool updateAccountPass = BillingService.UpdateAccount(deviceId, null, null,
-                                                            "ActivationFailed");
-                _log.DebugFormat("Updating Billing Info for DeviceId={0} completed.", deviceId);
-                if (updateAccountPass == false)
+                _log.DebugFormat("Creating Account in DC completed for DeviceId={0}", deviceId);
+                if (dcAccountCreationPass != true)
                 {
-                    _log.Error("Failed to update Billing Info as 'ACTIVATION FAILED'");
+                    _log.ErrorFormat("Failed to create DC Account for DeviceId={0}", deviceId);
+                    _log.Debug("Agent Service was stopped, waiting for service to start...");
+                    bool startServicePass = ServiceUtility.StartService();
+                    _log.DebugFormat("Agent Service Start - {0}", startServicePass ? "Succeeded" : "Failed");
+                    return false;
+                }
+
+                // Activate Device with Loaded Cluster Information
+                AltUserProfile altUserProfile = new AltUserProfile();
+                altUserProfile.Email = credentials.ID;
+                altUserProfile.FirstName = contactInfoResult.FirstName;
+                altUserProfile.LastName = contactInfoResult.LastName;
+                DeviceReactivator activator = new DeviceReactivator(myconfig);
+
+                // Remove existing Agent Service configuration files
+                _log.Debug("Deleting Agent configuration files");
+                activator.RemoveAgentServiceConfigurationFiles();
+                _log.Debug("Deleting Agent configuration files completed");
+
+                _log.DebugFormat("Activating Agent Account for DeviceId={0}", deviceId);
+                activationResult = activator.ActivateAccount(altUserProfile, credentials.Password);
+                _log.DebugFormat("Activating Agent Account for DeviceId={0} completed", deviceId);
+
+                // Update account in BillingService
+                if (activationResult)
+                {
+                    _log.DebugFormat("Updating Billing Info for DeviceId={0}", deviceId);
+                    activationResult = BillingService.UpdateAccount(deviceId, myconfig.CommunityID,
+                                            myconfig.ConfigurationID, "FALSE", myconfig.PrimaryIPaddress, myconfig.SecondaryIPaddress);
+                    _log.DebugFormat("Updating Billing Info for DeviceId={0} completed", deviceId);
+                }
+                else
+                {
+                    _log.ErrorFormat("Agent Activation for DeviceId={0} Failed", deviceId);
+                    _log.DebugFormat("Updating Billing Info as 'ACTIVATION FAILED' for DeviceId={0}", deviceId);
+                    bool updateAccountPass = BillingService.UpdateAccount(deviceId, null, null,
+                                                                "ActivationFailed");
+                    _log.DebugFormat("Updating Billing Info for DeviceId={0} completed.", deviceId);
+                    if (updateAccountPass == false)
+                    {
+                        _log.Error("Failed to update Billing Info as 'ACTIVATION FAILED'");
+                    }
+                }
+            }
+            finally
+            {
+                // A reactivation that failed or broke off starts the stopped agent service again,
+                // as a failed DC account creation does.
+                if (stopServicePass && !activationResult && !ServiceUtility.IsAgentServiceRunning())
+                {
+                    _log.Debug("Agent Service was stopped, waiting for service to start...");
+                    bool startServicePass = ServiceUtility.StartService();
+                    _log.DebugFormat("Agent Service Start - {0}", startServicePass ? "Succeeded" : "Failed");
                 }
             }
             // Release the service instance so that it doesn't hold onto the device id of the old account.

@@ -156,7 +156,7 @@ namespace IxnoLia.UI.Pages
             _vm.UpdateFromUserAccount(_accounts[MigrateOrNewDevice_AccountListComboBox.SelectedIndex]);
 
             var credentials = ApplicationContext.Instance.GetCredentials(true, null, null, true);
-            credentials.DeviceId = _accounts[_accounts.Count - 1].DeviceSerialNumber;
+            credentials.DeviceId = _accounts[MigrateOrNewDevice_AccountListComboBox.SelectedIndex].DeviceSerialNumber;
 
             ApplicationContext.Instance.CacheCredentials(credentials, true);
 

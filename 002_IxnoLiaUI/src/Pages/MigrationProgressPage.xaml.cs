@@ -156,6 +156,9 @@ namespace IxnoLia.UI.Pages {
 		}
 
         void CompletedRegistration(object sender, RunWorkerCompletedEventArgs e) {
+            if (e.Error != null) {
+                Log.Error("Migration failed.", e.Error);
+            }
             Log.Debug("Trying to get out of connection with the agent service now.");
             // The agent service connection is dropped first; StartDataMigration then obtains one
             // again through GetInstance.

@@ -240,6 +240,10 @@ namespace IxnoLia.UI.Pages
         /// <param name="e"></param>
         private void CompletedRegistration(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Log.Error("Registration failed.", e.Error);
+            }
             Log.Debug("Trying to get out of connection with the agent service now.");
 
             RegistrationApplicationContext.Instance.IsBusy = false;            
