@@ -240,6 +240,10 @@ namespace IxnoLia.UI.Pages
         /// <param name="e"></param>
         private void CompletedRegistration(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Log.Error("Registration failed.", e.Error);
+            }
             Log.Debug("Trying to get out of connection with the agent service now.");
 
             RegistrationApplicationContext.Instance.IsBusy = false;            
@@ -310,7 +314,7 @@ namespace IxnoLia.UI.Pages
                 if (_registrationPassed)
                 {
                     var credentials = ApplicationContext.Instance.GetCredentials(true, null, null, true);
-                    string status = string.Format("-welcome -id={0} -password={1}", credentials.ID, credentials.Password);
+                    string status = string.Format("-welcome -id={0} -password", credentials.ID);
                     status += CreateStartUpArgsFromUserOptions();
 
                     if (isSilent)
@@ -318,7 +322,7 @@ namespace IxnoLia.UI.Pages
                         status += " -silent";
                     }
 
-                    AccountActivator.LaunchAgentUI(this, status);
+                    AccountActivator.LaunchAgentUI(this, status, credentials.Password);
                 }
 
                 RegistrationApplicationContext.Instance.IsBusy = true;
