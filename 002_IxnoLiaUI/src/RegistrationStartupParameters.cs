@@ -26,7 +26,6 @@ namespace IxnoLia.UI
         public const string RelaunchedAfterUpgradeKey = "relaunchedafterupgrade"; 
         public const string ReactivateKey = "reactivate";
         public const string PasswordKey = "pwd";
-        private string _passwordFromInput;
         public RegistrationStartupParameters(IEnumerable<string> args)
             :base(args)
         { }
@@ -204,13 +203,12 @@ namespace IxnoLia.UI
             {
                 // Returns the password text as given, or an empty string when the option is
                 // absent. Given with no value (as the agent client starts a reactivation), it is
-                // the first line of standard input, read once and kept out of SettingsCollection
-                // so that no command line built from it carries it.
+                // the line on standard input (InputLine).
                 if(this.SettingsCollection.ContainsKey(PasswordKey)) 
                 {
                     if (this.SettingsCollection[PasswordKey].Length == 0)
                     {
-                        return _passwordFromInput ?? (_passwordFromInput = Console.In.ReadLine() ?? string.Empty);
+                        return InputLine;
                     }
                     return this.SettingsCollection[PasswordKey];
                 }

@@ -122,6 +122,18 @@ namespace IxnoLia.UI
             get { return SettingsCollection.ContainsKey(SilentArgumentKey); }
         }
 
+        private string _inputLine;
+
+        /// <summary>
+        /// The first line of standard input, read once (empty when there is none): a password option
+        /// given with no value is handed over there, so that it stands on no command line. It is kept
+        /// out of SettingsCollection, so no command line built from that carries it.
+        /// </summary>
+        protected string InputLine
+        {
+            get { return _inputLine ?? (_inputLine = Console.In.ReadLine() ?? string.Empty); }
+        }
+
         /// <summary>
         /// The help lines of the base options.
         /// </summary>

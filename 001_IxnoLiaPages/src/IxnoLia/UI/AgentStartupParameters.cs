@@ -19,8 +19,6 @@ namespace IxnoLia.UI
         public const string IdArgumentKey = "id";
         public const string PasswordArgumentKey = "password";
 
-        private string _passwordFromInput;
-
         public AgentStartupParameters(IEnumerable<string> args)
             : base(args)
         {
@@ -60,8 +58,7 @@ namespace IxnoLia.UI
             {
                 if (SettingsCollection.ContainsKey(PasswordArgumentKey) && Value(PasswordArgumentKey).Length == 0)
                 {
-                    // Read once and kept, out of SettingsCollection.
-                    return _passwordFromInput ?? (_passwordFromInput = Console.In.ReadLine() ?? string.Empty);
+                    return InputLine;
                 }
                 return Value(PasswordArgumentKey);
             }
