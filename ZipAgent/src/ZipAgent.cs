@@ -2,7 +2,6 @@
 
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -71,7 +70,7 @@ namespace ZipAgent
         }
 
         //Check whether the Agent service is running
-        private static Process StartAgentService()
+        private static Process CheckAgentServiceRunning()
         {
             Console.WriteLine("Verifying if agent service is running...");
             if (Process.GetProcesses().Any(p => p.ProcessName == "AgentService"))
@@ -187,7 +186,7 @@ namespace ZipAgent
                         string fileVersion = "";
                         if (vi.FileVersion != null)
                         {
-                            fileVersion = vi.FileVersion.ToString(CultureInfo.InvariantCulture);
+                            fileVersion = vi.FileVersion;
                         }
 
                         writer.WriteLine(string.Format("{0,-52}  {1,-41}  {2,9}  {3,-22}  {4}",
@@ -218,10 +217,10 @@ namespace ZipAgent
         {
             string zipName = Path.Combine(_destinationFolder, "AgentZip.zip");
 
-            string[] zipComputer = Directory.GetFiles(_destinationFolder, "Agent_*.txt");
-            if (zipComputer.Length > 0)
+            string[] agentLogFiles = Directory.GetFiles(_destinationFolder, "Agent_*.txt");
+            if (agentLogFiles.Length > 0)
             {
-                zipName = zipComputer[0].Substring(0, zipComputer[0].Length - ".txt".Length) + ".zip";
+                zipName = agentLogFiles[0].Substring(0, agentLogFiles[0].Length - ".txt".Length) + ".zip";
             }
             return zipName;
         }
@@ -237,26 +236,26 @@ namespace ZipAgent
             string quotedZipName = "\"" + zipName + "\"";
 
             //Zip the agent exe's without recursing directories
-            string exeznames = "-S9r " + quotedZipName + " * -x *.exe *.dll help\\* *.sys *.msi";
-            ExecCommand(Zip, exeznames);
+            string exeZipArgs = "-S9r " + quotedZipName + " * -x *.exe *.dll help\\* *.sys *.msi";
+            ExecCommand(Zip, exeZipArgs);
 
             //Zip the agent data directories with recursion (everything under AppData)
             //Filter out logs if the service is running using GetLogs
-            string fileznames;
+            string dataZipArgs;
             if (_agentServiceRunning)
             {
-                fileznames = "-S9r " + quotedZipName + " \"" + AppData + @"\Autonomy\Connected Backup\*"
+                dataZipArgs = "-S9r " + quotedZipName + " \"" + AppData + @"\Autonomy\Connected Backup\*"
                     + "\" -x *\\sqlite*.*";
             }
             else
             {
-                fileznames = "-S9r " + quotedZipName + " \"" + AppData + @"\Autonomy\Connected Backup\*" + "\"";
+                dataZipArgs = "-S9r " + quotedZipName + " \"" + AppData + @"\Autonomy\Connected Backup\*" + "\"";
             }
-            ExecCommand(Zip, fileznames);
+            ExecCommand(Zip, dataZipArgs);
 
             //Zip the destination temporary folder containing the logs data
-            var tempznames = "-S9rj " + quotedZipName + " \"" + _destinationFolder + "\\*\"";
-            ExecCommand(Zip, tempznames);
+            var tempZipArgs = "-S9rj " + quotedZipName + " \"" + _destinationFolder + "\\*\"";
+            ExecCommand(Zip, tempZipArgs);
 
             //Move the zip file to the desktop
             ExecDosCommand("move /y " + quotedZipName + " \"" + Desktop + "\"");
@@ -275,7 +274,7 @@ namespace ZipAgent
                 _destinationFolder = CreateTemporaryFolder();
 
                 //Check whether the agent service is running
-                agentServiceProcess = StartAgentService();
+                agentServiceProcess = CheckAgentServiceRunning();
 
                 //Create the system configuration information file and directory listing
                 GatherConfigurationInfo();
