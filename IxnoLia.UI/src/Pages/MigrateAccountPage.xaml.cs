@@ -27,7 +27,7 @@ namespace IxnoLia.UI.Pages
 
             if (userAccounts == null || userAccounts.Count == 0)
             {
-                ConfigureForAddingNewAcount();
+                ConfigureForAddingNewAccount();
             }
             else
             {
@@ -78,7 +78,7 @@ namespace IxnoLia.UI.Pages
             RecoverDevice_ComputerNameTextBoxId.Focus();
         }
 
-        private void ConfigureForAddingNewAcount()
+        private void ConfigureForAddingNewAccount()
         {
             _vm.OperatingUIMode = MigrateAccountVM.UIMode.NewDevice;
             NewDevice_ComputerNameTextBoxId.Focus();

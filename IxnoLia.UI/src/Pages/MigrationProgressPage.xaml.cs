@@ -225,21 +225,21 @@ namespace IxnoLia.UI.Pages {
         /// green, red) and font size (14, 18, 14).
         /// </summary>
         private void IndicateRegistrationRunning() {
-            acountCreationSpinner.Visibility = Visibility.Visible;
-            acountCreationSpinner.StartAnimation();
+            accountCreationSpinner.Visibility = Visibility.Visible;
+            accountCreationSpinner.StartAnimation();
             StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Green);
             StatusText.FontSize = 14;
         }
 
         private void IndicateRegistrationSucceeded() {
-            acountCreationSpinner.Visibility = Visibility.Hidden;
+            accountCreationSpinner.Visibility = Visibility.Hidden;
             StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Green);
             StatusText.FontSize = 18;
         }
 
         private void IndicateRegistrationFailed()
         {
-            acountCreationSpinner.Visibility = Visibility.Hidden;
+            accountCreationSpinner.Visibility = Visibility.Hidden;
             StatusText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
             StatusText.FontSize = 14;
         }

@@ -61,22 +61,22 @@ namespace IxnoLia.UI.Pages
 
         void IndicateRegistrationRunning()
         {
-            acountCreationSpinner.Visibility = Visibility.Visible;
-            acountCreationSpinner.StartAnimation();
+            accountCreationSpinner.Visibility = Visibility.Visible;
+            accountCreationSpinner.StartAnimation();
             StatusText.Foreground = new SolidColorBrush(Colors.Green);
             StatusText.FontSize = 14;
         }
 
         void IndicateRegistrationSucceeded()
         {
-            acountCreationSpinner.Visibility = Visibility.Hidden;
+            accountCreationSpinner.Visibility = Visibility.Hidden;
             StatusText.Foreground = new SolidColorBrush(Colors.Green);
             StatusText.FontSize = 18;
         }
 
         void IndicateRegistrationFailed()
         {
-            acountCreationSpinner.Visibility = Visibility.Hidden;
+            accountCreationSpinner.Visibility = Visibility.Hidden;
             StatusText.Foreground = new SolidColorBrush(Colors.Red);
             StatusText.FontSize = 14;
         }

@@ -8,18 +8,18 @@ namespace IxnoLia.UI.Pages.ViewModel
         public override ValidationResult Validate(object value,
                                                   CultureInfo cultureInfo)
         {
-            bool validationSuccesful = false;
+            bool validationSuccessful = false;
             var bindingExpression = value as System.Windows.Data.BindingExpression;
             if (bindingExpression != null)
             {
                 var dataItem = bindingExpression.DataItem as SignUpVM;
                 if (dataItem != null)
                 {
-                    validationSuccesful = dataItem.AcceptedEula;    
+                    validationSuccessful = dataItem.AcceptedEula;    
                 }
             }
 
-            if (validationSuccesful) return new ValidationResult(true, null);
+            if (validationSuccessful) return new ValidationResult(true, null);
             return new ValidationResult(false, Resources.Resources.AcceptEULAValidationError);
 
         }
