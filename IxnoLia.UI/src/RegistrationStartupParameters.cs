@@ -308,10 +308,9 @@ namespace IxnoLia.UI
 
             if (index > -1)
             {
-                int indexBeforeSpace = index;
                 // The substring ends before the space; a leading space gives index 0 and so an
                 // empty first name, with the rest going to the last name.
-                return fullName.Substring(0, indexBeforeSpace);
+                return fullName.Substring(0, index);
             }
             else
             {

@@ -86,8 +86,7 @@ namespace IxnoLia.UI.Pages
 
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
         {
-            var w = Window.GetWindow(this);
-            _main = w as MainWindow;
+            _main = Window.GetWindow(this) as MainWindow;
 
             if (_main != null)
                 _main.Step = 2;

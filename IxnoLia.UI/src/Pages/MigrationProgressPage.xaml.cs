@@ -110,8 +110,7 @@ namespace IxnoLia.UI.Pages {
 			                  	};
 
 
-			bool result = ActivateAccount(agentConfig);
-			_registrationPassed = result;
+			_registrationPassed = ActivateAccount(agentConfig);
 			if(!_registrationPassed) {
 				Log.Error("Account registration failed.");
 				MessageUtil.ShowError(this, UI.Resources.Resources.Error, UI.Resources.Resources.RegistrationPage_RegistrationFailed);

@@ -83,10 +83,9 @@ namespace IxnoLia.UI.Pages
 
         void OnPageLoaded(object sender, RoutedEventArgs e)
         {
-            var w = Window.GetWindow(this);
-            var mw = w as MainWindow;
+            var mainWindow = Window.GetWindow(this) as MainWindow;
 
-            if (mw != null) mw.Step = 4;
+            if (mainWindow != null) mainWindow.Step = 4;
         }
 
         /// <summary>

@@ -40,8 +40,7 @@ namespace IxnoLia.UI.Pages
 
         void OnPageLoaded(object sender, RoutedEventArgs e)
         {
-            var window = Window.GetWindow(this);
-            var mainWindow = window as MainWindow;
+            var mainWindow = Window.GetWindow(this) as MainWindow;
             if (mainWindow != null)
             {
                 mainWindow.Step = 2;

@@ -12,10 +12,8 @@ namespace IxnoLia.UI.Pages.ViewModel {
             // With no selection the value is null; it fails both casts and reaches ValidateText as
             // null, which reports the field as missing.
             var viewModel = value as SecretQuestionVM;
-            string text;
             if (viewModel != null) {
-                text = viewModel.Id;
-                return ValidateText(text);
+                return ValidateText(viewModel.Id);
             }
 
             var secretAnswer = value as string;
