@@ -176,7 +176,7 @@ namespace IxnoLia.UI
                         {
                             Log.Warn("The agent is not running. Attempting to read the connection info file");
                             string accountNumber = XmlSettingsUtil.GetAccountNumber();
-                            agentRegistered = (accountNumber != "00000-00000");
+                            agentRegistered = (accountNumber != XmlSettingsUtil.UnknownAccountNumber);
                         }
                         catch (Exception)
                         {
