@@ -27,7 +27,7 @@ namespace IxnoLia.UI.Pages
 
             if (userAccounts == null || userAccounts.Count == 0)
             {
-                ConfigureForAddingNewAcount();
+                ConfigureForAddingNewAccount();
             }
             else
             {
@@ -78,7 +78,7 @@ namespace IxnoLia.UI.Pages
             RecoverDevice_ComputerNameTextBoxId.Focus();
         }
 
-        private void ConfigureForAddingNewAcount()
+        private void ConfigureForAddingNewAccount()
         {
             _vm.OperatingUIMode = MigrateAccountVM.UIMode.NewDevice;
             NewDevice_ComputerNameTextBoxId.Focus();
@@ -86,8 +86,7 @@ namespace IxnoLia.UI.Pages
 
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
         {
-            var w = Window.GetWindow(this);
-            _main = w as MainWindow;
+            _main = Window.GetWindow(this) as MainWindow;
 
             if (_main != null)
                 _main.Step = 2;

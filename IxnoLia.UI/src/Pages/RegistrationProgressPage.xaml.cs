@@ -61,32 +61,31 @@ namespace IxnoLia.UI.Pages
 
         void IndicateRegistrationRunning()
         {
-            acountCreationSpinner.Visibility = Visibility.Visible;
-            acountCreationSpinner.StartAnimation();
+            accountCreationSpinner.Visibility = Visibility.Visible;
+            accountCreationSpinner.StartAnimation();
             StatusText.Foreground = new SolidColorBrush(Colors.Green);
             StatusText.FontSize = 14;
         }
 
         void IndicateRegistrationSucceeded()
         {
-            acountCreationSpinner.Visibility = Visibility.Hidden;
+            accountCreationSpinner.Visibility = Visibility.Hidden;
             StatusText.Foreground = new SolidColorBrush(Colors.Green);
             StatusText.FontSize = 18;
         }
 
         void IndicateRegistrationFailed()
         {
-            acountCreationSpinner.Visibility = Visibility.Hidden;
+            accountCreationSpinner.Visibility = Visibility.Hidden;
             StatusText.Foreground = new SolidColorBrush(Colors.Red);
             StatusText.FontSize = 14;
         }
 
         void OnPageLoaded(object sender, RoutedEventArgs e)
         {
-            var w = Window.GetWindow(this);
-            var mw = w as MainWindow;
+            var mainWindow = Window.GetWindow(this) as MainWindow;
 
-            if (mw != null) mw.Step = 4;
+            if (mainWindow != null) mainWindow.Step = 4;
         }
 
         /// <summary>
