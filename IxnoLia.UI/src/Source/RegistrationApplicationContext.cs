@@ -123,7 +123,7 @@ namespace IxnoLia.UI.Source
             {
                 // Writes through to the parameters object, which stores the flag as the text True
                 // or False, so later reads of this property see the new value.
-                ((RegistrationStartupParameters)(this.StartupParameters)).RelaunchedAfterUpgrade = value;
+                ((RegistrationStartupParameters)this.StartupParameters).RelaunchedAfterUpgrade = value;
             }
         }
 
