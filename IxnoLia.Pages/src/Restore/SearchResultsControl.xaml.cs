@@ -263,7 +263,7 @@ namespace IxnoLia.Pages.Restore
             }
             _retrievalService = RetrieveService.Instance;
             _viewModel = new RestoreViewModel();
-            _viewModel.PageRegreshed += ViewModelOnPageRegreshed;
+            _viewModel.PageRefreshed += ViewModelOnPageRefreshed;
             DataContext = _viewModel;
             SubscribeToSearchStateChangedEvent();
             _sortColumnMapping.Add(PropertyUtil.GetPropertyName((RestoreFile f) => f.FileName), SEARCHORDERBY.FILENAME);
@@ -292,7 +292,7 @@ namespace IxnoLia.Pages.Restore
             }
         }
 
-        private void ViewModelOnPageRegreshed()
+        private void ViewModelOnPageRefreshed()
         {
             var scrollViewer = GetVisualChild<ScrollViewer>(dgRetreieveFiles);
             if (scrollViewer != null)

@@ -2,7 +2,7 @@
  * Backs the restore search screen: it builds search parameters from the pattern, category, size
  * ranges, date range and sort settings, then fetches one page of RestoreFile results from
  * RestoreSearchModel into Data. InitializePagination starts a new search and must run before any
- * paging, because it sets _allsearchResults, the page count and the Pages list that MoveToPage,
+ * paging, because it sets _allSearchResults, the page count and the Pages list that MoveToPage,
  * OnNextPage and OnPrevPage read. Page links come in blocks of at most five, and CurrentPageIndex
  * is the position inside the current block. Checked state lives in a static dictionary keyed by
  * path and tdate, so selections survive page changes and are reapplied to every item loaded.
@@ -40,9 +40,9 @@ namespace IxnoLia.Pages.Restore.ViewModel
         private const int _maximumPages = 5;
         private readonly RestoreSearchModel _searchModel = new RestoreSearchModel();
         /// <summary>
-        /// Backing delegate for PageRegreshed, invoked at the end of each RefreshDataForPagination.
+        /// Backing delegate for PageRefreshed, invoked at the end of each RefreshDataForPagination.
         /// </summary>
-        private Action ca;
+        private Action _pageRefreshed;
         private uint _start;
         private uint _end;
         private uint _total;
@@ -68,41 +68,41 @@ namespace IxnoLia.Pages.Restore.ViewModel
         /// Also serves as the sign that a paged search has run: MoveToPage and SetPaginationPages
         /// do nothing while it is null.
         /// </summary>
-        private IList<RestoreFile> _allsearchResults;
+        private IList<RestoreFile> _allSearchResults;
         private bool _isPrevEnabled;
         private bool _isNextEnabled;
         #endregion
 
         /// <summary>
-        /// The accessors update ca with a compare-exchange loop: the combined delegate is stored
-        /// only if ca still holds the value that was read, otherwise the loop retries, so
+        /// The accessors update _pageRefreshed with a compare-exchange loop: the combined delegate is stored
+        /// only if _pageRefreshed still holds the value that was read, otherwise the loop retries, so
         /// concurrent subscribes or unsubscribes are not lost.
         /// </summary>
-        public event Action PageRegreshed
+        public event Action PageRefreshed
         {
             add
             {
-                Action action2;
-                Action ca2 = ca;
+                Action expected;
+                Action current = _pageRefreshed;
                 do
                 {
-                    action2 = ca2;
-                    Action action3 = (Action)Delegate.Combine(action2, value);
-                    ca2 = System.Threading.Interlocked.CompareExchange<Action>(ref ca, action3, action2);
+                    expected = current;
+                    Action combined = (Action)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<Action>(ref _pageRefreshed, combined, expected);
                 }
-                while (ca2 != action2);
+                while (current != expected);
             }
             remove
             {
-                Action action2;
-                Action ca2 = ca;
+                Action expected;
+                Action current = _pageRefreshed;
                 do
                 {
-                    action2 = ca2;
-                    Action action3 = (Action)Delegate.Remove(action2, value);
-                    ca2 = System.Threading.Interlocked.CompareExchange<Action>(ref ca, action3, action2);
+                    expected = current;
+                    Action remaining = (Action)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<Action>(ref _pageRefreshed, remaining, expected);
                 }
-                while (ca2 != action2);
+                while (current != expected);
             }
         }       
         public ObservableCollection<RestoreFile> Data
@@ -229,22 +229,22 @@ namespace IxnoLia.Pages.Restore.ViewModel
         public void RefreshDataForPagination()
         {
             var total = 0U;
-            _allsearchResults = _searchModel.GetRetrieveFiles(CreateSearchParams(), out total);
+            _allSearchResults = _searchModel.GetRetrieveFiles(CreateSearchParams(), out total);
 
             // Compute no of pages based on total and items per page
             _numberOfPages = (int) Math.Max(Math.Ceiling(Decimal.Divide(total, ItemsPerPage)), 1);
             Total = total;
-            AddDataToContext(_allsearchResults);
+            AddDataToContext(_allSearchResults);
             // Subscribers run only after Data holds the new page.
-            if (ca != null)
+            if (_pageRefreshed != null)
             {
-                ca();
+                _pageRefreshed();
             }
         }
 
         /// <summary>
         /// Order matters: RefreshDataForPagination must run before NextPages so that
-        /// _allsearchResults and _numberOfPages are set, and Pages must be a new empty list so that
+        /// _allSearchResults and _numberOfPages are set, and Pages must be a new empty list so that
         /// NextPages starts from page 1 and SetPrevNextLink has an entry to index.
         /// </summary>
         public void InitializePagination(string pattern, string cat, uint total)
@@ -476,7 +476,7 @@ namespace IxnoLia.Pages.Restore.ViewModel
         /// </summary>
         private void SetPaginationPages(int startPage, int endPage)
         {
-            if (_allsearchResults != null && Pages != null)
+            if (_allSearchResults != null && Pages != null)
             {
                 Pages = new List<int>();
                 for (var i = startPage; i < endPage && i < _numberOfPages; i++)
@@ -538,7 +538,7 @@ namespace IxnoLia.Pages.Restore.ViewModel
         /// </summary>
         public void MoveToPage(int page)
         {
-            if (_allsearchResults != null)
+            if (_allSearchResults != null)
             {     
                 PageStart = (uint)((page -1) * ItemsPerPage + 1);
                 PageEnd = (uint)(PageStart + ItemsPerPage) - 1;
