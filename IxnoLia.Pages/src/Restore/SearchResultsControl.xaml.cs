@@ -29,7 +29,7 @@ namespace IxnoLia.Pages.Restore
         private RestoreViewModel _viewModel;
         public string SearchPattern;
         private ILog log = LogManager.GetLogger(typeof(SearchResultsControl));
-        private CollectionView myView;
+        private CollectionView _resultsView;
         private readonly CNSFILESIZERANGE _smallSizeRange = new CNSFILESIZERANGE { minSize = 0, maxSize = 102400 };
         private readonly CNSFILESIZERANGE _mediumSizeRange = new CNSFILESIZERANGE { minSize = 102400, maxSize = 1048576 };
         private readonly CNSFILESIZERANGE _largeSizeRange = new CNSFILESIZERANGE { minSize = 1048576, maxSize = 16777216 };
@@ -193,17 +193,17 @@ namespace IxnoLia.Pages.Restore
             }
         }
 
-        private void dgRetreieveFiles_LoadingRowDetails(object sender, DataGridRowDetailsEventArgs e)
+        private void dgRetrieveFiles_LoadingRowDetails(object sender, DataGridRowDetailsEventArgs e)
         {
             DataGrid innerGrid = e.DetailsElement.FindName("innerGrid") as DataGrid;
             if (innerGrid != null)
             {
-                int outerCount = dgRetreieveFiles.Columns.Count;
+                int outerCount = dgRetrieveFiles.Columns.Count;
                 int innerCount = innerGrid.Columns.Count;
                 for (int count = Math.Max(outerCount, innerCount), i = 1; i < count - 1; i++)
                 {
                     DataGridColumn columnInner = innerGrid.Columns[i];
-                    DataGridColumn columnOuter = dgRetreieveFiles.Columns[i];
+                    DataGridColumn columnOuter = dgRetrieveFiles.Columns[i];
                     if (columnOuter.Width.UnitType != DataGridLengthUnitType.Auto &&
                         columnOuter.Width.UnitType != DataGridLengthUnitType.Pixel)
                     {
@@ -233,7 +233,7 @@ namespace IxnoLia.Pages.Restore
             set
             {
                 SetValue(CategoryViewVisibleProperty, value);
-                foreach (DataGridColumn column in dgRetreieveFiles.Columns)
+                foreach (DataGridColumn column in dgRetrieveFiles.Columns)
                 {
                     if (column.DisplayIndex != 0)
                     {
@@ -277,11 +277,11 @@ namespace IxnoLia.Pages.Restore
             _rowHeight = 30;
 
 
-            dgRetreieveFiles.LoadingRowDetails += dgRetreieveFiles_LoadingRowDetails;
-            dgRetreieveFiles.SelectionChanged += DgRetreieveFilesOnSelectionChanged;
+            dgRetrieveFiles.LoadingRowDetails += dgRetrieveFiles_LoadingRowDetails;
+            dgRetrieveFiles.SelectionChanged += DgRetrieveFilesOnSelectionChanged;
         }
 
-        private void DgRetreieveFilesOnSelectionChanged(object sender, SelectionChangedEventArgs selectionChangedEventArgs)
+        private void DgRetrieveFilesOnSelectionChanged(object sender, SelectionChangedEventArgs selectionChangedEventArgs)
         {
             foreach (var removedItem in selectionChangedEventArgs.RemovedItems) {
                 RestoreFile fileItem = removedItem as RestoreFile;
@@ -294,7 +294,7 @@ namespace IxnoLia.Pages.Restore
 
         private void ViewModelOnPageRefreshed()
         {
-            var scrollViewer = GetVisualChild<ScrollViewer>(dgRetreieveFiles);
+            var scrollViewer = GetVisualChild<ScrollViewer>(dgRetrieveFiles);
             if (scrollViewer != null)
             {
                 scrollViewer.ScrollToTop();
@@ -329,13 +329,13 @@ namespace IxnoLia.Pages.Restore
             CategoryViewVisible = true;
             ClearFilters();
             ClearSelections();
-            myView = CollectionViewSource.GetDefaultView(dgRetreieveFiles.ItemsSource) as CollectionView;
-            if (!_grouped && myView.CanGroup)
+            _resultsView = CollectionViewSource.GetDefaultView(dgRetrieveFiles.ItemsSource) as CollectionView;
+            if (!_grouped && _resultsView.CanGroup)
             {
                 PropertyGroupDescription groupDescription = new PropertyGroupDescription("GroupName");
-                if (myView.GroupDescriptions != null)
+                if (_resultsView.GroupDescriptions != null)
                 {
-                    myView.GroupDescriptions.Add(groupDescription);
+                    _resultsView.GroupDescriptions.Add(groupDescription);
                 }
                 _grouped = true;
             }
@@ -420,7 +420,7 @@ namespace IxnoLia.Pages.Restore
         private void SeeMoreResultsClick(object sender, RoutedEventArgs e)
         {
             GetDataGridRowHeight();
-            dgRetreieveFiles.Items.Refresh();
+            dgRetrieveFiles.Items.Refresh();
             Hyperlink hyperlink = (Hyperlink)e.Source;
             RestoreFile currentGroupItem = (RestoreFile)hyperlink.Tag;
             this._viewModel.ItemsPerPage = GetNumberOfRowsPerPage();
@@ -436,7 +436,7 @@ namespace IxnoLia.Pages.Restore
         void HyperlinkAllSearchResults_Click(object sender, RoutedEventArgs e)
         {
             CategoryViewVisible = true;
-            foreach (DataGridColumn column in this.dgRetreieveFiles.Columns)
+            foreach (DataGridColumn column in this.dgRetrieveFiles.Columns)
             {
                 column.SortDirection = null;
             }
@@ -449,13 +449,12 @@ namespace IxnoLia.Pages.Restore
 
         int GetNumberOfRowsPerPage()
         {
-            var numberOfRows = (int)Math.Floor((dgRetreieveFiles.ActualHeight - dgRetreieveFiles.ColumnHeaderHeight) / _rowHeight);
-            return numberOfRows;
+            return (int)Math.Floor((dgRetrieveFiles.ActualHeight - dgRetrieveFiles.ColumnHeaderHeight) / _rowHeight);
         }
 
         void GetDataGridRowHeight()
         {
-            var dataGridRow = GetVisualChild<DataGridRow>(dgRetreieveFiles);
+            var dataGridRow = GetVisualChild<DataGridRow>(dgRetrieveFiles);
             if (dataGridRow != null)
             { _rowHeight = dataGridRow.ActualHeight; }
         }
@@ -478,7 +477,7 @@ namespace IxnoLia.Pages.Restore
 
         private void EventHandler_SearchStateChanged(string searchText)
         {
-            foreach (DataGridColumn column in this.dgRetreieveFiles.Columns)
+            foreach (DataGridColumn column in this.dgRetrieveFiles.Columns)
             {
                 column.SortDirection = null;
             }
@@ -716,8 +715,7 @@ namespace IxnoLia.Pages.Restore
 
         public bool IsRestorePathTooLong()
         {
-            var result = _viewModel.Selections.Cast<DictionaryEntry>().Any(path => FileUtil.IsPathTooLong(path.Key.ToString()));
-            return result;
+            return _viewModel.Selections.Cast<DictionaryEntry>().Any(path => FileUtil.IsPathTooLong(path.Key.ToString()));
         }
     }
 }
