@@ -114,9 +114,9 @@ namespace IxnoLia.Pages.Restore
         {
             foreach (DirInfo entry in userLibContents)
             {
-                if (entry.DirType == 20) //file 
-                    _viewModel.CurrentSelections.AddFile(entry.Path, (uint)entry.TDate);
-                else if (entry.DirType == 2) //Folder 
+                if (entry.DirType == DirInfo.File)
+                    _viewModel.CurrentSelections.AddFile(entry.Path, entry.TDate);
+                else if (entry.DirType == DirInfo.Folder)
                     _viewModel.CurrentSelections.AddFolder(entry.Path);
             }
         }
@@ -125,9 +125,9 @@ namespace IxnoLia.Pages.Restore
         {
             foreach (DirInfo entry in userLibContents)
             {
-                if (entry.DirType == 20) //file 
-                    _viewModel.CurrentSelections.RemoveFile(entry.Path, (uint)entry.TDate);
-                else if (entry.DirType == 2) //Folder 
+                if (entry.DirType == DirInfo.File)
+                    _viewModel.CurrentSelections.RemoveFile(entry.Path, entry.TDate);
+                else if (entry.DirType == DirInfo.Folder)
                     _viewModel.CurrentSelections.RemoveFolder(entry.Path);
             }
         }
@@ -218,10 +218,10 @@ namespace IxnoLia.Pages.Restore
 
         private void SubscribeToSearchStateChangedEvent()
         {
-            SearchViewModel serchViewModel = this.ucExplorer.SearchViewModel;
-            if (serchViewModel != null)
+            SearchViewModel searchViewModel = this.ucExplorer.SearchViewModel;
+            if (searchViewModel != null)
             {
-                serchViewModel.OnSearchStateChangedEvent += EventHandler_SearchStateChanged;
+                searchViewModel.OnSearchStateChangedEvent += EventHandler_SearchStateChanged;
             }
         }
 
@@ -235,10 +235,10 @@ namespace IxnoLia.Pages.Restore
 
         public void UpdateSearchControl(string searchText)
         {
-            SearchViewModel serchViewModel = this.ucExplorer.SearchViewModel;
-            if (serchViewModel != null && !string.IsNullOrEmpty(serchViewModel.SearchText) && !serchViewModel.SearchText.Equals(searchText))
+            SearchViewModel searchViewModel = this.ucExplorer.SearchViewModel;
+            if (searchViewModel != null && !string.IsNullOrEmpty(searchViewModel.SearchText) && !searchViewModel.SearchText.Equals(searchText))
             {
-                serchViewModel.SearchText = searchText;
+                searchViewModel.SearchText = searchText;
             }
         }
 
