@@ -40,8 +40,8 @@ namespace IxnoLia.Pages.Restore
         private readonly ProgressController _progressController;
         private readonly AgentApplicationContext _context;
         private readonly IRestore _restoreControl;
-        private ProgressControl _prgs;
-        private readonly bool _progresOnlyDisplayed;
+        private ProgressControl _progressControl;
+        private readonly bool _progressOnlyDisplayed;
         private bool _doesOriginalDriveExist;
         private bool _pathTooLongForRestore;
         private bool _filesOrFolderSelected;//To indicate whether files or folder is selected
@@ -55,7 +55,7 @@ namespace IxnoLia.Pages.Restore
         #region Constructors
         public Confirmation(IRestore restore, bool progressOnly)
         {
-            _progresOnlyDisplayed = progressOnly;
+            _progressOnlyDisplayed = progressOnly;
             InitializeComponent();
             if (DesignerProperties.GetIsInDesignMode(this))
             {
@@ -90,9 +90,9 @@ namespace IxnoLia.Pages.Restore
                 {
                     Owner.Show();
                 }
-                if (_prgs != null && _prgs.ctrlSpinner.IsVisible)
+                if (_progressControl != null && _progressControl.ctrlSpinner.IsVisible)
                 {
-                    _prgs.ctrlSpinner.StartAnimation();
+                    _progressControl.ctrlSpinner.StartAnimation();
                 }
             }
         }
@@ -202,14 +202,14 @@ namespace IxnoLia.Pages.Restore
             {
                 try
                 {
-                    if (!_progresOnlyDisplayed)
+                    if (!_progressOnlyDisplayed)
                     {
                         _restoreControl.ClearSelections();
                     }
                     _retrievalService.PrepareRetrieve();
-                    if (ContentPanel.Children.Contains(_prgs))
+                    if (ContentPanel.Children.Contains(_progressControl))
                     {
-                        ContentPanel.Children.Remove(_prgs);
+                        ContentPanel.Children.Remove(_progressControl);
                     }
 
                     SuccessPanel.Visibility = Visibility.Visible;
@@ -377,9 +377,9 @@ namespace IxnoLia.Pages.Restore
         private void ShowProgress()
         {
             _progressController.StartProgress(ProgressMode.Retrieve);
-            _prgs = new ProgressControl(ProgressControl.ProgressMode.Restore, _progressController.RViewModel);
+            _progressControl = new ProgressControl(ProgressControl.ProgressMode.Restore, _progressController.RViewModel);
             HideOptionPanels();
-            ContentPanel.Children.Add(_prgs);
+            ContentPanel.Children.Add(_progressControl);
             _state = RestoreState.Started;
             btnOk.Visibility = Visibility.Collapsed;
         }
@@ -411,7 +411,7 @@ namespace IxnoLia.Pages.Restore
             else if (_state == RestoreState.CanceledAfterStart || _state == RestoreState.Finished)
             {
                 //Clear the second based selections as those are no longer valid now retrieve is started.
-                if (!_progresOnlyDisplayed)
+                if (!_progressOnlyDisplayed)
                 {
                     _restoreControl.RefreshToBaseView();
                     _restoreControl.ClearSelections();
@@ -472,13 +472,13 @@ namespace IxnoLia.Pages.Restore
         /// <param name="e"></param>
         private void SelectFolderPath(object sender, RoutedEventArgs e)
         {
-            var folderBrowserDialog1 = new System.Windows.Forms.FolderBrowserDialog();
-            folderBrowserDialog1.ShowNewFolderButton = false;
-            folderBrowserDialog1.SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            System.Windows.Forms.DialogResult result = folderBrowserDialog1.ShowDialog();
+            var folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog();
+            folderBrowserDialog.ShowNewFolderButton = false;
+            folderBrowserDialog.SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            System.Windows.Forms.DialogResult result = folderBrowserDialog.ShowDialog();
             if (result == System.Windows.Forms.DialogResult.OK)
             {
-                AlternateFolderPath.Text = folderBrowserDialog1.SelectedPath;
+                AlternateFolderPath.Text = folderBrowserDialog.SelectedPath;
                 if (IsValidAlternatePath(AlternateFolderPath.Text))
                 {
                     ErrorMessage.Visibility = Visibility.Hidden;
@@ -507,9 +507,7 @@ namespace IxnoLia.Pages.Restore
                 return false;
             }
             IList<string> driveList = Utils.FileUtil.GetDrives();
-            bool driveExists = Utils.FileUtil.DriveExist(alternatePath, driveList);
-
-            return driveExists;
+            return Utils.FileUtil.DriveExist(alternatePath, driveList);
         }
 
         private void HideOptionPanels()

@@ -53,12 +53,12 @@ namespace IxnoLia.Pages.Restore {
         }
 
         public void Restore() {
-            var is_tree = ctrlTree.IsVisible;
+            var isTree = ctrlTree.IsVisible;
             
             // send message for progress window making
             this.SendProgressWindowActiveNotification(true);
             Confirmation confirmation;
-            if (is_tree) {
+            if (isTree) {
                 confirmation = new Confirmation(ctrlTree, false);
             }
             else
@@ -92,9 +92,9 @@ namespace IxnoLia.Pages.Restore {
         }
 
         public Button FindRestoreButton() {
-            var restoreButton = (MainWindow) Application.Current.MainWindow;
+            var mainWindow = (MainWindow) Application.Current.MainWindow;
 
-            return restoreButton.RestoreNowButton;
+            return mainWindow.RestoreNowButton;
         }
 
         public IxnoLia.UI.Source.Service.RetrieveService RetrieveService
