@@ -3,6 +3,6 @@
         public class SearchEventArgs
         {
             public string SearchText { get; set; }
-            public bool SearchIsProgess { get; set; }
+            public bool SearchIsInProgress { get; set; }
         }
     }

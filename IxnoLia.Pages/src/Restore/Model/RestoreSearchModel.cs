@@ -66,23 +66,23 @@ namespace IxnoLia.Pages.Restore.Model
                                                     searchResult.size, searchResult.mDate, searchResult.tDate,
                                                     searchResults.total, searchResult.fileId);
 
-                            var exisingFileInList = restoreFileList.FirstOrDefault(c => c.FileId == fileToAdd.FileId);
-                            if (exisingFileInList != null)
+                            var existingFileInList = restoreFileList.FirstOrDefault(c => c.FileId == fileToAdd.FileId);
+                            if (existingFileInList != null)
                             {
-                                if (exisingFileInList.FileId != preFileId && !numOfItemInEachFileId.ContainsKey(exisingFileInList.FileId))
+                                if (existingFileInList.FileId != preFileId && !numOfItemInEachFileId.ContainsKey(existingFileInList.FileId))
                                 {
-                                    numOfItemInEachFileId.Add(exisingFileInList.FileId, searchResults.results.Where(c => c.fileId == fileToAdd.FileId).Count());
-                                    exisingFileInList.VersionNumber = numOfItemInEachFileId[exisingFileInList.FileId]--;
+                                    numOfItemInEachFileId.Add(existingFileInList.FileId, searchResults.results.Where(c => c.fileId == fileToAdd.FileId).Count());
+                                    existingFileInList.VersionNumber = numOfItemInEachFileId[existingFileInList.FileId]--;
                                 }
                                 else
                                 {
-                                    numOfItemInEachFileId[exisingFileInList.FileId] = numOfItemInEachFileId[exisingFileInList.FileId] - 1;
+                                    numOfItemInEachFileId[existingFileInList.FileId] = numOfItemInEachFileId[existingFileInList.FileId] - 1;
                                 }
-                                preFileId = exisingFileInList.FileId;
-                                fileToAdd.VersionNumber = numOfItemInEachFileId[exisingFileInList.FileId];
-                                if (numOfItemInEachFileId[exisingFileInList.FileId] == 1)
+                                preFileId = existingFileInList.FileId;
+                                fileToAdd.VersionNumber = numOfItemInEachFileId[existingFileInList.FileId];
+                                if (numOfItemInEachFileId[existingFileInList.FileId] == 1)
                                     fileToAdd.IsLast = true;
-                                exisingFileInList.AddVersion(fileToAdd);
+                                existingFileInList.AddVersion(fileToAdd);
                             }
                             else
                             {
