@@ -9,7 +9,7 @@ namespace IxnoLia.Pages.Payment.Controls
 	/// </summary>
 	public partial class SecurityCodeDetailWindow 
 	{
-		[SuppressMessage("Microsoft.Usage", "CA2214:DoNotCallOverridableMethodsInConstructors"), SuppressMessage("Microsoft.Usage", "CA2214:DoNotCallOverridableMethodsInConstructors")]
+		[SuppressMessage("Microsoft.Usage", "CA2214:DoNotCallOverridableMethodsInConstructors")]
 		public SecurityCodeDetailWindow()
 		{
 			InitializeComponent();
