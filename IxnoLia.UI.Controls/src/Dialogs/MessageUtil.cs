@@ -43,7 +43,7 @@ namespace IxnoLia.UI.Controls.Dialogs
             var dispatcherObject = owner as DispatcherObject;
             if (dispatcherObject != null && !dispatcherObject.CheckAccess())
             {
-                return (MessageBoxResult)dispatcherObject.Dispatcher.Invoke(new Func<MessageBoxResult>(() => Show(owner, text, caption, button, image)));
+                return dispatcherObject.Dispatcher.Invoke(new Func<MessageBoxResult>(() => Show(owner, text, caption, button, image)));
             }
             Window window = OwnerWindow(owner);
             return window == null
