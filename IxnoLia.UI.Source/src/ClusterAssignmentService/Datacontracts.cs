@@ -4,7 +4,7 @@ namespace Connected.ClusterAssignmentService.Datacontracts
 {
     /// <summary>
     /// How the billing service sees this device for an email and password. The registration
-    /// program (002) and the agent client (001) name the same answers differently: both names
+    /// program and the agent client name the same answers differently: both names
     /// stand.
     /// </summary>
     public enum DeviceStatus
