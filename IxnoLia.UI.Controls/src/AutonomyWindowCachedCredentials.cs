@@ -33,10 +33,10 @@ namespace IxnoLia.UI.Controls
             };
         }
 
-        /// <summary>Asks the user for credentials: fill in e.Credentials, or set e.Cancled.</summary>
+        /// <summary>Asks the user for credentials: fill in e.Credentials, or set e.Canceled.</summary>
         protected virtual void RetrieveCredentialsHandler(CredentialEventArgs e)
         {
-            e.Cancled = true;
+            e.Canceled = true;
         }
 
         protected virtual void UserLoggedInEventHandler(Credentials credentials)

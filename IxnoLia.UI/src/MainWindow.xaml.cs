@@ -215,7 +215,7 @@ namespace IxnoLia.UI
         {
             try
             {
-                if (e.Error != null || e.Cancled == true)
+                if (e.Error != null || e.Canceled == true)
                 {
                     HandleCredentialIssues(e);
                     return;
@@ -339,7 +339,7 @@ namespace IxnoLia.UI
                 LoginInErrorMessageLabel.Text = Resource.InvalidCredentialsMessage;
                 return;
             }
-            if (e.Cancled)
+            if (e.Canceled)
             {
                 MainWindow.Log.Info("User cancled request to validate credentials");
                 LoginInErrorMessageLabel.Text = String.Empty;
@@ -455,7 +455,7 @@ namespace IxnoLia.UI
             {
                 // User did not actually login, leave registration app.
                 e.Credentials = null;
-                e.Cancled = true;
+                e.Canceled = true;
                 Log.Info("User did not enter valid credentials and was required to, app shutting down");
                 ShutdownApp();
             }

@@ -165,7 +165,7 @@ namespace IxnoLia.Tests
             {
                 Assert.Equal("Heading", e.WindowHeading);
                 e.Credentials = userCancels ? null : new Credentials { ID = "ann" };
-                e.Cancled = userCancels;
+                e.Canceled = userCancels;
             };
 
             Assert.Equal(expected, context.GetCredentials(requestVisibility, "Heading", null, true)?.ID);

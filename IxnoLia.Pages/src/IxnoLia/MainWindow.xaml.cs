@@ -1380,7 +1380,7 @@ namespace IxnoLia
 		{
 			try
 			{
-				if (e.Error == null && !e.Cancled && e.ResultData == Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.StatusOk)
+				if (e.Error == null && !e.Canceled && e.ResultData == Connected.ClusterAssignmentService.Datacontracts.DeviceStatus.StatusOk)
 				{
 					SetLoggedInUser(e);
 				}
@@ -1405,7 +1405,7 @@ namespace IxnoLia
 				return;
 			}
 
-			if (e.Cancled)
+			if (e.Canceled)
 			{
 				Log.Info("User cancled request to validate credentials");
 				LoginInErrorMessageLabel.Text = String.Empty;
@@ -1567,7 +1567,7 @@ namespace IxnoLia
 				e.ShowKeepLoggedIn);
 
 			e.Credentials = credentials;
-			e.Cancled = operationCancled;
+			e.Canceled = operationCancled;
 
 			e.KeepLoggedIn = CommonSettings.Default.KeepLoggedIn;
 		}

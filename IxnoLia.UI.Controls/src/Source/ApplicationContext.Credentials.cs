@@ -93,7 +93,7 @@ namespace IxnoLia.UI.Source
                 ShowKeepLoggedIn = showKeepLoggedIn
             };
             handler(request);
-            if (request.Cancled || request.Credentials == null)
+            if (request.Canceled || request.Credentials == null)
             {
                 return null;
             }

@@ -7,7 +7,7 @@ namespace IxnoLia.UI.Source
     /// <summary>
     /// A request for credentials when none are cached: the window that answers it asks the user
     /// (with the heading, button text and keep-me-logged-in choice given) and fills in Credentials,
-    /// or sets Cancled.
+    /// or sets Canceled.
     /// </summary>
     public class CredentialEventArgs : EventArgs
     {
@@ -19,7 +19,7 @@ namespace IxnoLia.UI.Source
 
         public Credentials Credentials { get; set; }
 
-        public bool Cancled { get; set; }
+        public bool Canceled { get; set; }
 
         /// <summary>The user asked to stay logged in: the credentials do not expire.</summary>
         public bool KeepLoggedIn { get; set; }

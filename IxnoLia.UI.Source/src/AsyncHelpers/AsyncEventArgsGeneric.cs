@@ -12,6 +12,6 @@ namespace IxnoLia.UI.Source.AsyncHelpers
         public Exception Error { get; set; }
 
         /// <summary>The call was cancelled before it gave a result.</summary>
-        public bool Cancled { get; set; }
+        public bool Canceled { get; set; }
     }
 }

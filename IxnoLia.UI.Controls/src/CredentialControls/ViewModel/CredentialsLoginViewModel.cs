@@ -87,7 +87,7 @@ namespace IxnoLia.UI.Controls.CredentialControls.ViewModel
 
         private void Evaluate(AsyncEventArgsGeneric<DeviceStatus> e)
         {
-            if (e.Error != null || e.Cancled)
+            if (e.Error != null || e.Canceled)
             {
                 Log.Warn("Could not validate the credentials", e.Error);
                 Status = DeviceStatus.Invalid;
