@@ -220,10 +220,9 @@ namespace IxnoLia.UI
             int idxOfFirstWhitespace = fullName.IndexOf(' ');
             if (idxOfFirstWhitespace > -1)
             {
-                int lengthOfFirstNamePtn1 = idxOfFirstWhitespace;
                 // "Mary Ann Lee" yields "Mary"; a leading space, as in " Lee", yields an empty
                 // first name.
-                return fullName.Substring(0, lengthOfFirstNamePtn1);
+                return fullName.Substring(0, idxOfFirstWhitespace);
             }
             else
                 return fullName;
@@ -238,11 +237,11 @@ namespace IxnoLia.UI
             int idxOfFirstWhitespace = fullName.IndexOf(' ');
             if (idxOfFirstWhitespace > -1)
             {
-                int startIndexPtn1 = idxOfFirstWhitespace + 1;
+                int startIndex = idxOfFirstWhitespace + 1;
                 // For "Mary Ann Lee" the space is at index 4, so the start is 5 and the length is
                 // 12 - 5 = 7, giving "Ann Lee".
-                int lengthPtn1  =  fullName.Length - (idxOfFirstWhitespace + 1);
-                return fullName.Substring(startIndexPtn1, lengthPtn1);
+                int length  =  fullName.Length - (idxOfFirstWhitespace + 1);
+                return fullName.Substring(startIndex, length);
             }
             else
                 return string.Empty;
