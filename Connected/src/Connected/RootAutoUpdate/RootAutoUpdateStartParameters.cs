@@ -136,16 +136,16 @@ namespace Connected.RootAutoUpdate
             // CommandLineToArgvW parses its first token by program-name rules, and for empty input
             // it returns the current executable's path, so a dummy first token makes every real
             // token parse as an ordinary argument.
-            string fakeExeName = string.Format("fake.exe {0}", rawArgs);
-            List<string> splitfakeExeAndArgs = CommandLineParser.SplitArgs(fakeExeName);
+            string fakeExeNameAndRawArgs = string.Format("fake.exe {0}", rawArgs);
+            List<string> splitFakeExeAndArgs = CommandLineParser.SplitArgs(fakeExeNameAndRawArgs);
             int expectedArgumentCount;
             //Remove the FakeExeName
-            if (splitfakeExeAndArgs.Count > 0)
+            if (splitFakeExeAndArgs.Count > 0)
             {
                 // The count includes the dummy token; for two raw tokens, for example, the split
                 // yields three and three is expected.
-                expectedArgumentCount = splitfakeExeAndArgs.Count;
-                splitfakeExeAndArgs.RemoveAt(0);
+                expectedArgumentCount = splitFakeExeAndArgs.Count;
+                splitFakeExeAndArgs.RemoveAt(0);
             }
             else
             {
@@ -157,15 +157,15 @@ namespace Connected.RootAutoUpdate
                 // Building a registration context parses the tokens as registration startup
                 // parameters; any exception thrown while doing so lands in the catch below and
                 // fails validation.
-                RegistrationApplicationContext context = new RegistrationApplicationContext(splitfakeExeAndArgs);
+                RegistrationApplicationContext context = new RegistrationApplicationContext(splitFakeExeAndArgs);
 
                 validArgs = context.GetCommandArgumentsAsCallableString(false);
                 string fakeExeNameAndValidArgs = string.Format("fake.exe {0}", validArgs);
-                List<string> validatingSplitfakeExeAndArgs = CommandLineParser.SplitArgs(fakeExeNameAndValidArgs);
+                List<string> validatingSplitFakeExeAndArgs = CommandLineParser.SplitArgs(fakeExeNameAndValidArgs);
                 // Round-trip check: the string the context rebuilds, prefixed with the same dummy
                 // token, must split into as many tokens as the original did, so a rebuilt string
                 // that splits into four tokens where three were expected is rejected.
-                if(validatingSplitfakeExeAndArgs.Count != expectedArgumentCount)
+                if(validatingSplitFakeExeAndArgs.Count != expectedArgumentCount)
                 {
                     return false;
                 }
