@@ -57,8 +57,7 @@ namespace Connected.RootAutoUpdate
 
         private bool VerifyAppSignature(string pathToApp)
         {
-           bool result = AuthUtil.IsValidDigitalSignature(pathToApp);
-           return result;
+           return AuthUtil.IsValidDigitalSignature(pathToApp);
         }
 
         void BtnExitClick(object sender, RoutedEventArgs e)
