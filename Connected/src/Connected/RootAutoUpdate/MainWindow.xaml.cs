@@ -204,25 +204,26 @@ namespace Connected.RootAutoUpdate
                 Version latestSoftwareVersion = new Version(_latestSoftwareVersionString);
 
                 var installer = new DownloadInstaller(_urlToSoftware, Context.OriginalLaunchApplicationFullPath, latestSoftwareVersion); 
-                var bg = new SoftwareDownloadInProgressPopupWindow(installer)
+                var downloadPopup = new SoftwareDownloadInProgressPopupWindow(installer)
                 {
                     Owner = this,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner
                 };
-                // ShowDialog blocks until the download dialog closes, after which bg.Success holds
-                // its outcome.
-                bg.ShowDialog();
+                // ShowDialog blocks until the download dialog closes, after which downloadPopup.Success
+                // holds its outcome.
+                downloadPopup.ShowDialog();
 
-                if (bg.Success)
+                if (downloadPopup.Success)
                 {
-                    InstallCompletedWindow iCompletedPopup = new InstallCompletedWindow
+                    InstallCompletedWindow installCompletedPopup = new InstallCompletedWindow
                                                                  {
                                                                      Owner = this,
                                                                      WindowStartupLocation = WindowStartupLocation.CenterOwner
                                                                  };
-                    iCompletedPopup.ShowDialog();
+                    installCompletedPopup.ShowDialog();
                 }
-                // Reached whenever no exception was thrown, whether bg.Success was true or false.
+                // Reached whenever no exception was thrown, whether downloadPopup.Success was true or
+                // false.
                 exitCode = AgentApplicationExitCode.InstallerLaunchRequested;
                 Log.Info("End: User choose to perform an upgrade");
             }
