@@ -641,7 +641,7 @@ namespace IxnoLia.Pages
 
         private void UpgradeTodayHandler()
         {
-            Window parentWindow = this.TryFindParent<Window>() as Window;
+            Window parentWindow = this.TryFindParent<Window>();
             PaymentWindow.OpenPaymentWindow(parentWindow, true, false);
             MainWindow win = (MainWindow)Application.Current.MainWindow;
             win.RefreshOffers();

@@ -52,7 +52,7 @@ namespace IxnoLia.Pages.Backup
 			_progressController = ProgressController.GetInstance();
 			_progressController.OnProgressSuccess += UploadSuccess;
 			_progressController.OnProgressFailure += UploadFailed;
-			_context = (AgentApplicationContext)AgentApplicationContext.Instance;
+			_context = AgentApplicationContext.Instance;
 
 			if (progressOnly)
 				ShowProgress();

@@ -51,7 +51,7 @@ namespace IxnoLia.Pages.Explorer
 
             Log = LogManager.GetLogger(typeof(ExplorerControl));
 
-            _appContext = AgentApplicationContext.Instance as AgentApplicationContext;
+            _appContext = AgentApplicationContext.Instance;
             if (_appContext == null)
             {
                 Log.Error("Application context was not set for Explorer Control.");

@@ -23,7 +23,7 @@ namespace IxnoLia
     public partial class App
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(App));
-        private readonly AgentApplicationContext _context = (AgentApplicationContext) AgentApplicationContext.Instance;
+        private readonly AgentApplicationContext _context = AgentApplicationContext.Instance;
         private const string RegistrationApplicationName = "ConnectedRegistration";
         private const string RegistrationApplicationExeName = "ConnectedRegistration.exe";
         private MainWindow _main;
@@ -226,14 +226,14 @@ namespace IxnoLia
                 else
                 {
                     // Provide silent(no UI) way to setup agent.
-                    var context = (AgentApplicationContext) AgentApplicationContext.Instance;
+                    var context = AgentApplicationContext.Instance;
                     if (context.StartRecoverNow && !SoapAgentServiceApi.GetInstance().WasMigrationAlreadyRequested)
                     {
                         if (context.CommandLineCredentialsProvided)
                         {
                             var credentials = context.GetCredentialsFromCommandLine();
                             string cloudAccountId = context.RecoverAccountNumber;
-                            ((AgentApplicationContext) AgentApplicationContext.Instance).PutAgentInMigrationMode(credentials, cloudAccountId);
+                            AgentApplicationContext.Instance.PutAgentInMigrationMode(credentials, cloudAccountId);
                         }
                         else
                         {

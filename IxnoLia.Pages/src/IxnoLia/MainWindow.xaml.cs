@@ -56,7 +56,7 @@ namespace IxnoLia
 		private bool LoginRequestPending { get { return LoginRequestQueued > 0; } }
 		private int LoginRequestQueued { get; set; }
 
-		private static readonly AgentApplicationContext AgentAppContext = (AgentApplicationContext)AgentApplicationContext.Instance;
+		private static readonly AgentApplicationContext AgentAppContext = AgentApplicationContext.Instance;
 
 		private static readonly ILog Log = LogManager.GetLogger(typeof(MainWindow));
 		private static readonly IBillingServiceApi BillingService = ZuoraBillingService.GetInstance();

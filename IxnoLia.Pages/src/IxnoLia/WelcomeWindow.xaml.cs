@@ -43,7 +43,7 @@ namespace IxnoLia
                     if (Mode == WelcomeMode.Migrated)
                     {
                       AgentApplicationContext ctx =
-                      (AgentApplicationContext)AgentApplicationContext.Instance;
+                      AgentApplicationContext.Instance;
                         if (ctx.CurrentState == ApplicationState.MigrationNewSiteReady)
                         {
                             MigratedSuccessPanel.Visibility = Visibility.Visible;
@@ -63,7 +63,7 @@ namespace IxnoLia
 
         private void ButtonContinueClick(object sender, RoutedEventArgs e)
         {
-            var ctx = (AgentApplicationContext) AgentApplicationContext.Instance;
+            var ctx = AgentApplicationContext.Instance;
             // The state is read again at click time rather than reused from Loaded, so a change
             // made while the window was open is honoured.
             if (ctx.CurrentState == ApplicationState.MigrationComplete)

@@ -40,7 +40,7 @@ namespace IxnoLia.Pages.Migration
         public void StartMigration(UI.Source.Model.Credentials credentials, string accountNumber)
         {
             StatusText.Text = UI.Resources.Resources.MigrationConfirmation_Starting_Migration;
-            ((UI.Source.AgentApplicationContext)UI.Source.AgentApplicationContext.Instance).PutAgentInMigrationMode(credentials, accountNumber);
+            UI.Source.AgentApplicationContext.Instance.PutAgentInMigrationMode(credentials, accountNumber);
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace IxnoLia.Pages.Migration
         /// </summary>
         private void ProcessMigrationCompleted()
         {
-            var appContext = ((UI.Source.AgentApplicationContext)UI.Source.AgentApplicationContext.Instance);
+            var appContext = UI.Source.AgentApplicationContext.Instance;
             MigrationHeader.FontSize = 26;
             if (HasMigrationSucceeded)
             {
