@@ -317,17 +317,16 @@ namespace IxnoLia
             }
             
             var lockTaken = false;
-            Mutex p = null;
             try
             {
-                Monitor.Enter(p = _retryLock, ref lockTaken);
+                Monitor.Enter(_retryLock, ref lockTaken);
                 // Continue executing in background ui thread...
 
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() => RetryOrExit(header, message)));
             }
             finally
             {
-                if (lockTaken) Monitor.Exit(p);
+                if (lockTaken) Monitor.Exit(_retryLock);
             }
         }
 

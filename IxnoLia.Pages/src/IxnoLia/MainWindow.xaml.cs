@@ -90,8 +90,7 @@ namespace IxnoLia
 			InitializeComponent();
 
 			//This adds the logic for handling events from the WCF service and allowing some some UI components to be later rendered
-			bool operateInDesignModeImmediatelyFollowingInitialization = DesignerProperties.GetIsInDesignMode(this);
-			if (operateInDesignModeImmediatelyFollowingInitialization)
+			if (DesignerProperties.GetIsInDesignMode(this))
 			{
 				return;
 			}

@@ -274,8 +274,7 @@ namespace IxnoLia.Pages.Settings
         /// </summary>
         private string FormatDuration(long duration)
         {
-            long duration2 = duration;
-            if (duration2 == 12)
+            if (duration == 12)
             {
                 return IxnoLia.UI.Resources.Resources.Year;
             }
@@ -310,7 +309,7 @@ namespace IxnoLia.Pages.Settings
             {
                 var workerBackground = new BackgroundWorker();
                 workerBackground.DoWork += worker_FetchSubscriptionPlan;
-                workerBackground.RunWorkerCompleted += worker_FetchSubscriptionPlanCompleted;;
+                workerBackground.RunWorkerCompleted += worker_FetchSubscriptionPlanCompleted;
                 workerBackground.RunWorkerAsync();
             }
             else
