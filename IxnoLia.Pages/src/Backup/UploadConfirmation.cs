@@ -33,7 +33,7 @@ namespace IxnoLia.Pages.Backup
 		private readonly ProgressController _progressController;
 		private readonly ILog _log = LogManager.GetLogger(typeof(UploadConfirmation));
 		private readonly AgentApplicationContext _context;
-		private ProgressControl _prgs;
+		private ProgressControl _progressControl;
 		private UploadState _state = UploadState.None;
 		private string _lastErrorMessage = string.Empty;
 		private bool _backupFailed;
@@ -73,8 +73,8 @@ namespace IxnoLia.Pages.Backup
 				if (Owner != null)
 					Owner.Show();
 
-				if (_prgs != null && _prgs.ctrlSpinner.IsVisible)
-					_prgs.ctrlSpinner.StartAnimation();
+				if (_progressControl != null && _progressControl.ctrlSpinner.IsVisible)
+					_progressControl.ctrlSpinner.StartAnimation();
 			}
 		}
 
@@ -82,8 +82,8 @@ namespace IxnoLia.Pages.Backup
 		{
 			_progressController.StartProgress(ProgressMode.Backup);
 
-			_prgs = new ProgressControl(ProgressControl.ProgressMode.Upload, _progressController.BViewModel);
-			ContentPanel.Children.Add(_prgs);
+			_progressControl = new ProgressControl(ProgressControl.ProgressMode.Upload, _progressController.BViewModel);
+			ContentPanel.Children.Add(_progressControl);
 			SuccessPanel.Visibility = Visibility.Collapsed;
 			_state = UploadState.Started;
 		}
@@ -128,8 +128,8 @@ namespace IxnoLia.Pages.Backup
 			{
 				try
 				{
-					if (ContentPanel.Children.Contains(_prgs))
-						ContentPanel.Children.Remove(_prgs);
+					if (ContentPanel.Children.Contains(_progressControl))
+						ContentPanel.Children.Remove(_progressControl);
 
 					SuccessPanel.Visibility = Visibility.Visible;
 					btnClose.Visibility = Visibility.Visible;
@@ -146,8 +146,8 @@ namespace IxnoLia.Pages.Backup
 						else
 						{
 							_state = UploadState.Finished;
-							var backupService = SoapAgentServiceApi.GetInstance();
-							var result = backupService.GetLogs();
+							var agentService = SoapAgentServiceApi.GetInstance();
+							var result = agentService.GetLogs();
 							var logEvents = UserLogsFactory.DeserializeUserLogs(result);
 							var backupEvent = logEvents.FindLast(le => le.EventName == "Backup");
 							SetImageSourceUsingDispatcher(imgResult, backupEvent.ImageType);
@@ -217,9 +217,9 @@ namespace IxnoLia.Pages.Backup
 					{
 						_progressController.StartProgress(ProgressMode.Backup);
 
-						_prgs = new ProgressControl(ProgressControl.ProgressMode.Upload, _progressController.BViewModel);
+						_progressControl = new ProgressControl(ProgressControl.ProgressMode.Upload, _progressController.BViewModel);
 						SuccessPanel.Visibility = Visibility.Collapsed;
-						ContentPanel.Children.Add(_prgs);
+						ContentPanel.Children.Add(_progressControl);
 						_state = UploadState.Started;
 					}
 					else
@@ -263,11 +263,11 @@ namespace IxnoLia.Pages.Backup
 				var backupService = BackupService.Instance;
 				// Cancel in a different thread so that the UI doesn't freeze up.
 				Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(backupService.CancelBackup));
-				var w = new BackgroundWorker();
-				w.DoWork += WaitForCancelToFinish;
-				w.RunWorkerCompleted += CancelFinished;
-				w.RunWorkerAsync();
-				_prgs.lblStatus.Text = UI.Resources.Resources.UploadProgress_Canceling_backup;
+				var worker = new BackgroundWorker();
+				worker.DoWork += WaitForCancelToFinish;
+				worker.RunWorkerCompleted += CancelFinished;
+				worker.RunWorkerAsync();
+				_progressControl.lblStatus.Text = UI.Resources.Resources.UploadProgress_Canceling_backup;
 				btnCancel.IsEnabled = false;
 			}
 			else
