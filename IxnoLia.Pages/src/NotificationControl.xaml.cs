@@ -39,9 +39,9 @@ namespace IxnoLia.Pages
         private IAgentServiceApi _serviceApi = SoapAgentServiceApi.GetInstance();
         private readonly NotificationViewModel _viewModel = new NotificationViewModel();
         private const int DisplayTime = 3000;
-        private const int TriaUpgradeDisplayTime = 5000;
+        private const int TrialUpgradeDisplayTime = 5000;
         private static readonly ILog Log = LogManager.GetLogger(typeof(NotificationControl));
-        private static ProgressController _pController;
+        private static ProgressController _progressController;
         private bool _isUserInTrial;
         private int _daysLeft;
 
@@ -52,7 +52,7 @@ namespace IxnoLia.Pages
         {
             this.InitializeComponent();
 
-            _pController = ProgressController.GetInstance();
+            _progressController = ProgressController.GetInstance();
             _viewModel.Initialize();
             this.HookUpProgressListeners();
 
@@ -90,7 +90,7 @@ namespace IxnoLia.Pages
             }
         }
 
-        public void HideBaloon()
+        public void HideBalloon()
         {
             if (!this.Dispatcher.CheckAccess())
             {
@@ -107,13 +107,13 @@ namespace IxnoLia.Pages
         private void HookUpProgressListeners()
         {
             _context.OnBackupMissed += this.ShowMissedBackupNotifications;
-            _context.OnNotificationsCSettingsChanged += this.OnNotificationsCSettingsChanged;
+            _context.OnNotificationSettingsChanged += this.OnNotificationSettingsChanged;
             _context.OnScheduledBackupStart += this.OnScheduledBackupStart;
-            if (_pController != null)
+            if (_progressController != null)
             {
-                _pController.OnProgressStart += this.ShowProgressBalloon;
-                _pController.OnProgressSuccess += this.ShowCompletedBalloon;
-                _pController.OnProgressFailure += this.ShowFailedBalloon;
+                _progressController.OnProgressStart += this.ShowProgressBalloon;
+                _progressController.OnProgressSuccess += this.ShowCompletedBalloon;
+                _progressController.OnProgressFailure += this.ShowFailedBalloon;
             }
         }
 
@@ -177,9 +177,9 @@ namespace IxnoLia.Pages
             string text = UI.Resources.Resources.Notification_BackupFailed;
             try
             {
-                HistoryViewModel noOfFileModel = new HistoryViewModel();
+                HistoryViewModel historyViewModel = new HistoryViewModel();
                 
-                string nextBackup = string.Format(UI.Resources.Resources.Notification_NextBackup, noOfFileModel.NextBackup);
+                string nextBackup = string.Format(UI.Resources.Resources.Notification_NextBackup, historyViewModel.NextBackup);
                 if (!string.IsNullOrEmpty(nextBackup))
                 {
                     text += Environment.NewLine + nextBackup;
@@ -196,7 +196,7 @@ namespace IxnoLia.Pages
             tip.PrimaryButtonText = UI.Resources.Resources.Notification_WaitForBackup;
             tip.SecondaryButtonText = UI.Resources.Resources.Notification_BackupNow;
 
-            tip.OnPrimaryButtonClicked += this.HideBaloon;
+            tip.OnPrimaryButtonClicked += this.HideBalloon;
             tip.OnSecondaryButtonClicked += this.BackupNow;
             return tip;
         }
@@ -241,7 +241,7 @@ namespace IxnoLia.Pages
         {
             // The progress start (ShowProgressBalloon) shows the started toast, as the user's
             // settings allow.
-            _pController.StartProgress(ProgressMode.Backup);
+            _progressController.StartProgress(ProgressMode.Backup);
         }
 
         private void ShowMainWindowBackupProgress(MainWindow win)
@@ -252,7 +252,7 @@ namespace IxnoLia.Pages
             }
         }
 
-        private void OnNotificationsCSettingsChanged()
+        private void OnNotificationSettingsChanged()
         {
             _viewModel.Initialize();
         }
@@ -414,7 +414,7 @@ namespace IxnoLia.Pages
             b.HasSecondaryButton = true;
             b.HasPrimaryButton = false;
             b.SecondaryButtonText = UI.Resources.Resources.Dismiss;
-            b.OnSecondaryButtonClicked += this.HideBaloon;
+            b.OnSecondaryButtonClicked += this.HideBalloon;
 
             if (showUpgrade && IsUserInTrial)
             {
@@ -568,7 +568,7 @@ namespace IxnoLia.Pages
             b.SecondaryButtonText = UI.Resources.Resources.Dismiss;
             b.PrimaryButtonText = UI.Resources.Resources.Notification_BackupNow;
 
-            b.OnSecondaryButtonClicked += this.HideBaloon;
+            b.OnSecondaryButtonClicked += this.HideBalloon;
             b.OnPrimaryButtonClicked += this.BackupNow;
 
             tb.ShowCustomBalloon(b, PopupAnimation.Scroll, DisplayTime);
@@ -582,7 +582,7 @@ namespace IxnoLia.Pages
                 {
                     if (_context.Backup())
                     {
-                        _pController.StartProgress(ProgressMode.Backup);
+                        _progressController.StartProgress(ProgressMode.Backup);
                     }
                     else
                     {
@@ -625,7 +625,7 @@ namespace IxnoLia.Pages
 
         private void UpgradeToday()
         {
-            this.HideBaloon();
+            this.HideBalloon();
             this.OpenApplication(null, null);
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += this.UpgradeTodayWorkerDoWork;
@@ -653,15 +653,15 @@ namespace IxnoLia.Pages
             {
                 this.Dispatcher.BeginInvoke(
                         DispatcherPriority.Background,
-                        new Action(this.CreateAndShowShowUpgradeNowNotification));
+                        new Action(this.CreateAndShowUpgradeNowNotification));
             }
             else
             {
-                this.CreateAndShowShowUpgradeNowNotification();
+                this.CreateAndShowUpgradeNowNotification();
             }
         }
 
-        private void CreateAndShowShowUpgradeNowNotification()
+        private void CreateAndShowUpgradeNowNotification()
         {
             string upgradeTextInfo =
                 DaysLeft > 0 ?
@@ -673,12 +673,12 @@ namespace IxnoLia.Pages
             b.SecondaryButtonText = UI.Resources.Resources.Dismiss;
             b.PrimaryButtonText = UI.Resources.Resources.Notification_UpgradeNow;
 
-            b.OnSecondaryButtonClicked += this.HideBaloon;
+            b.OnSecondaryButtonClicked += this.HideBalloon;
             b.OnPrimaryButtonClicked += this.UpgradeToday;
             b.DetailText = upgradeTextInfo;
             b.InfoText = UI.Resources.Resources.Notification_UpgradeToday;
 
-            tb.ShowCustomBalloon(b, PopupAnimation.Scroll, NotificationControl.TriaUpgradeDisplayTime);
+            tb.ShowCustomBalloon(b, PopupAnimation.Scroll, NotificationControl.TrialUpgradeDisplayTime);
         }
 
         public void CheckAndShowUpgradeNotification()

@@ -52,7 +52,7 @@ namespace IxnoLia.UI.Source
         public event Action OnStopWaiting;
         /// <summary>Time to check whether the last backup is more than 7 days old.</summary>
         public event Action OnBackupMissed;
-        public event Action OnNotificationsCSettingsChanged;
+        public event Action OnNotificationSettingsChanged;
         /// <summary>The agent started a backup by itself (on its schedule).</summary>
         public event Action OnScheduledBackupStart;
         /// <summary>The backed-up state of local files changed (an empty path: all of them).</summary>
@@ -242,7 +242,7 @@ namespace IxnoLia.UI.Source
                 {
                     if (_lastNotificationSettings != null && !SameNotificationSettings(_lastNotificationSettings, notifications))
                     {
-                        Raise(OnNotificationsCSettingsChanged);
+                        Raise(OnNotificationSettingsChanged);
                     }
                     _lastNotificationSettings = notifications;
                 }
