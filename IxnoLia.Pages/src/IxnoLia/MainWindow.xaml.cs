@@ -277,21 +277,21 @@ namespace IxnoLia
 		private void InitialLogin()
 		{
 			Credentials credentials;
-			bool operationCancled;
+			bool operationCanceled;
 
 			if (!AgentAppContext.CommandLineCredentialsProvided)
 			{
 				AppContext.IndicateInitialLoginPending();
 
-				PromptUserForCredentials(windowHeading: null, positiveActionButtonContent: null, credentials: out credentials, operationCancled: out operationCancled);
+				PromptUserForCredentials(windowHeading: null, positiveActionButtonContent: null, credentials: out credentials, operationCanceled: out operationCanceled);
 			}
 			else
 			{
 				credentials = AgentAppContext.GetCredentialsFromCommandLine();
-				operationCancled = false;
+				operationCanceled = false;
 			}
 
-            if (credentials != null && !operationCancled)
+            if (credentials != null && !operationCanceled)
             {
                 AppContext.CacheCredentials(credentials, CommonSettings.Default.KeepLoggedIn);
             }
@@ -1182,9 +1182,9 @@ namespace IxnoLia
 					Notifier.EnableAllMenuItems();
 					if(checkVisible == true)
 					{
-						var res = backupExplorer.IsVisible;
-						UploadNowButton.IsEnabled = res;
-						RefreshButton.IsEnabled = res;
+						var visible = backupExplorer.IsVisible;
+						UploadNowButton.IsEnabled = visible;
+						RefreshButton.IsEnabled = visible;
 					}
 					else
 					{
@@ -1558,23 +1558,23 @@ namespace IxnoLia
 		protected override void RetrieveCredentialsHandler(CredentialEventArgs e)
 		{
 			Credentials credentials;
-			bool operationCancled;
+			bool operationCanceled;
 
-			PromptUserForCredentials(out credentials, out operationCancled,
+			PromptUserForCredentials(out credentials, out operationCanceled,
 				e.WindowHeading,
 				e.PositiveActionButtonContent,
 				e.ShowKeepLoggedIn);
 
 			e.Credentials = credentials;
-			e.Canceled = operationCancled;
+			e.Canceled = operationCanceled;
 
 			e.KeepLoggedIn = CommonSettings.Default.KeepLoggedIn;
 		}
 
-		private void PromptUserForCredentials(out Credentials credentials, out bool operationCancled, string windowHeading = null, string positiveActionButtonContent = null, bool? showKeepLoggedIn = true)
+		private void PromptUserForCredentials(out Credentials credentials, out bool operationCanceled, string windowHeading = null, string positiveActionButtonContent = null, bool? showKeepLoggedIn = true)
 		{
 			credentials = null;
-			operationCancled = true;
+			operationCanceled = true;
 
 			while (credentials == null)
 			{
@@ -1633,12 +1633,12 @@ namespace IxnoLia
 					{
 						credentials = _credentialsLoginWindow.ViewModel.ToCredentials();
 						credentials.DeviceId = HardwareIdentifier.ReadLocal().Id;
-						operationCancled = false;
+						operationCanceled = false;
 					}
 					else
 					{
 						credentials = null;
-						operationCancled = true;
+						operationCanceled = true;
 					}
 				}
 
