@@ -85,7 +85,7 @@ namespace IxnoLia
                     // If it is running under same session id than new instance, don't allow, else allow.
                     var sessionId = ServiceUtility.GetProcessSession(uiExeName);
 
-                    // This test protects against situation where the UI has been load but a new user logs in and javas it to run.
+                    // This test protects against situation where the UI has been load but a new user logs in and wants it to run.
                     if (sessionId == Process.GetCurrentProcess().SessionId)
                     {
                         Log.Warn("Single instance shutdown.  Instance already running.");
