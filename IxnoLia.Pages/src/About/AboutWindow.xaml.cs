@@ -19,7 +19,7 @@ namespace IxnoLia.Pages.About {
             InitializeComponent();
             DataContext = _applicationViewModel;
 
-            linktermsAndConditions.Click += ShowTermsAndCondition;
+            linkTermsAndConditions.Click += ShowTermsAndCondition;
             linkOpenSource.Click += ShowOpenSource;
 
             Dispatcher.BeginInvoke(new Action(GetAgentSummary));

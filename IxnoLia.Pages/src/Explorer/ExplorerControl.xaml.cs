@@ -67,7 +67,7 @@ namespace IxnoLia.Pages.Explorer
 
         public SearchViewModel SearchViewModel
         {
-            get { return searchStoppedTextBoxControl.DataContext as SearchViewModel; }
+            get { return searchControl.DataContext as SearchViewModel; }
         }
 
         private void RefreshOnCacheUpdateForBackup(string path)

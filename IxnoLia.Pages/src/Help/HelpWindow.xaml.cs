@@ -11,12 +11,12 @@ namespace IxnoLia.Pages.Help
         public HelpWindow(string context)
         {
             InitializeComponent();
-            string Url = string.Format(Properties.Settings.Default.HelpUrl,
+            string url = string.Format(Properties.Settings.Default.HelpUrl,
                 System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 
-            Url = Url.Replace("\\", "/");
+            url = url.Replace("\\", "/");
 
-            this.wbHelp.Source = new Uri(Url + context);
+            this.wbHelp.Source = new Uri(url + context);
         }
     }
 }
