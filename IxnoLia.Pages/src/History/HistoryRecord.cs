@@ -155,14 +155,14 @@ namespace IxnoLia.Pages.History
         /// <summary>
         /// Creates a warning record
         /// </summary>
-        /// <param name="errorTag"></param>
-        public ErrorRecord(LogEventWarningTag errorTag)
+        /// <param name="warningTag"></param>
+        public ErrorRecord(LogEventWarningTag warningTag)
         {
             // Warnings share this type and differ only by this flag and by which date field the
             // time is taken from.
             IsWarning = true;
-            Time = DateTimeFormatter.FormatFriendlyDateTime(errorTag.WarningDate);
-            Description = errorTag.Description;
+            Time = DateTimeFormatter.FormatFriendlyDateTime(warningTag.WarningDate);
+            Description = warningTag.Description;
         }
     }
 

@@ -171,9 +171,9 @@ namespace IxnoLia.Pages.Settings
         /// Builds the plan view model from the fetched list, then starts the user price fetch,
         /// whose handler fills in discounts on these same plans.
         /// </summary>
-        private void FetchAvailablePlansAsyncCompletedHandler(object sender, AsyncEventArgsGeneric<List<ClusterAssignmentService.Datacontracts.SubscriptionPlan>> fetchAvailablePlansEventHandler)
+        private void FetchAvailablePlansAsyncCompletedHandler(object sender, AsyncEventArgsGeneric<List<ClusterAssignmentService.Datacontracts.SubscriptionPlan>> availablePlansArgs)
         {
-            _paymentPlanVM = new PaymentPlanVM(fetchAvailablePlansEventHandler.ResultData, true, false);
+            _paymentPlanVM = new PaymentPlanVM(availablePlansArgs.ResultData, true, false);
 
             Action<Dispatcher, EventHandler<AsyncEventArgsGeneric<List<ClusterAssignmentService.Datacontracts.UserPrice>>>> worker = PaymentPlanVM.FetchUserPricesAsync;
             worker.BeginInvoke(Dispatcher, FetchUserPricesAsyncCompletedHandler, null, null);
@@ -215,20 +215,20 @@ namespace IxnoLia.Pages.Settings
             if (_paymentPlanVM.AvailablePlans.Count > 0)
             {
                 var listPrice = _paymentPlanVM.AvailablePlans[0].ListPrice;
-                var formatedListPrice = FormatPrice(listPrice);
+                var formattedListPrice = FormatPrice(listPrice);
 
-                TextBlockListPrice.Text = formatedListPrice;
+                TextBlockListPrice.Text = formattedListPrice;
 
                 var netPriceText = string.Empty;
                 if (_paymentPlanVM.AvailablePlans[0].Discount > 0)
                 {
                     var netPrice = _paymentPlanVM.AvailablePlans[0].NetPrice;
-                    var formatedNetPrice = FormatPrice(netPrice);
+                    var formattedNetPrice = FormatPrice(netPrice);
 
                     var duration = _paymentPlanVM.AvailablePlans[0].BillingPeriod;
-                    var formatedBillingDuration = FormatDuration(duration);
+                    var formattedBillingDuration = FormatDuration(duration);
 
-                    netPriceText = formatedNetPrice + "/" + formatedBillingDuration;
+                    netPriceText = formattedNetPrice + "/" + formattedBillingDuration;
                     TextBlockEmphasizedPrice.Text = netPriceText;
                 }
                 else
@@ -237,8 +237,8 @@ namespace IxnoLia.Pages.Settings
                     TextBlockListPrice.Visibility = Visibility.Collapsed;
 
                     var duration = _paymentPlanVM.AvailablePlans[0].BillingPeriod;
-                    var formatedBillingDuration = FormatDuration(duration);
-                    TextBlockEmphasizedPrice.Text = formatedListPrice + "/" + formatedBillingDuration;
+                    var formattedBillingDuration = FormatDuration(duration);
+                    TextBlockEmphasizedPrice.Text = formattedListPrice + "/" + formattedBillingDuration;
                 }
             }
         }
@@ -259,13 +259,13 @@ namespace IxnoLia.Pages.Settings
             var dollars = (int)Math.Truncate(price);
             var cents = (int)((price - dollars) * 100);
 
-            var formatedPrice = "$" + dollars;
+            var formattedPrice = "$" + dollars;
             if (cents > 0)
             {
-                formatedPrice += "." + cents.ToString("00");
+                formattedPrice += "." + cents.ToString("00");
             }
 
-            return formatedPrice;
+            return formattedPrice;
         }
 
         /// <summary>

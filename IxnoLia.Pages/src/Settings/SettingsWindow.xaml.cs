@@ -154,14 +154,14 @@ namespace IxnoLia.Pages.Settings
                 if (paymentSummaryControl.ViewModel != null && paymentSummaryControl.ViewModel.PaymentInfoViewModel != null
                     && paymentSummaryControl.ViewModel.PaymentInfoViewModel.PlanVM.SelectedPlan != null)
                 args.Result = paymentSummaryControl.ViewModel.PaymentInfoViewModel.SaveAutoRenewal();
-                var scheduleSeaveResult = Schedule.Save(this);
-                if (!scheduleSeaveResult)
+                var scheduleSaveResult = Schedule.Save(this);
+                if (!scheduleSaveResult)
                 {
                     args.Cancel = true;
                 }
                 Notification.Save();
                 // The apply succeeds only when the auto-renewal save (when made) and the schedule save do.
-                args.Result = scheduleSeaveResult && (args.Result == null || (bool)args.Result);
+                args.Result = scheduleSaveResult && (args.Result == null || (bool)args.Result);
             };
             worker.RunWorkerCompleted += (sender, args) =>
             {
